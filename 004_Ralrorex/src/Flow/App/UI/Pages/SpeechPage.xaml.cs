@@ -1,0 +1,1 @@
+namespace Ralrorex.Flow.App.UI.Pages;

@@ -1,0 +1,14 @@
+namespace Ralrorex.X.Core
+{
+	/// <summary>What X was asked to do with a piece of text.</summary>
+	public enum XTask
+	{
+		/// <summary>
+		/// Find is the first member, so it is the default value of an unset XTask.
+		/// </summary>
+		Find,
+		Summary,
+		Ask,
+		Translate
+	}
+}
