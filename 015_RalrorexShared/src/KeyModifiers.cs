@@ -13,6 +13,9 @@ namespace Ralrorex.Shared
         Ctrl = 1,
         Alt = 2,
         Shift = 4,
-        Win = 8
+        Win = 8,
+        // The names other modules use for the same keys.
+        Control = Ctrl,
+        Windows = Win
     }
 }

@@ -8,6 +8,9 @@ namespace Ralrorex.Shared.Models
         /// </summary>
         Speech = 0,
         Text = 1,
-        Vision = 2
+        Vision = 2,
+        // The names other modules use for text models.
+        Llm = Text,
+        Language = Text
     }
 }
