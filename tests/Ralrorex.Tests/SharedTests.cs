@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Ralrorex.Shared;
+using Ralrorex.Shared.Localization;
 using Ralrorex.Shared.Models;
 
 namespace Ralrorex.Tests;
@@ -109,6 +110,44 @@ public sealed class SharedTests : IDisposable
         Assert.Equal((6000, 6000), reports[^1]);
         Assert.True(PackStore.TryDelete(PackStore.FolderOf(root, pack)));
         Assert.False(PackStore.IsInstalled(root, pack));
+    }
+
+    [Fact]
+    public void TheStandaloneAppsAreImportedOnce_WithoutTheirModels()
+    {
+        var paths = new RalrorexPaths(Path.Combine(_dir, "Ralrorex"));
+        var flow = Path.Combine(_dir, "RalrorexTalkFlow");
+        Directory.CreateDirectory(Path.Combine(flow, "models"));
+        Directory.CreateDirectory(Path.Combine(flow, "prompts"));
+        File.WriteAllText(Path.Combine(flow, "settings.json"), "{\"old\":1}");
+        File.WriteAllText(Path.Combine(flow, "dictionary.json"), "[]");
+        File.WriteAllText(Path.Combine(flow, "prompts", "mine.json"), "{}");
+        File.WriteAllText(Path.Combine(flow, "models", "ggml-base.bin"), "weights");
+
+        var first = LegacyImport.Run(paths);
+
+        Assert.Equal(new LegacyImport.Result(ImportedFlow: true, ImportedSnap: false), first);
+        Assert.True(File.Exists(Path.Combine(paths.FlowDir, "dictionary.json")));
+        Assert.True(File.Exists(Path.Combine(paths.FlowDir, "prompts", "mine.json")));
+        Assert.False(Directory.Exists(Path.Combine(paths.FlowDir, "models")));
+
+        File.WriteAllText(Path.Combine(paths.FlowDir, "settings.json"), "{\"new\":1}");
+        Assert.Null(LegacyImport.Run(paths));
+        Assert.Equal("{\"new\":1}", File.ReadAllText(Path.Combine(paths.FlowDir, "settings.json")));
+    }
+
+    [Fact]
+    public void TheTranslationTableGivesArabicAndGerman_AndUnknownTextStaysEnglish()
+    {
+        try
+        {
+            UiText.Use(LanguageChoice.Arabic);
+            Assert.Equal("الإعدادات", UiText.T("Settings"));
+            Assert.Equal("Not a known phrase", UiText.T("Not a known phrase"));
+            UiText.Use(LanguageChoice.German);
+            Assert.Equal("Alle Tastenkürzel", UiText.T("All shortcuts"));
+        }
+        finally { UiText.Use(LanguageChoice.English); }
     }
 
     sealed class Progress(List<(long, long)> list) : IProgress<(long Done, long Total)>

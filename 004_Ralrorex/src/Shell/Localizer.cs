@@ -101,7 +101,7 @@ internal static class Localizer
                 }
                 break;
             case TextBlock text: TranslateTextBlock(text); break;
-            case Image img when UiText.IsRightToLeft:
+            case System.Windows.Controls.Image img when UiText.IsRightToLeft:
                 // Pictures are not mirrored with the window around them.
                 img.FlowDirection = FlowDirection.LeftToRight;
                 break;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Ralrorex.Flow.App;
-using Ralrorex.Shell.Core;
 using Ralrorex.Snap.App;
 using Ralrorex.Snap.App.Services;
 using Ralrorex.Write.App;
