@@ -27,7 +27,7 @@ internal static class RalrorexModels
             // A plain prefix test: a sibling folder whose name starts with the models folder's
             // path also counts as inside.
             if (File.Exists(path) && !path.StartsWith(RalrorexApp.Paths.ModelsDir, StringComparison.OrdinalIgnoreCase))
-                Library().Add(path, kind, projector: projector);
+                Library().Add(path, kind, projectorPath: projector);
         }
         catch (Exception ex)
         {

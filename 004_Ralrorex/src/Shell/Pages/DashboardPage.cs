@@ -7,7 +7,6 @@ using Ralrorex.Letters.App;
 using Ralrorex.Flow.App;
 using Ralrorex.Flow.Core.Speech;
 using Ralrorex.Monitor.Core;
-using Ralrorex.Monitor.Services;
 using Ralrorex.Note.App;
 using Ralrorex.Shared.Localization;
 using Ralrorex.Snap.App;
