@@ -3,7 +3,7 @@ using Ralrorex.Shared;
 
 namespace Ralrorex.Letters.Core;
 
-/// <summary>Briefbestand: <c>%APPDATA%\Ralrorex\letters\{id}\letter.json</c> plus die eingelesenen
+/// <summary>Briefbestand: <c>%APPDATA%\Ralrorex\letters\archive\{id}\letter.json</c> plus die eingelesenen
 /// Originaldateien daneben, damit der Brief auch ohne die App noch auffindbar ist.</summary>
 public sealed class LetterStore
 {

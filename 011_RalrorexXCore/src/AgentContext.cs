@@ -10,7 +10,7 @@ public sealed record AgentContext(
   /// <summary>May ask back ([ask]).</summary>
   public bool CanAsk { get; init; }
 
-  /// <summary>The page capability: "spider" (pure HTTP, no window), "browser" (Chromium, visible), "tab" (one Chromium tab) or empty (no page).</summary>
+  /// <summary>What the model is shown of its browser tab (its last actions and what the tab holds), or empty.</summary>
   public string Browser { get; init; } = string.Empty;
 
   /// <summary>The agent runs as a real agent with tool calling.</summary>

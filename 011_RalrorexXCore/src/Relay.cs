@@ -11,7 +11,7 @@ namespace Ralrorex.X.Core;
 /// </summary>
 public static class Relay
 {
-    public const string HostName = "com.example.ralrorex_x";
+    public const string HostName = "com.ixdavik.ralrorex_x";
     /// <summary>
     /// Per-user name, combined with CurrentUserOnly, keeps one user's bridge from reaching another
     /// user's instance.

@@ -135,8 +135,8 @@ public sealed partial class ResearchAgent
             if (question is not null && tools.AskPerson is not null)
             {
                 steps?.Report(new AgentStep("ask", question));
-                string? answer = await tools.AskPerson(question, ct).ConfigureAwait(false);
-                this._browserLog.Add(answer is null ? "You asked: " + question + " — the person did not answer." : "You asked: " + question + " — the person answered: " + answer);
+                string? reply = await tools.AskPerson(question, ct).ConfigureAwait(false);
+                this._browserLog.Add(reply is null ? "You asked: " + question + " — the person did not answer." : "You asked: " + question + " — the person answered: " + reply);
 
                 // A step that only asked a question skips the end-of-loop check below. Otherwise
                 // having no other actions would count as "done", and the answer would be lost

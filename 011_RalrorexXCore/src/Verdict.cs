@@ -10,6 +10,8 @@ namespace Ralrorex.X.Core
 
 		Maybe,
 
-		Yes
+		Yes,
+
+		Matching = Yes
 	}
 }

@@ -7,6 +7,8 @@ namespace Ralrorex.X.Core
 		/// Find is the first member, so it is the default value of an unset XTask.
 		/// </summary>
 		Find,
+		/// <summary>The panel's name for finding the matching entries.</summary>
+		Research = Find,
 		Summary,
 		Ask,
 		Translate

@@ -9,7 +9,7 @@ namespace Ralrorex.X.App;
 /// Flow, images via the Snap VisionEngine.
 /// </summary>
 internal sealed class LocalVisionProcessor(ITextProcessor text, VisionEngine vision)
-    : IImageTextProcessor {
+    : IImageTextProcessor, IStreamingTextProcessor {
 
     /// <summary>
     /// Status reports the text processor only; the vision engine's state is not reflected.

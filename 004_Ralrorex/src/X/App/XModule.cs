@@ -414,7 +414,7 @@ internal static class XModule
 
     public static bool ModelLoaded => _own is { IsLoaded: true };
 
-    private static string HostFile => Path.Combine(_folder, "com.ixdavik.ralrorex_x.json");
+    private static string HostFile => Path.Combine(_folder, Relay.HostName + ".json");
 
     private static string SettingsFile => Path.Combine(_folder, "settings.json");
 

@@ -11,7 +11,6 @@ using Ralrorex.Shared;
 using Ralrorex.Shell;
 using Ralrorex.Snap.App;
 using Ralrorex.Snap.App.Services;
-using Ralrorex.X.App.Settings;
 using Ralrorex.X.Core;
 
 namespace Ralrorex.X.App;

@@ -153,7 +153,7 @@ internal static class LetterReader
     private static async Task<List<byte[]>> RenderPdfAsync(string path, int pages)
     {
         var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(Path.GetFullPath(path));
-        using var document = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
+        var document = await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
         var images = new List<byte[]>();
         // The loop is also bounded by the document's real page count, so asking for more pages
         // than exist is harmless.

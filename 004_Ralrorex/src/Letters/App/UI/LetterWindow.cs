@@ -19,6 +19,7 @@ public partial class LetterWindow : Window
 {
     private Letter _letter;
     private bool _writing;
+    private LetterReply? _shown;
 
     internal LetterWindow(Letter letter)
     {
@@ -361,6 +362,7 @@ public partial class LetterWindow : Window
 
     private void ShowReply(LetterReply reply)
     {
+        _shown = reply;
         ReplyResult.Visibility = Visibility.Visible;
         GermanBox.Text = reply.German;
         ArabicText.Text = reply.Arabic;
@@ -481,9 +483,9 @@ public partial class LetterWindow : Window
         {
             ArabicText.Text = LetterPrompts.Clean(await model.Processor.CompleteAsync(LetterPrompts.BuildReplyTranslation(GermanBox.Text), CancellationToken.None));
 
-            // The stored reply is replaced too — otherwise reopening it brings the old translation
-            // back, and the edited German carries an Arabic that was never read by anyone.
-            var last = _letter.Replies.LastOrDefault();
+            // The stored reply on screen is replaced too — otherwise reopening it brings the old
+            // translation back, and the edited German carries an Arabic that was never read by anyone.
+            var last = _letter.Replies.FirstOrDefault(r => r.Created == _shown?.Created);
 
             if (last is not null)
             {

@@ -175,12 +175,12 @@ internal static class PdfPages
         var list = new List<(OcrEngine, bool)>();
         // Each language adds at most one engine, and only when a recogniser for it is installed;
         // an empty list makes OcrAvailable false and OcrWordsAsync return no words.
-        if (choice is OcrChoice.Arabic or OcrChoice.Auto) Add("ar", arabic: true);
-        if (choice is OcrChoice.Auto or OcrChoice.German) Add("de", arabic: false);
-        if (choice is OcrChoice.Auto or OcrChoice.English) Add("en", arabic: false);
+        if (choice is OcrChoice.Arabic or OcrChoice.Automatic) Add("ar", arabic: true);
+        if (choice is OcrChoice.Automatic or OcrChoice.German) Add("de", arabic: false);
+        if (choice is OcrChoice.Automatic or OcrChoice.English) Add("en", arabic: false);
 
         // Auto with nothing matched: fall back to the user's installed languages.
-        if (list.Count == 0 && choice == OcrChoice.Auto)
+        if (list.Count == 0 && choice == OcrChoice.Automatic)
         {
             // The profile fallback is marked non-Arabic, so its result is scored as Latin letters;
             // with a single engine the score does not matter.

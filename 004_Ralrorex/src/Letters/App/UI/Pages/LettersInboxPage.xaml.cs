@@ -148,11 +148,18 @@ public partial class LettersInboxPage : UserControl, IRefreshable
             "Ralrorex Letters");
         // Hiding the window keeps it out of the screenshot, and the short delay gives the hide
         // time to take effect before Snap starts.
-        Window.GetWindow(this)?.Hide();
+        var window = Window.GetWindow(this);
+        window?.Hide();
         Dispatcher.BeginInvoke(async () =>
         {
             await Task.Delay(250);
             Snap.App.SnapModule.SnapNow();
+            // The screen is captured by now; the window comes back behind the overlay, without
+            // taking its focus, for the Paste button.
+            if (window is null) return;
+            window.ShowActivated = false;
+            window.Show();
+            window.ShowActivated = true;
         });
     }
 
