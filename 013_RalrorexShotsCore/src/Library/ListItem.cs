@@ -19,6 +19,7 @@ public sealed class ListItem
 
     /// <summary>Soft-delete tombstone.</summary>
     public long? DeletedAt { get; set; }
+    [System.Text.Json.Serialization.JsonIgnore] public bool IsDeleted => DeletedAt != null;
     /// <summary>
     /// True until the membership change has been synced.
     /// </summary>

@@ -14,5 +14,6 @@ public sealed class Note
     /// Set when deleted; the note is kept so the deletion can sync.
     /// </summary>
     public long? DeletedAt { get; set; }
+    [System.Text.Json.Serialization.JsonIgnore] public bool IsDeleted => DeletedAt != null;
     public bool Dirty { get; set; }
 }

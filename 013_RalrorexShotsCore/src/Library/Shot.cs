@@ -34,6 +34,7 @@ public sealed class Shot
     /// Non-null means deleted but still kept for sync.
     /// </summary>
     public long? DeletedAt { get; set; }
+    [JsonIgnore] public bool IsDeleted => DeletedAt != null;
     public bool Uploaded { get; set; }
     public bool Dirty { get; set; }
     /// <summary>Notes added on the picture.</summary>

@@ -7,5 +7,8 @@ public enum ShotKind
     /// A capture read from an image file.
     /// </summary>
     Image = 0,
+    /// <summary>Other names the app uses for a capture.</summary>
+    Screenshot = Image,
+    Capture = Image,
     Note = 1,
 }

@@ -22,6 +22,7 @@ public sealed class ShotList
 
     /// <summary>Soft-delete tombstone.</summary>
     public long? DeletedAt { get; set; }
+    [System.Text.Json.Serialization.JsonIgnore] public bool IsDeleted => DeletedAt != null;
     /// <summary>
     /// Set on every change and left for sync to clear; purging skips dirty tombstones.
     /// </summary>

@@ -71,12 +71,8 @@ public static class Strings
 
     /// <summary>
     /// The entries use indexer assignment rather than collection-initializer Add, so a key that
-    /// appears twice does not throw. The later assignment silently replaces the earlier one. For
-    /// example, "notes.title" is first ("Notes ({0})", …) and later ("Note shots", …), so
-    /// Get("notes.title") returns "Note shots" and the "{0}" placeholder of the first entry is
-    /// gone. The same holds for "notes.edit", "notes.save", "notes.cancel", "notes.delete" and
-    /// "notes.confirmDelete". Before adding or renaming a key, check that it is not already used
-    /// further down, or the text that appears depends on which entry comes last.
+    /// appears twice does not throw: the later assignment replaces the earlier one. Before adding or
+    /// renaming a key, check that it is not already used further down.
     /// </summary>
     internal static readonly Dictionary<string, (string En, string Ar, string De)> Table = new()
     {
@@ -271,7 +267,7 @@ public static class Strings
         // —— Note shots: text cards to study next to the screenshots; Ralrorex Note
         //    is where they are written (each save becomes a version there). ——
         ["nav.notes"] = ("Note shots", "ملاحظات شوت", "Note-Shots"),
-        ["notes.title"] = ("Note shots", "ملاحظات شوت", "Note-Shots"),
+        ["noteShots.title"] = ("Note shots", "ملاحظات شوت", "Note-Shots"),
         ["notes.subtitle"] = ("Text cards to study, next to your screenshots: written in Ralrorex Note with the “Note shot” button (they follow every edit) or on the phone. They are reviewed easy / medium / hard like shots and synced with your home server.",
                               "بطاقات نصية للدراسة بجانب لقطاتك: تكتبها في Ralrorex Note بزر «ملاحظة شوت» (وتتبع كل تعديل) أو على الهاتف. تُراجع سهل / متوسط / صعب مثل اللقطات وتتزامن مع سيرفرك المنزلي.",
                               "Textkarten zum Lernen neben deinen Screenshots: in Ralrorex Note mit der Schaltfläche „Note-Shot“ geschrieben (sie folgen jeder Änderung) oder am Handy. Sie werden wie Shots leicht / mittel / schwer wiederholt und mit deinem Heimserver abgeglichen."),
@@ -281,7 +277,7 @@ public static class Strings
                            "Noch keine Note-Shots. Öffne Ralrorex Note, schreib und drück „Note-Shot“ — oder klick „Neuer Note-Shot“."),
         ["notes.search"] = ("Search the text, titles, subjects…", "ابحث في النص والعناوين والمواد…", "Text, Titel, Fächer durchsuchen…"),
         ["notes.openInNote"] = ("Edit in Ralrorex Note", "تحرير في Ralrorex Note", "In Ralrorex Note bearbeiten"),
-        ["notes.edit"] = ("Edit here", "تعديل هنا", "Hier bearbeiten"),
+        ["noteShots.edit"] = ("Edit here", "تعديل هنا", "Hier bearbeiten"),
         ["notes.save"] = ("Save", "حفظ", "Speichern"),
         ["notes.cancel"] = ("Cancel", "إلغاء", "Abbrechen"),
         ["notes.copy"] = ("Copy text", "نسخ النص", "Text kopieren"),
@@ -291,8 +287,8 @@ public static class Strings
                                "كُتبت على الهاتف أو الويب. «تحرير في Ralrorex Note» يربطها بملف ملاحظة.",
                                "Am Handy oder im Web geschrieben. „In Ralrorex Note bearbeiten“ verknüpft ihn mit einer Notizdatei."),
         ["notes.words"] = ("{0} words", "{0} كلمة", "{0} Wörter"),
-        ["notes.delete"] = ("Delete note shot", "حذف ملاحظة الشوت", "Note-Shot löschen"),
-        ["notes.confirmDelete"] = ("Delete this note shot and its notes? The note file in Ralrorex Note stays.",
+        ["noteShots.delete"] = ("Delete note shot", "حذف ملاحظة الشوت", "Note-Shot löschen"),
+        ["noteShots.confirmDelete"] = ("Delete this note shot and its notes? The note file in Ralrorex Note stays.",
                                    "حذف ملاحظة الشوت هذه وملاحظاتها؟ ملف الملاحظة في Ralrorex Note يبقى.",
                                    "Diesen Note-Shot und seine Notizen löschen? Die Notizdatei in Ralrorex Note bleibt."),
         ["notes.noteOff"] = ("Turn on Note under Ralrorex → General to write note shots in Ralrorex Note.",

@@ -12,6 +12,7 @@ public enum HotkeyModifiers
     None = 0,
     Alt = 0x1,
     Ctrl = 0x2,
+    Control = Ctrl,
     Shift = 0x4,
     Win = 0x8,
 }

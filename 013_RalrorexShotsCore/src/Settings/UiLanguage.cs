@@ -11,4 +11,7 @@ public enum UiLanguage
     Arabic = 0,
     English = 1,
     German = 2,
+    Ar = Arabic,
+    En = English,
+    De = German,
 }

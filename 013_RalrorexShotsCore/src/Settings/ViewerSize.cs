@@ -12,4 +12,5 @@ public enum ViewerSize
     /// Fit sizes the viewer to its content rather than a preset.
     /// </summary>
     Fit,
+    Full = Fit,
 }

@@ -81,6 +81,13 @@ public partial class ShortcutsOverviewPage : UserControl, IRefreshable
             shortcuts.Add(new ShortcutInfo("Snap", "Take a screenshot (select an area)", hotkey.Key, FromSnap(hotkey.Modifiers), hotkey.ToString(), "snap.settings"));
         }
 
+        if (Shots.App.ShotsModule.IsRunning)
+        {
+            foreach (var (action, text) in new[] { ("Study shot (choose an area)", Shots.App.ShotsModule.CaptureHotkeyText), ("Quick shot of the last area", Shots.App.ShotsModule.QuickHotkeyText) })
+                if (Shots.Core.Settings.HotkeyBinding.TryParse(text, out var hotkey))
+                    shortcuts.Add(new ShortcutInfo("Ralrorex Shot", action, hotkey.Key, FromShots(hotkey.Modifiers), text, "shots.home"));
+        }
+
         if (Write.App.WriteModule.IsRunning)
         {
             var hotkey = Write.App.WriteModule.Settings.Hotkey;
@@ -112,6 +119,12 @@ public partial class ShortcutsOverviewPage : UserControl, IRefreshable
         (m.HasFlag(Ralrorex.Flow.Core.Hotkeys.ModifierSet.Alt) ? KeyModifiers.Alt : KeyModifiers.None) |
         (m.HasFlag(Ralrorex.Flow.Core.Hotkeys.ModifierSet.Shift) ? KeyModifiers.Shift : KeyModifiers.None) |
         (m.HasFlag(Ralrorex.Flow.Core.Hotkeys.ModifierSet.Win) ? KeyModifiers.Win : KeyModifiers.None);
+
+    private static KeyModifiers FromShots(Ralrorex.Shots.Core.Settings.HotkeyModifiers m) =>
+        (m.HasFlag(Ralrorex.Shots.Core.Settings.HotkeyModifiers.Control) ? KeyModifiers.Control : KeyModifiers.None) |
+        (m.HasFlag(Ralrorex.Shots.Core.Settings.HotkeyModifiers.Alt) ? KeyModifiers.Alt : KeyModifiers.None) |
+        (m.HasFlag(Ralrorex.Shots.Core.Settings.HotkeyModifiers.Shift) ? KeyModifiers.Shift : KeyModifiers.None) |
+        (m.HasFlag(Ralrorex.Shots.Core.Settings.HotkeyModifiers.Win) ? KeyModifiers.Win : KeyModifiers.None);
 
     private static KeyModifiers FromSnap(Ralrorex.Snap.Core.Settings.HotkeyModifiers m) =>
         (m.HasFlag(Ralrorex.Snap.Core.Settings.HotkeyModifiers.Control) ? KeyModifiers.Control : KeyModifiers.None) |

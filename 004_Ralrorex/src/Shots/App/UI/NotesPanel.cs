@@ -88,7 +88,7 @@ sealed class NotesPanel : StackPanel
     }
 
     /// <summary>The read-only look: an accent number, then the text itself.</summary>
-    Border View(Note note, int number)
+    Border View(Ralrorex.Shots.Core.Library.Note note, int number)
     {
         var text = new TextBlock
         {
@@ -166,7 +166,7 @@ sealed class NotesPanel : StackPanel
     }
 
     /// <summary>The editing look — the same box as every other input.</summary>
-    Border Editor(Note note)
+    Border Editor(Ralrorex.Shots.Core.Library.Note note)
     {
         var box = NewBox();
         box.Text = note.Body;

@@ -10,6 +10,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Ralrorex.Shots.App.Native;
 using Ralrorex.Shots.App.Services;
+using Ralrorex.Shared.Platform;
 using Ralrorex.Shots.Core.Settings;
 using Drawing = System.Drawing;
 using MediaColor = System.Windows.Media.Color;
@@ -50,7 +51,7 @@ public partial class OverlayWindow : Window
     private string _handle = "";
     private InkTool _tool;
     private InkStroke? _current;
-    private Path? _currentShape;
+    private System.Windows.Shapes.Path? _currentShape;
 
     internal OverlayResult? Result { get; private set; }
     private bool HasSelection => !_sel.IsEmpty && _sel.Width >= 4 && _sel.Height >= 4;

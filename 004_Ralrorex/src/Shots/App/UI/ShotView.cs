@@ -180,7 +180,7 @@ internal sealed class ShotView : Grid
         }
         // Never stretches past its own pixels and leaves the full height to the page.
         // Clicking opens the picture at full size.
-        var image = new Image
+        var image = new System.Windows.Controls.Image
         {
             Source = bitmap, Stretch = Stretch.Uniform, StretchDirection = StretchDirection.DownOnly,
             MaxWidth = MaxWidthFor(Settings.ViewerSize),

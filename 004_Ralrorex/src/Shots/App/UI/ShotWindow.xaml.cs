@@ -37,7 +37,7 @@ public partial class ShotWindow : Window
     public ShotWindow()
     {
         InitializeComponent();
-        VersionText.Text = "v" + ShotInfo.Version;
+        VersionText.Text = "v" + AppInfo.Version;
         Navigate("shots");
         ServerSync.Current.StateChanged += ShowSyncState;
         Loc.Instance.LanguageChanged += () =>

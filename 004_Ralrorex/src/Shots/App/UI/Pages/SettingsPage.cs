@@ -4,7 +4,6 @@ using Microsoft.Win32;
 using Ralrorex.Shell;
 using Ralrorex.Shots.App.Services;
 using Ralrorex.Shots.Core.Localization;
-using Ralrorex.Shots.Core.Platform;
 using Ralrorex.Shots.Core.Settings;
 
 namespace Ralrorex.Shots.App.UI.Pages;

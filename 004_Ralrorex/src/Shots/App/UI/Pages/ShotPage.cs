@@ -97,7 +97,7 @@ public sealed class ShotPage : UserControl, IRefreshable
         {
             // A note is text: the whole page is the card, read from top to bottom — and edited
             // in place, with the marker taking just the selected words.
-            _view.Show(_shot, Side(), _editing ? TextEditor() : ShotView.NoteCard(_shot, notebook: true, tools: NoteTools()));
+            _view.Show(_shot, Side(), _editing ? TextEditor() : ShotView.NoteCard(_shot, showText: true, toolbar: NoteTools()));
             // Returns early: a note gets no picture controls in the top bar.
             return;
         }
@@ -117,7 +117,7 @@ public sealed class ShotPage : UserControl, IRefreshable
         var openInNote = new Button { Content = Loc.T("notes.openInNote"), Style = (Style)FindResource("AccentButton"), Margin = new Thickness(0, 0, 8, 0) };
         openInNote.Click += (_, _) => ShotsModule.EditInRalrorexNote(_shot);
 
-        var edit = new Button { Content = Loc.T("notes.edit"), Style = (Style)FindResource("PlainButton") };
+        var edit = new Button { Content = Loc.T("noteShots.edit"), Style = (Style)FindResource("PlainButton") };
         edit.Click += (_, _) => { _editing = true; Refresh(); };
 
         tools.Children.Add(openInNote);
@@ -298,7 +298,7 @@ public sealed class ShotPage : UserControl, IRefreshable
         }
         // Delete is always enabled, even for a shot without a picture, so a broken entry can still
         // be removed.
-        var delete = Plain(UiStrings.T(_shot.IsNote ? "notes.delete" : "viewer.delete"), Delete, bottom: 8);
+        var delete = Plain(UiStrings.T(_shot.IsNote ? "noteShots.delete" : "viewer.delete"), Delete, bottom: 8);
         delete.Foreground = Ui.Brush("RfDanger");
         tools.Children.Add(delete);
         side.Children.Add(tools);
@@ -354,7 +354,7 @@ public sealed class ShotPage : UserControl, IRefreshable
 
     private void Delete()
     {
-        if (RalrorexDialog.Show(UiStrings.T(_shot.IsNote ? "notes.confirmDelete" : "viewer.confirmDelete"),
+        if (RalrorexDialog.Show(UiStrings.T(_shot.IsNote ? "noteShots.confirmDelete" : "viewer.confirmDelete"),
             "Ralrorex Shot", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;

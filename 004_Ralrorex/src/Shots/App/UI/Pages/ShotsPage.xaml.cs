@@ -119,7 +119,7 @@ public sealed class ShotsPage : UserControl, IRefreshable
         // exit path.
         _filling = true;
         var notes = _kind == ShotKind.Note && _list is null;
-        _title.Text = Loc.T(notes ? "notes.title" : "shots.title");
+        _title.Text = Loc.T(notes ? "noteShots.title" : "shots.title");
         _subtitle.Text = Loc.T(notes ? "notes.subtitle" : "shots.subtitle");
         _take.Content = notes
             ? "＋ " + Loc.T("notes.new")
@@ -219,7 +219,7 @@ public sealed class ShotsPage : UserControl, IRefreshable
 
     Button Card(Shot shot)
     {
-        var preview = new Image { Stretch = Stretch.UniformToFill, VerticalAlignment = VerticalAlignment.Top };
+        var preview = new System.Windows.Controls.Image { Stretch = Stretch.UniformToFill, VerticalAlignment = VerticalAlignment.Top };
         var area = new Grid { Height = 150, Background = Ui.Brush("RfSurfaceAlt"), ClipToBounds = true };
         area.Children.Add(preview);
         if (shot.IsNote)
