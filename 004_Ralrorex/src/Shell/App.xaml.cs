@@ -239,7 +239,7 @@ public partial class RalrorexApp : Application
         {
             StartModule("Write",
                 () => Ralrorex.Write.App.WriteModule.Start(_paths));
-            // Write counts only with Ollama as its model source.
+            // Write counts only with its own model file (Ollama) as its model source.
             gpuModuleRunning |= Ralrorex.Write.App.WriteModule.IsRunning
                 && Ralrorex.Write.App.WriteModule.Settings.ModelSource
                     == Ralrorex.Write.Core.WriteModelSource.Ollama

@@ -65,7 +65,7 @@ namespace Ralrorex.Shared.Localization
         }
 
         /// <summary>The shown text. Phrases without a translation fall back to English.</summary>
-        public static string T(string english)
+        public static string T(this string english)
         {
             // Null, empty and whitespace-only input is returned unchanged, without any lookup.
             if (IsEnglish || string.IsNullOrWhiteSpace(english)) return english;

@@ -83,7 +83,7 @@ internal static class WriteModule
 
     private static void OnCustomActionChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => MarkDirty();
 
-    public static string? ChangeHotkey(WriteHotkey hotkey)
+    public static string? ChangeHotkey(GlobalHotkey hotkey)
     {
         // The new hotkey is registered first and saved only on success; on failure the old one is
         // registered again so a binding stays active.
@@ -106,7 +106,9 @@ internal static class WriteModule
     public static void ResumeHotkey() => RegisterHotkey(Settings!.Hotkey);
 
     /// <summary>Opens the palette near the cursor, reading the highlighted text first.</summary>
-    public static async Task OpenAsync(bool fromHotkey)
+    /// <param name="fromHotkey">Opened by the global shortcut, over the window in front.</param>
+    /// <param name="fromEditorHotkey">Opened from Ralrorex Note's editor, which is the window in front.</param>
+    public static async Task OpenAsync(bool fromHotkey = false, bool fromEditorHotkey = false)
     {
         // The hotkey toggles: pressing it while the palette is open closes it.
         if (_palette is { IsVisible: true })
@@ -116,8 +118,8 @@ internal static class WriteModule
             return;
         }
 
-        // Only the hotkey path targets the foreground window; opening from the UI passes zero.
-        var target = fromHotkey ? SelectionGrabber.ForegroundWindow() : nint.Zero;
+        // Only the hotkey paths target the foreground window; opening from the UI passes zero.
+        var target = fromHotkey || fromEditorHotkey ? SelectionGrabber.ForegroundWindow() : nint.Zero;
         var selection = string.Empty;
 
         try
@@ -135,10 +137,10 @@ internal static class WriteModule
         _palette.ShowNearCursor();
     }
 
-    private static string? RegisterHotkey(WriteHotkey hotkey) => _hotkey?.Register(ToSnap(hotkey));
+    private static string? RegisterHotkey(GlobalHotkey hotkey) => _hotkey?.Register(ToSnap(hotkey));
 
     /// <summary>Write uses the shared hotkey type; this is the Snap view of the same binding.</summary>
-    public static Ralrorex.Snap.Core.Settings.HotkeyBinding ToSnap(WriteHotkey hotkey)
+    public static Ralrorex.Snap.Core.Settings.HotkeyBinding ToSnap(GlobalHotkey hotkey)
     {
         var modifiers = hotkey.Modifiers;
 
@@ -152,7 +154,7 @@ internal static class WriteModule
         return new Ralrorex.Snap.Core.Settings.HotkeyBinding(hotkey.Key, snap);
     }
 
-    public static WriteHotkey FromSnap(Ralrorex.Snap.Core.Settings.HotkeyBinding binding)
+    public static GlobalHotkey FromSnap(Ralrorex.Snap.Core.Settings.HotkeyBinding binding)
     {
         var snap = binding.Modifiers;
 
@@ -161,7 +163,7 @@ internal static class WriteModule
             | (snap.HasFlag(Ralrorex.Snap.Core.Settings.HotkeyModifiers.Alt) ? KeyModifiers.Alt : KeyModifiers.None)
             | (snap.HasFlag(Ralrorex.Snap.Core.Settings.HotkeyModifiers.Windows) ? KeyModifiers.Windows : KeyModifiers.None);
 
-        return new WriteHotkey(binding.Key, modifiers);
+        return new GlobalHotkey(binding.Key, modifiers);
     }
 
     private static void MarkDirty()
