@@ -229,7 +229,7 @@ public sealed class MonitorEngine : IDisposable
             // With nothing to watch, an empty snapshot still carries self usage, telemetry and
             // network state so the UI keeps updating.
             return new MonitorSnapshot(MetricSample.Empty(sampledAt), state, target, _currentPid,
-                [], new Dictionary<string, double>(), AdapterUsages(GpuUsage.None), _lastTelemetry, self, Network.State, DeniedCount: 0, _currentName, Fps.State);
+                [], new Dictionary<string, double>(), AdapterUsages(GpuUsage.None), _lastTelemetry, self, Network.State, AccessDeniedCount: 0, _currentName, Fps.State);
         }
 
         // Without children only the matched PIDs are read; with them, descendants are found
@@ -444,7 +444,7 @@ public sealed class MonitorEngine : IDisposable
     private SelfUsage SampleSelf(List<ProcessEntry> table)
     {
         // Sampled like the target: one counter set feeds both the CPU delta and working set.
-        var sample = _self.Sample([_ownPid], table);
+        var sample = _self.Sample(new HashSet<int> { _ownPid }, table);
 
         // If the own process can't be read, self usage reports zero rather than failing the tick.
         return sample.Count == 0 ? new SelfUsage(0, 0) : new SelfUsage(sample[0].CpuPercent, sample[0].PrivateWorkingSet);

@@ -40,9 +40,9 @@ public sealed class NetworkMonitor : IDisposable
     {
         using (_lock.EnterScope())
         {
-            // A missing helper stays missing, and a start already in progress is not duplicated;
+            // A missing helper stays missing, and a helper starting or running is not duplicated;
             // Stop resets to Off first.
-            if (_state is NetworkState.HelperMissing or NetworkState.Starting)
+            if (_state is NetworkState.HelperMissing or NetworkState.Starting or NetworkState.Running)
                 return;
             _cts = new CancellationTokenSource();
             _ = RunAsync(_cts.Token);

@@ -9,9 +9,9 @@ public sealed record AlertRule(
     double Threshold,
     bool Enabled)
 {
-    /// <summary>Every non-percent kind is stored in MB (or MB/s) but collected in bytes — convert once here
-    /// instead of at every call site. Percent kinds compare directly.</summary>
-    public double ThresholdInBaseUnits => MetricKinds.UnitOf(Kind) != MetricUnit.Percent
+    /// <summary>Byte kinds are stored in MB (or MB/s) but collected in bytes — convert once here
+    /// instead of at every call site. Percent and FPS kinds compare directly.</summary>
+    public double ThresholdInBaseUnits => MetricKinds.UnitOf(Kind) is MetricUnit.Bytes or MetricUnit.BytesPerSecond
         ? Threshold * 1024 * 1024
         : Threshold;
 }

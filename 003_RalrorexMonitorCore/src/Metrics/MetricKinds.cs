@@ -5,6 +5,8 @@ public enum MetricUnit
 {
     Percent,
     Bytes,
+    /// <summary>Alert thresholds of byte kinds are entered in megabytes (see AlertRule).</summary>
+    Megabytes = Bytes,
     BytesPerSecond,
     FramesPerSecond,
 }

@@ -114,6 +114,7 @@ public partial class RalrorexApp : Application
         Ralrorex.Snap.App.SnapModule.OpenRequested += page => OpenMainWindow(page);
         Ralrorex.Letters.App.LettersModule.Reminder += (title, text) => _tray.ShowBalloon(title, text);
         Ralrorex.Media.App.MediaModule.Notice += (title, text, _) => _tray.ShowBalloon(title, text);
+        Ralrorex.Monitor.App.MonitorModule.Notice += (title, text) => _tray.ShowBalloon(title, text);
         // Unlike the handlers above, this one goes through the dispatcher before touching the
         // tray.
         Ralrorex.X.App.XModule.Notice += (title, text) =>

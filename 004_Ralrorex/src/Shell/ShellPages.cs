@@ -179,7 +179,7 @@ internal sealed class ShellTray : IDisposable
             if (!NoteModule.IsRunning && !LettersModule.IsRunning)
                 m.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             m.Items.Add(CallsModule.InCall ? "Show the call interpreter" : "Interpret a call", null,
-                (_, _) => CallsModule.OpenWindow(userRequested: true));
+                (_, _) => CallsModule.OpenWindow(startListening: true));
         }
 
         // The media hotkey is appended only while it is enabled.

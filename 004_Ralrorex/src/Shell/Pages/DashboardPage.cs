@@ -185,7 +185,7 @@ public partial class DashboardPage : UserControl, IRefreshable
       : $"Live translation of phone and video calls: {LanguageInfo.EnglishName(s.TheirLanguage)} ⇄ {LanguageInfo.EnglishName(s.MyLanguage)}, with a summary afterwards.";
   }
 
-  void OnCallStart(object sender, RoutedEventArgs e) => CallsModule.OpenWindow(startIfPossible: true);
+  void OnCallStart(object sender, RoutedEventArgs e) => CallsModule.OpenWindow(startListening: true);
   void OnCalls(object sender, RoutedEventArgs e) => Navigation.Go("calls.home");
 
   void OnNoteOpen(object sender, RoutedEventArgs e) => NoteModule.Open(null);

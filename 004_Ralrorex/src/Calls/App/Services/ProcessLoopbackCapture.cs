@@ -225,6 +225,14 @@ internal sealed partial class ProcessLoopbackCapture : IDisposable
         void ActivateCompleted(IActivateAudioInterfaceAsyncOperation activateOperation);
     }
 
+    /// <summary>
+    /// Marks the handler as callable from any thread; NAudio's own declaration is internal.
+    /// </summary>
+    [ComImport, Guid("94ea2b94-e9cc-49e0-c0ff-ee64ca8f5b90"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    interface IAgileObject
+    {
+    }
+
     [ComImport, Guid("72A22D78-CDE4-431D-B8CC-843A71199B6D"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IActivateAudioInterfaceAsyncOperation
     {

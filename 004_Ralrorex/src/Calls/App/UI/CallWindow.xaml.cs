@@ -113,7 +113,7 @@ public partial class CallWindow : Window
         {
             try
             {
-                await FlowModule.Host.Engines.Transcriber.WarmUpAsync();
+                await FlowModule.Host.Engines.Transcriber.WarmUpAsync(CancellationToken.None);
             }
             catch (Exception ex)
             {

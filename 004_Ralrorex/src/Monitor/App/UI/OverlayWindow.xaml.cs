@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Windows;
 using Ralrorex.Monitor.App.Services;
 using Ralrorex.Monitor.App.ViewModels;
+using Ralrorex.Monitor.Core.Platform;
 using Ralrorex.Monitor.Core.Settings;
 
 namespace Ralrorex.Monitor.App.UI;

@@ -29,12 +29,13 @@ public sealed partial class AlertRuleViewModel : ObservableObject
     public string Name => Loc.T("Metric" + Kind);
 
     /// <summary>
-    /// Any unit other than percent or megabytes is shown as MB/s.
+    /// Any unit other than percent, megabytes or frames per second is shown as MB/s.
     /// </summary>
     public string Unit => MetricKinds.UnitOf(Kind) switch
     {
         MetricUnit.Percent => "%",
         MetricUnit.Megabytes => "MB",
+        MetricUnit.FramesPerSecond => "FPS",
         _ => "MB/s"
     };
 

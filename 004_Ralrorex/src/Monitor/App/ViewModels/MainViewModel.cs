@@ -70,11 +70,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _dispatcher = dispatcher;
 
         Cpu = new MetricCardViewModel(CardKind.Cpu, "CardCpu", "CPU",
-            Color.FromRgb(0x38, 0xBD, 0xF8), hasPalette: true);
+            Color.FromRgb(0x38, 0xBD, 0xF8), isPercent: true);
         Ram = new MetricCardViewModel(CardKind.Ram, "CardRam", "RAM",
             Color.FromRgb(0xA7, 0x8B, 0xFA));
         Gpu = new MetricCardViewModel(CardKind.Gpu, "CardGpu", "GPU",
-            Color.FromRgb(0x34, 0xD3, 0x99), hasPalette: true);
+            Color.FromRgb(0x34, 0xD3, 0x99), isPercent: true);
         Vram = new MetricCardViewModel(CardKind.Vram, "CardVram", "VRAM",
             Color.FromRgb(0x2D, 0xD4, 0xBF));
         Disk = new MetricCardViewModel(CardKind.Disk, "CardDisk", "DISK",
@@ -263,7 +263,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         MetricKind.Ram => Ram.Accent,
         MetricKind.Gpu => Gpu.Accent,
         MetricKind.Vram => Vram.Accent,
-        MetricKind.DiskReadBps or MetricKind.DiskWriteBps => Disk.Accent,
+        MetricKind.DiskRead or MetricKind.DiskWrite => Disk.Accent,
         MetricKind.Fps => Fps.Accent,
         _ => Network.Accent
     };
@@ -293,7 +293,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         switch (_engine.Network.State)
         {
             case NetworkState.Starting:
-            case NetworkState.Enabled:
+            case NetworkState.Running:
                 _engine.Network.Stop();
                 break;
             default:
@@ -309,7 +309,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         switch (_engine.Fps.State)
         {
             case NetworkState.Starting:
-            case NetworkState.Enabled:
+            case NetworkState.Running:
                 _engine.Fps.Stop();
                 Settings.FpsEnabled = false;
                 break;
@@ -327,16 +327,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         FpsState = _engine.Fps.State;
         FpsButtonText = FpsState switch
         {
-            NetworkState.Enabled => "Stop counting FPS",
+            NetworkState.Running => "Stop counting FPS",
             NetworkState.Starting => "Starting… (confirm the Windows prompt)",
-            NetworkState.AccessDenied => "Count FPS (administrator prompt was declined)",
+            NetworkState.Denied => "Count FPS (administrator prompt was declined)",
             NetworkState.Failed => "Count FPS (it stopped — start again)",
             _ => "Count FPS"
         };
         // The card's action button is hidden only while counting is on; in every other state it
         // shows the same text as the main button.
-        Fps.ActionText = FpsState == NetworkState.Enabled ? null : FpsButtonText;
-        if (FpsState != NetworkState.Enabled)
+        Fps.ActionText = FpsState == NetworkState.Running ? null : FpsButtonText;
+        if (FpsState != NetworkState.Running)
         {
             Fps.Value = "—";
             Fps.Detail = "Frames per second of games and 3D programs. Needs one administrator prompt (Windows only gives these events to administrators).";
@@ -347,8 +347,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         NetworkState = _engine.Network.State;
         NetworkButtonText = Loc.T($"Network{NetworkState}");
-        Network.ActionText = NetworkState == NetworkState.Enabled ? null : NetworkButtonText;
-        if (NetworkState != NetworkState.Enabled)
+        Network.ActionText = NetworkState == NetworkState.Running ? null : NetworkButtonText;
+        if (NetworkState != NetworkState.Running)
         {
             Network.Value = "—";
             Network.Detail = Loc.T("NetworkHint");
@@ -493,8 +493,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Ram.IsAlert = _alerts.IsActive(MetricKind.Ram);
         Gpu.IsAlert = _alerts.IsActive(MetricKind.Gpu);
         Vram.IsAlert = _alerts.IsActive(MetricKind.Vram);
-        Disk.IsAlert = _alerts.IsActive(MetricKind.DiskReadBps) || _alerts.IsActive(MetricKind.DiskWriteBps);
-        Network.IsAlert = _alerts.IsActive(MetricKind.NetDownBps) || _alerts.IsActive(MetricKind.NetUpBps);
+        Disk.IsAlert = _alerts.IsActive(MetricKind.DiskRead) || _alerts.IsActive(MetricKind.DiskWrite);
+        Network.IsAlert = _alerts.IsActive(MetricKind.NetDown) || _alerts.IsActive(MetricKind.NetUp);
+        Fps.IsAlert = _alerts.IsActive(MetricKind.Fps);
     }
 
     private void UpdateCards(MonitorSnapshot snapshot)
@@ -532,7 +533,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             Gpu.Detail = Vram.Detail = Loc.T("GpuUnavailable");
         }
 
-        if (FpsState == NetworkState.Enabled)
+        if (FpsState == NetworkState.Running)
         {
             Fps.Value = s.HasFps ? Units.FormatFps(s.Fps) : "—";
             // Frame time is only shown above 0.5 FPS so the division cannot produce a huge or

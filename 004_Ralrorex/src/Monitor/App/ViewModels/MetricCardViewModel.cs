@@ -7,7 +7,7 @@ namespace Ralrorex.Monitor.App.ViewModels;
 
 public sealed partial class MetricCardViewModel : ObservableObject
 {
-    public MetricCardViewModel(CardKind kind, string titleKey, string shortLabel, Color accent, bool isPercent)
+    public MetricCardViewModel(CardKind kind, string titleKey, string shortLabel, Color accent, bool isPercent = false)
     {
         Kind = kind;
         TitleKey = titleKey;

@@ -59,7 +59,6 @@ public sealed partial class SettingsViewModel : ObservableObject
         _alertNotifications = _settings.AlertNotifications;
         Alerts = new ObservableCollection<AlertRuleViewModel>(
             MetricKinds.All
-                .Where(k => k != MetricKind.Disk)   // included in the list, but has no sensible threshold rule
                 .Select(kind => new AlertRuleViewModel(
                     _settings.Alerts.FirstOrDefault(a => a.Kind == kind) ?? DefaultRule(kind),
                     SaveAlerts)));
@@ -119,8 +118,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     private void SaveAlerts()
     {
-        // Replaces the whole stored list, so only the kinds shown here survive a save and Disk is
-        // never written.
+        // Replaces the whole stored list, so only the kinds shown here survive a save.
         _settings.Alerts = Alerts.Select(a => a.ToRule()).ToList();
         _main.SaveSettings();
     }

@@ -232,13 +232,13 @@ public partial class CallsPage : UserControl, IRefreshable
     private void OnStart(object sender, RoutedEventArgs e)
     {
         StopSoundTest();
-        CallsModule.OpenWindow(start: true);
+        CallsModule.OpenWindow(startListening: true);
     }
 
     private void OnOpenWindow(object sender, RoutedEventArgs e)
     {
         StopSoundTest();
-        CallsModule.OpenWindow(start: false);
+        CallsModule.OpenWindow(startListening: false);
     }
 
     private void OnMicChanged(object sender, SelectionChangedEventArgs e)
