@@ -123,9 +123,9 @@ internal sealed class NoteDocument : ObservableObject, IDisposable
             // The handlers run on a watcher thread, so DiskChanged is raised off the UI thread.
             _watcher.Changed += (_, _) => OnDisk();
             _watcher.Created += (_, _) => OnDisk();
-            // Deleted is not subscribed, so a deletion alone raises nothing here; a rename of the
-            // file or of another file to this name does.
+            // A deletion or a rename of the file (or of another file to this name) is reported too.
             _watcher.Renamed += (_, _) => OnDisk();
+            _watcher.Deleted += (_, _) => OnDisk();
         }
         catch (Exception ex)
         {

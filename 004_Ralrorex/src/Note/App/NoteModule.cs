@@ -101,7 +101,7 @@ internal static class NoteModule
     }
 
     /// <summary>Returns the conflict message, or null. Keeps the old binding when it fails.</summary>
-    public static string? ChangeHotkey(NoteHotkey hotkey)
+    public static string? ChangeHotkey(GlobalHotkey hotkey)
     {
         // The new binding is tried before the settings change, so a conflict leaves the stored
         // shortcut untouched.
@@ -143,7 +143,7 @@ internal static class NoteModule
             RegisterHotkey(Settings.NewNoteHotkey);
     }
 
-    public static HotkeyBinding ToSnap(NoteHotkey hotkey)
+    public static HotkeyBinding ToSnap(GlobalHotkey hotkey)
     {
         var mods = hotkey.Modifiers;
         // Maps each flag by name rather than casting, so the two enums need not share bit values;
@@ -156,7 +156,7 @@ internal static class NoteModule
         return new HotkeyBinding(hotkey.Key, snap);
     }
 
-    public static NoteHotkey FromSnap(HotkeyBinding binding)
+    public static GlobalHotkey FromSnap(HotkeyBinding binding)
     {
         var mods = binding.Modifiers;
         var note =
@@ -164,10 +164,10 @@ internal static class NoteModule
             (mods.HasFlag(HotkeyModifiers.Shift) ? KeyModifiers.Shift : 0) |
             (mods.HasFlag(HotkeyModifiers.Alt) ? KeyModifiers.Alt : 0) |
             (mods.HasFlag(HotkeyModifiers.Win) ? KeyModifiers.Win : 0);
-        return new NoteHotkey(binding.Key, note);
+        return new GlobalHotkey(binding.Key, note);
     }
 
-    private static string? RegisterHotkey(NoteHotkey hotkey)
+    private static string? RegisterHotkey(GlobalHotkey hotkey)
     {
         var conflict = _hotkey?.Register(ToSnap(hotkey));
         return conflict is null ? null : "New note shortcut: " + conflict;

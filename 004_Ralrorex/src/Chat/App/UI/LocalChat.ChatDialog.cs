@@ -292,7 +292,7 @@ public partial class ChatWindow : Window
                 Post(new { type = "start", model = answer.Model });
 
                 var prompt = ChatPrompts.Build(_conversation, DateOnly.FromDateTime(DateTime.Today),
-                    contextChars: 200_000, maxOutputTokens: 4000);
+                    budgetChars: 200_000, maxTokens: 4000);
 
                 var asked = await Task.Run(() => online.CompleteAsync(
                     prompt, images.Count > 0 ? images : null, Buffer, ct), ct);
@@ -326,7 +326,7 @@ public partial class ChatWindow : Window
                 // The answer shares the context window with the prompt, so the
                 // prompt must leave room for it.
                 var prompt = ChatPrompts.Build(_conversation, DateOnly.FromDateTime(DateTime.Today),
-                    ChatModule.Settings.ContextSize * 2, maxOutputTokens: 1500);
+                    ChatModule.Settings.ContextSize * 2, maxTokens: 1500);
 
                 var asked = processor is Ralrorex.Flow.Core.Ai.IStreamingTextProcessor streaming
                     ? await Task.Run(() => streaming.CompleteAsync(prompt, Buffer, ct), ct)

@@ -118,7 +118,12 @@ public partial class NoteWindow
         _pendingFiles.Clear();
         // Runs after the pending files, so a file opened on start is not joined by an extra empty
         // note unless one was asked for.
-        if (_docs.Count == 0 || _newNoteWhenReady)
+        if (_newNoteShotWhenReady)
+        {
+            _newNoteShotWhenReady = false;
+            NewNoteShot();
+        }
+        else if (_docs.Count == 0 || _newNoteWhenReady)
         {
             // Nothing came from the session, or a new note was asked for while the editor
             // was still loading.
@@ -225,6 +230,8 @@ public partial class NoteWindow
 
     protected override void OnClosed(EventArgs e)
     {
+        // The settings handlers stay subscribed; a closed window no longer posts to its editor.
+        _ready = false;
         _backupTimer.Stop();
         _autoSaveTimer.Stop();
         foreach (var doc in _docs)

@@ -33,6 +33,7 @@ public partial class NoteWindow
     private NoteDocument? _active;
     private bool _ready;
     private bool _newNoteWhenReady;
+    private bool _newNoteShotWhenReady;
 
     private static string NotesFolder => NoteModule.Settings.NotesFolderPath;
 
@@ -502,11 +503,11 @@ public partial class NoteWindow
 
     internal void NewNoteShot()
     {
-        // Before the editor is ready there is no tab to mark; StartAsync opens a new note instead
-        // once loading ends.
+        // Before the editor is ready there is no tab to mark; StartAsync opens the note shot once
+        // loading ends.
         if (!_ready)
         {
-            _newNoteWhenReady = true;
+            _newNoteShotWhenReady = true;
             return;
         }
         NewDocument();

@@ -29,6 +29,12 @@ public partial class ChatPage : UserControl, Ralrorex.Shell.IRefreshable
             ChatModule.Settings.ModelPath = model.Path;
             Refresh();
         };
+        VisionLibrary.Use += model =>
+        {
+            ChatModule.Settings.OnlineModel = string.Empty;
+            ChatModule.Settings.ModelPath = model.Path;
+            Refresh();
+        };
     }
 
     /// <summary>Ralrorex's visit to this page.</summary>
@@ -45,6 +51,8 @@ public partial class ChatPage : UserControl, Ralrorex.Shell.IRefreshable
         // still exists.
         Library.ActivePath = !online && File.Exists(path) ? path : null;
         Library.Refresh();
+        VisionLibrary.ActivePath = Library.ActivePath;
+        VisionLibrary.Refresh();
 
         var (_, name, error) = ChatModule.TextModel();
         // Without an online model or an existing local file the model is chosen automatically, and

@@ -107,7 +107,7 @@ public partial class NoteSettingsPage : UserControl, IRefreshable
 
     private void OnPauseKey(object sender, RoutedEventArgs e)
     {
-        HotkeyError.Text = NoteModule.ChangeHotkey(Note.Core.NoteHotkey.Default) ?? string.Empty;
+        HotkeyError.Text = NoteModule.ChangeHotkey(Note.Core.NoteSettings.DefaultHotkey) ?? string.Empty;
         Refresh();
     }
 

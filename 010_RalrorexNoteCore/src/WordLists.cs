@@ -1,0 +1,29 @@
+namespace Ralrorex.Note.Core;
+
+/// <summary>The word lists that suggestions complete from: the most frequent words of each language.</summary>
+public static class WordLists
+{
+    // Frequency lists, one "word count" pair a line, most frequent first.
+    private const string Base = "https://raw.githubusercontent.com/hermitdave/FrequencyWords/master/content/2018/";
+
+    public static IEnumerable<(string Id, string Name, string Url)> All { get; } =
+    [
+        ("ar", "Arabic", Base + "ar/ar_50k.txt"),
+        ("de", "German", Base + "de/de_50k.txt"),
+        ("en", "English", Base + "en/en_50k.txt"),
+    ];
+
+    /// <summary>The first word of each line, in list order, once each, up to <paramref name="max"/>.</summary>
+    public static IEnumerable<string> Parse(IEnumerable<string> lines, int max)
+    {
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var line in lines)
+        {
+            if (seen.Count >= max) yield break;
+            var word = line.Trim().Split([' ', '\t'], 2)[0].TrimStart('\uFEFF');
+            // Suggestions are for words: one letter, digits or punctuation are not worth offering.
+            if (word.Length < 2 || !word.All(char.IsLetter) || !seen.Add(word)) continue;
+            yield return word;
+        }
+    }
+}
