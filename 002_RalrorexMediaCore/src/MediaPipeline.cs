@@ -97,7 +97,7 @@ public static class MediaPipeline
                 // Fixed near the end because the summary runs as one step without partial
                 // progress.
                 progress?.Report((0.92, "Writing the summary"));
-                result.Summary = await SummarizeAsync(llm, TranscriptText.Write(result.Segments, stamps: false),
+                result.Summary = await SummarizeAsync(llm, TranscriptText.Write(result.Segments, withTimes: false),
                     settings.SummaryLanguage, ct).ConfigureAwait(false);
             }
         }
@@ -134,10 +134,10 @@ public static class MediaPipeline
         // combined.
         var parts = MediaPrompts.Parts(transcript, 6000);
         if (parts.Count == 1)
-            return LlmOutputSanitizer.Sanitize(await llm.CompleteAsync(MediaPrompts.Summarize(parts[0], language, partial: false), ct).ConfigureAwait(false)).Trim();
+            return LlmOutputSanitizer.Sanitize(await llm.CompleteAsync(MediaPrompts.Summarize(parts[0], language, isPart: false), ct).ConfigureAwait(false)).Trim();
         var summaries = new List<string>();
         foreach (var part in parts)
-            summaries.Add(LlmOutputSanitizer.Sanitize(await llm.CompleteAsync(MediaPrompts.Summarize(part, language, partial: true), ct).ConfigureAwait(false)).Trim());
+            summaries.Add(LlmOutputSanitizer.Sanitize(await llm.CompleteAsync(MediaPrompts.Summarize(part, language, isPart: true), ct).ConfigureAwait(false)).Trim());
         return LlmOutputSanitizer.Sanitize(await llm.CompleteAsync(MediaPrompts.CombineSummaries(summaries, language), ct).ConfigureAwait(false)).Trim();
     }
 

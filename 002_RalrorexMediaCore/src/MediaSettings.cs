@@ -1,4 +1,3 @@
-using Ralrorex.Flow.Core.Media;
 using Ralrorex.Shared;
 
 namespace Ralrorex.Media.Core;

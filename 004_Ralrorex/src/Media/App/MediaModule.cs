@@ -253,7 +253,7 @@ internal static class MediaModule
     /// the finished video is already on disk: subtitling it afterwards with
     /// the same speech model as any other video needs nothing new.
     /// </summary>
-    public static async Task<RecordingResult?> StopRecordingAsync(bool subtitles = true)
+    public static async Task<RecordingResult?> StopRecordingAsync(bool surface = true)
     {
         var recorder = _recorder;
         if (recorder is null) return null;
@@ -309,7 +309,7 @@ internal static class MediaModule
         }
         // FFmpeg's note (it could not record the microphone, say) travels with
         // the result into the bubble and the status line.
-        var caption = subtitles && Settings!.SubtitleRecordings && (Settings!.RecordSystemSound || Settings!.RecordMicrophone)
+        var caption = surface && Settings!.SubtitleRecordings && (Settings!.RecordSystemSound || Settings!.RecordMicrophone)
                       && Problem() is null;
         var length1 = (reported ?? elapsed).ToString("mm\\:ss");
         Notice?.Invoke("Recording saved",
@@ -335,7 +335,7 @@ internal static class MediaModule
         await Task.Delay(3000);
         // A null from stop means the recording already ended, for example by a Failed event during
         // the three seconds.
-        return await StopRecordingAsync(subtitles: false) ?? new RecordingResult(path, "?", TimeSpan.Zero, null, "The recording stopped by itself.");
+        return await StopRecordingAsync(surface: false) ?? new RecordingResult(path, "?", TimeSpan.Zero, null, "The recording stopped by itself.");
     }
 
     public static void SaveNow()
@@ -425,7 +425,7 @@ internal static class MediaModule
             var hint = string.IsNullOrWhiteSpace(settings.HintWords) ? null : settings.HintWords.Trim();
             var recognize = new TimedRecognizer((piece, language, offset, token) =>
                 transcriber.TranscribeTimedAsync(
-                    new TranscriptionRequest(piece, language, Vocabulary: hint), offset, token));
+                    new TranscriptionRequest(piece, language, Prompt: hint), offset, token));
 
             var progress = new Progress<(double Done, string Step)>(p =>
             {

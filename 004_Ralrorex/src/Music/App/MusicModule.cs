@@ -281,7 +281,7 @@ internal static class MusicModule
             // The arguments are added one by one so paths with spaces reach the engine intact
             // without quoting.
             foreach (var a in new[] { "--models", ModelFolder, "--host", "127.0.0.1", "--port",
-                _port.ToString(System.Globalization.CultureInfo.InvariantCulture), "--max-batch", "2" })
+                _port.ToString(System.Globalization.CultureInfo.InvariantCulture), "--max-batch", "3" })
                 start.ArgumentList.Add(a);
 
             // Without the graphics card, the engine is told to do the work on the processor.

@@ -25,7 +25,7 @@ internal static class AudioDecoder
             // A null from FFmpeg means it could not run or produced nothing, so the user gets one
             // message covering both decoders.
             return WithFfmpeg(path, ct) ?? throw new InvalidOperationException(
-                "Windows cannot read this file's sound. Install FFmpeg (it is free) and make sure \"ffmpeg\" works in a command prompt, then try again.");
+                "Windows cannot read this file's sound. Get FFmpeg (it is free) under Media → Screen recording, then try again.");
         }
     }
 
@@ -60,7 +60,9 @@ internal static class AudioDecoder
     {
         try
         {
-            var start = new System.Diagnostics.ProcessStartInfo("ffmpeg",
+            // The FFmpeg the Record page downloads or chooses, else one on the PATH.
+            if (Ffmpeg.Find(MediaModule.Settings?.FfmpegPath ?? string.Empty) is not { } ffmpeg) return null;
+            var start = new System.Diagnostics.ProcessStartInfo(ffmpeg,
                 ["-v", "error", "-i", path, "-vn", "-ac", "1", "-ar", "16000", "-f", "f32le", "-"])
             {
                 RedirectStandardOutput = true, RedirectStandardError = true,

@@ -288,8 +288,8 @@ public partial class EditPage : UserControl, IRefreshable
             var (width, height) = SdSizes.ForEdit(picture.Width, picture.Height);
             await File.WriteAllBytesAsync(input, ImageUi.Png(ImageUi.ToBitmap(picture.Resize(width, height))), _cts.Token);
 
-            var request = new SdRequest(instruction, width, height, Steps: -1, Count: 1, [input],
-                UseGpu: ImageModule.Settings.UseGpu, Threads: null);
+            var request = new SdRequest(instruction, width, height, Seed: -1, Count: 1, [input],
+                UseGpu: ImageModule.Settings.UseGpu);
             // Progress arrives away from the UI thread, so it is passed to the dispatcher. A
             // negative fraction means the run cannot say how far it is, and the bar becomes
             // indeterminate.
