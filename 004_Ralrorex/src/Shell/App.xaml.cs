@@ -140,9 +140,10 @@ public partial class RalrorexApp : Application
                 + "Task Manager → Startup apps");
 
         var fileArgs = FilesIn(e.Args);
-        // Starting with --tray or with files is a quiet start that shows only a balloon. The first
+        // Starting with --tray, or with files that Note is running to open, is a quiet start that
+        // shows only a balloon. The first
         // run or any startup problem opens the main window anyway.
-        bool fromIcon = e.Args.Contains("--tray", StringComparer.OrdinalIgnoreCase) || fileArgs.Count > 0;
+        bool fromIcon = e.Args.Contains("--tray", StringComparer.OrdinalIgnoreCase) || (fileArgs.Count > 0 && Ralrorex.Note.App.NoteModule.IsRunning);
         if (fileArgs.Count > 0) Ralrorex.Note.App.NoteModule.Open(fileArgs);
         if (!fromIcon || firstRun || StartupProblems.Count > 0)
             OpenMainWindow(Ralrorex.Flow.App.FlowModule.NeedsSetup ? "flow.home" : null);

@@ -83,6 +83,7 @@ public partial class MainWindow : Window
             Media.App.MediaModule.SaveNow();
             Image.App.ImageModule.SaveNow();
             Chat.App.ChatModule.SaveNow();
+            Notebook.App.NotebookModule.SaveNow();
             Pdf.App.PdfModule.SaveNow();
             // Memory is trimmed a few seconds after hiding rather than at once, giving the saves
             // above time to run first.
