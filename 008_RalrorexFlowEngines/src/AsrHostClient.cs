@@ -115,7 +115,10 @@ public sealed class AsrHostClient : IDisposable
         // The earlier process is ended before the new one starts, so two models are never resident
         // at once.
         Stop();
-        Process process = Process.Start(_startInfo(useGpu)) ?? throw new InvalidOperationException("Unable to start the ASR host process.");
+        // The protocol runs over the helper's standard streams, and its messages are read from standard error.
+        ProcessStartInfo start = _startInfo(useGpu);
+        start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
+        Process process = Process.Start(start) ?? throw new InvalidOperationException("Unable to start the ASR host process.");
         _process = process;
         process.ErrorDataReceived += (_, e) =>
         {

@@ -111,7 +111,7 @@ public sealed class TranscribeCppBackend : IAsrBackend
         return Marshal.PtrToStringUTF8(transcribe_model_arch_string(model)) + " on " + Marshal.PtrToStringUTF8(transcribe_model_backend(model));
     }
 
-    public unsafe (string Text, string? DetectedLanguage) Run(float[] samples, string? language, IReadOnlyList<string> vocabulary, string? prompt)
+    public unsafe (string Text, string? Language) Run(float[] samples, string? language, IReadOnlyList<string> vocabulary, string? prompt)
     {
         if (_session == nint.Zero)
         {

@@ -47,8 +47,8 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
         // Libraries are tried in this order, so the GPU build falls back to the CPU runtimes when
         // Vulkan can't load.
         RuntimeOptions.RuntimeLibraryOrder = useGpu
-            ? [RuntimeLibrary.Vulkan, RuntimeLibrary.Cpu, RuntimeLibrary.Avx2]
-            : [RuntimeLibrary.Cpu, RuntimeLibrary.Avx2];
+            ? [RuntimeLibrary.Vulkan, RuntimeLibrary.Cpu, RuntimeLibrary.CpuNoAvx]
+            : [RuntimeLibrary.Cpu, RuntimeLibrary.CpuNoAvx];
         _runtimeConfigured = true;
     }
 
@@ -138,7 +138,7 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
         }
     }
 
-    public async Task WarmUpAsync(CancellationToken ct)
+    public async Task WarmUpAsync(CancellationToken ct = default)
     {
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         // The blocking load runs off the caller's thread while the gate is held, so transcriptions

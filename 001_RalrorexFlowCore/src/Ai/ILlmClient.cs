@@ -7,7 +7,7 @@ namespace Ralrorex.Flow.Core.Ai;
 public sealed record LlmMessage(string Role, string Content);
 
 /// <summary>Chat-completions style request.</summary>
-public sealed record LlmPrompt(IReadOnlyList<LlmMessage> Messages, int MaxTokens, double Temperature);
+public sealed record LlmPrompt(IReadOnlyList<LlmMessage> Messages, int MaxTokens, double Temperature = 0.2);
 
 /// <summary>A function/tool the model may call.</summary>
 public sealed record ToolSpec(string Name, string Description, JsonObject Parameters);

@@ -20,5 +20,8 @@ public enum ModifierSet
     Ctrl = 1 << 0,
     Shift = 1 << 1,
     Alt = 1 << 2,
-    Win = 1 << 3
+    Win = 1 << 3,
+
+    /// <summary>Another name for <see cref="Ctrl"/>.</summary>
+    Control = Ctrl
 }

@@ -185,7 +185,7 @@ public sealed class DictationPipeline
             RefineResult refined = await TextRefiner.RefineAsync(
                 processor!, text, detected ?? "ar", finalTarget,
                 settings.Speech.Dialect, settings.Cleanup.ArabicStyle, vocabulary,
-                settings.Ai.Temperature, profile.AiCleanup,
+                settings.Ai.Temperature, wantsTranslation,
                 onCleaning, ct, _prompts()).ConfigureAwait(false);
 
             aiMs = sw.ElapsedMilliseconds;

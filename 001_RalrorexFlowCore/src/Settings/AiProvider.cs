@@ -15,5 +15,10 @@ public enum AiProvider
     OpenAiCompatible,
 
     /// <summary>One of the providers configured under Online.</summary>
-    Online
+    Online,
+
+    // Other names the pages use for the same choices.
+    Local = LocalModel,
+    Server = OpenAiCompatible,
+    OllamaServer = OpenAiCompatible
 }

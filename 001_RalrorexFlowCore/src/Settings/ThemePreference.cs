@@ -10,5 +10,8 @@ public enum ThemePreference
     Light,
 
     /// <summary>Follow the system's own theme setting.</summary>
-    System
+    System,
+
+    /// <summary>Another name for <see cref="System"/>.</summary>
+    FollowSystem = System
 }

@@ -21,7 +21,14 @@ public enum ArabicDialect
     Maghrebi,
 
     /// <summary>Plain Modern Standard Arabic with no regional colour.</summary>
-    Standard
+    Standard,
+
+    // Short names the pickers use.
+    Levant = Levantine,
+    Egypt = Egyptian,
+    Iraq = Iraqi,
+    Maghreb = Maghrebi,
+    Msa = Standard
 }
 
 /// <summary>What form finished Arabic text takes.</summary>
@@ -31,5 +38,9 @@ public enum ArabicOutputStyle
     KeepDialect,
 
     /// <summary>Modern Standard Arabic, the one written form readable across all Arabic-speaking countries.</summary>
-    ModernStandard
+    ModernStandard,
+
+    // Names the pickers use.
+    MatchSpoken = KeepDialect,
+    Msa = ModernStandard
 }

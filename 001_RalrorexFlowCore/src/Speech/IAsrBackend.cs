@@ -12,5 +12,5 @@ public interface IAsrBackend : IDisposable
     string Load(string modelPath);
 
     /// <summary>Transcribes 16 kHz mono samples, returning the transcript and the language it recognised as.</summary>
-    (string Text, string Language) Run(float[] samples, string language, IReadOnlyList<string> vocabulary, string prompt);
+    (string Text, string? Language) Run(float[] samples, string? language, IReadOnlyList<string> vocabulary, string? prompt);
 }

@@ -15,5 +15,9 @@ public enum OutputLanguage
     English,
 
     /// <summary>German.</summary>
-    German
+    German,
+
+    // Other names for the same choice.
+    AsSpeaking = SameAsSpoken,
+    Auto = SameAsSpoken
 }

@@ -14,6 +14,7 @@ namespace Ralrorex.Flow.App;
 internal static class FlowModule
 {
     private static AppHost? _host;
+    private static HudWindow? _hud;
 
     /// <summary>What the Talk Flow page talks to while dictation is running.</summary>
     internal static DictationController? Controller { get; private set; }
@@ -38,10 +39,14 @@ internal static class FlowModule
         {
             // If building the controller throws, the host is disposed and _host stays null, so
             // IsRunning stays false.
-            Controller = new DictationController(host, new HudWindow());
+            _hud = new HudWindow();
+            Controller = new DictationController(host, _hud);
         }
         catch
         {
+            _hud?.Close();
+            _hud = null;
+            AppHost.Current = null;
             host.Dispose();
             throw;
         }
@@ -76,7 +81,11 @@ internal static class FlowModule
         // host it was built on.
         if (_host is null) return;
         Controller?.Dispose();
+        Controller = null;
+        _hud?.Close();
+        _hud = null;
         _host.Dispose();
         _host = null;
+        AppHost.Current = null;
     }
 }

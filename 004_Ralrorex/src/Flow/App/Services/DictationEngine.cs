@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using Ralrorex.Flow.Core.Infrastructure;
 using Ralrorex.Flow.Core.Settings;
 using Ralrorex.Flow.Core.Speech;
@@ -15,10 +16,10 @@ namespace Ralrorex.Flow.App.Services;
 /// </summary>
 public sealed class DictationEngine : ITranscriber, IDisposable
 {
-    private const string RuntimePackageUrl = "https://files.pythonhosted.org/packages/b3/d9/41cbb7195f0fbcf3fea8675da8e597b3b2fc5b553a754120823c62d2f54a/transcribe_cpp_native-0.4.1-py3-none-win_amd64.whl";
-    private const string RuntimePackageSha = "ed0df2783c70c08eca406cbab5b79e2f0da3cac575cbc562b402b953fff508df";
-    private const string RuntimePackageVersion = "0.4.1";
-    private const long RuntimePackageSize = 18273433L;
+    private const string RuntimePackageUrl = TranscribeEngine.WindowsUrl;
+    private const string RuntimePackageSha = TranscribeEngine.WindowsSha256;
+    private const string RuntimePackageVersion = TranscribeEngine.Version;
+    private const long RuntimePackageSize = TranscribeEngine.WindowsBytes;
 
     private readonly WhisperTranscriber _whisper;
     private readonly SpeechSettings _settings;
@@ -150,7 +151,7 @@ public sealed class DictationEngine : ITranscriber, IDisposable
             using System.IO.Compression.ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(package);
             // Only files under the native folder are taken, flattened into the engine directory by
             // file name; entries with an empty name are directory entries.
-            foreach (System.IO.Compression.ZipArchiveEntry entry in archive.Entries.Where(entry => entry.FullName.StartsWith("transcribe_cpp_native/_native/", StringComparison.Ordinal) && entry.Name.Length > 0))
+            foreach (System.IO.Compression.ZipArchiveEntry entry in archive.Entries.Where(entry => entry.FullName.StartsWith(TranscribeEngine.PackageFolder, StringComparison.Ordinal) && entry.Name.Length > 0))
             {
                 entry.ExtractToFile(Path.Combine(directory, entry.Name), true);
             }

@@ -15,6 +15,9 @@ public sealed record Choice(object Value, string Label)
     // Translated when read, not at startup — so switching the app language relabels the
     // choices in place, without restarting.
     public override string ToString() => UiText.T(Label);
+
+    /// <summary>The translated label, for DisplayMemberPath="Name".</summary>
+    public string Name => ToString();
 }
 
 /// <summary>The lists shown by the language, appearance and insertion pickers.</summary>

@@ -13,6 +13,8 @@ namespace Ralrorex.Flow.App.UI.Pages;
 public partial class HomePage : UserControl, IRefreshable
 {
     private bool _recording;
+    /// <summary>Push-to-talk is muted while the test pad records, as the controller's Suspend is meant for.</summary>
+    private IDisposable? _suspended;
 
     public HomePage()
     {
@@ -32,6 +34,7 @@ public partial class HomePage : UserControl, IRefreshable
         {
             AiProvider.Local => File.Exists(ai.LocalModelPath),
             AiProvider.Server => !string.IsNullOrWhiteSpace(ai.EndpointUrl),
+            AiProvider.Online => host.Engines.GetTextProcessor() is not null,
             _ => false,
         };
 
@@ -42,6 +45,7 @@ public partial class HomePage : UserControl, IRefreshable
         {
             AiProvider.Local when chatReady => Path.GetFileName(ai.LocalModelPath),
             AiProvider.Server => "Server: " + ai.EndpointUrl,
+            AiProvider.Online when chatReady => "Online: " + Shell.Online.OnlineAi.Describe(ai.OnlineModel),
             _ => "Off — rule cleanup only",
         };
 
@@ -80,6 +84,7 @@ public partial class HomePage : UserControl, IRefreshable
         try
         {
             // The 120 is passed straight to the recorder; its meaning is defined there.
+            _suspended = FlowModule.Controller!.Suspend();
             FlowModule.Controller.Microphone.Start(AppHost.Current.Settings.General.MicrophoneDevice, 120);
             // Set only after Start succeeds, so a failed start leaves the pad idle and the next
             // press retries.
@@ -92,6 +97,7 @@ public partial class HomePage : UserControl, IRefreshable
         }
         catch (Exception ex)
         {
+            _suspended?.Dispose();
             TryStatus.Text = "Microphone unavailable: " + ex.Message;
         }
     }
@@ -111,6 +117,7 @@ public partial class HomePage : UserControl, IRefreshable
         // The microphone is stopped before the profile check, so recording ends even when no
         // profile is selected.
         float[] audio = FlowModule.Controller.Microphone.Stop();
+        _suspended?.Dispose();
         if (TryProfile.SelectedItem is not DictationProfile profile)
         {
             return;

@@ -198,7 +198,7 @@ public partial class SpeechPage : UserControl, IRefreshable
         {
             // The browsed file is remembered before it is used, so it stays in the library list
             // afterwards.
-            RalrorexModels.Remember(dialog.FileName);
+            RalrorexModels.Remember(dialog.FileName, LibraryModelKind.Speech);
             Use(dialog.FileName);
         }
     }

@@ -13,6 +13,8 @@ public partial class SettingsPage : UserControl, IRefreshable
     {
         InitializeComponent();
         Root.DataContext = AppHost.Current.Settings;
+        // The update check is the hub's setting, which the shell reads at start-up.
+        UpdatesBox.DataContext = RalrorexApp.Settings;
     }
 
     public void Refresh()
