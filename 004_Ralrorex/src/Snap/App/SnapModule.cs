@@ -57,8 +57,10 @@ internal static class SnapModule
         }
         catch
         {
-            // Close this attempt so it cannot outlive the failure.
+            // Close this attempt so it cannot outlive the failure, and unpublish it.
             host.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3));
+            AppHost.Current = null;
+            Capture = null;
             throw;
         }
 
@@ -113,6 +115,9 @@ internal static class SnapModule
         // Bounded: a hung server cannot keep the app open forever.
         _host.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(3));
         _host = null;
+        AppHost.Current = null;
+        Hotkey = null;
+        Capture = null;
     }
 
     private static void OnJobFinished(SnapJob job)

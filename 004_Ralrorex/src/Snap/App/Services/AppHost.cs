@@ -6,7 +6,6 @@ using Ralrorex.Snap.Core.History;
 using Ralrorex.Snap.Core.Infrastructure;
 using Ralrorex.Snap.Core.Jobs;
 using Ralrorex.Snap.Core.Prompts;
-using Ralrorex.Snap.Core.Providers;
 using Ralrorex.Snap.Core.Settings;
 using Ralrorex.Snap.Engines;
 

@@ -95,7 +95,7 @@ internal static class DesktopDuplication
                 if (frameResult.Failure)
                 {
                     resource = null;
-                    if (frameResult.Code != ResultCode.WaitTimeout.Code)
+                    if (frameResult.Code != Vortice.DXGI.ResultCode.WaitTimeout.Code)
                     {
                         Log.Warn($"Desktop Duplication: no frame (0x{frameResult.Code:X8})");
                         return null;
@@ -135,7 +135,7 @@ internal static class DesktopDuplication
                     Log.Warn($"Desktop Duplication: unexpected format {source.Format}");
                     return null;
                 }
-                MappedSubresource mapped = context.Map(copy, 0, MapMode.Read, MapFlags.None);
+                MappedSubresource mapped = context.Map(copy, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                 try
                 {
                     // The frame is clamped to the requested size, so a surface that disagrees with

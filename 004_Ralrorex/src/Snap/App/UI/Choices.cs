@@ -1,5 +1,6 @@
 using Ralrorex.Shared.Localization;
 using Ralrorex.Snap.Core.Settings;
+using ThemePreference = Ralrorex.Flow.Core.Settings.ThemePreference;
 
 namespace Ralrorex.Snap.App.UI;
 

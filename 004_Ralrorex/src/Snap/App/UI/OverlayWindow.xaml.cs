@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Ralrorex.Snap.App.Native;
+using Ralrorex.Shared.Platform;
 using Ralrorex.Snap.App.Services;
 using Ralrorex.Snap.Core.Imaging;
 using Ralrorex.Snap.Core.Jobs;

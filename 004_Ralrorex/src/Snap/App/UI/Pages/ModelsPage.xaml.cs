@@ -10,6 +10,7 @@ using Ralrorex.Shell.Controls;
 using Ralrorex.Snap.App.Services;
 using Ralrorex.Snap.Core.Models;
 using Ralrorex.Snap.Engines;
+using DownloadProgress = Ralrorex.Flow.Core.Models.DownloadProgress;
 
 namespace Ralrorex.Snap.App.UI.Pages;
 

@@ -13,6 +13,7 @@ using Ralrorex.Shell;
 using Ralrorex.Snap.App.Services;
 using Ralrorex.Snap.Core.Settings;
 using Ralrorex.Snap.Core.Text;
+using AppHost = Ralrorex.Snap.App.Services.AppHost;
 
 // The Voices page — a cloud voice (ElevenLabs, or OpenAI or a server that speaks that API),
 // a natural voice downloaded onto the PC, how fast, and the Windows voices, which read
