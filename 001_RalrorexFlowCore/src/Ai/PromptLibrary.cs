@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Ralrorex.Flow.Core.Ai;
 
 /// <summary>A prompts file that was loaded, with the version it declares.</summary>
@@ -68,21 +66,12 @@ public sealed class PromptLibrary
         var merged = new Dictionary<string, string>(BuiltIn._prompts);
         var sources = new List<PromptSource>(BuiltIn.Sources);
         var errors = new List<string>();
-        var files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.json") : [];
-        foreach (var file in files.Order(StringComparer.OrdinalIgnoreCase))
+        PromptFiles.LayerFolder(folder, errors, (json, name) =>
         {
-            var name = Path.GetFileName(file);
-            try
-            {
-                var (prompts, version) = Read(File.ReadAllText(file), name);
-                foreach (var (key, value) in prompts) merged[key] = value;
-                sources.Add(new PromptSource(name, version));
-            }
-            catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)
-            {
-                errors.Add($"{name}: {ex.Message}");
-            }
-        }
+            var (prompts, version) = Read(json, name);
+            foreach (var (key, value) in prompts) merged[key] = value;
+            sources.Add(new PromptSource(name, version));
+        });
         return new(merged, sources, errors);
     }
 
@@ -94,32 +83,9 @@ public sealed class PromptLibrary
 
     private static (Dictionary<string, string> Prompts, string Version) Read(string json, string fileName)
     {
-        JsonElement root;
-        try
-        {
-            using var document = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-            root = document.RootElement.Clone();
-        }
-        catch (JsonException ex)
-        {
-            throw new InvalidDataException($"{fileName} is not valid JSON: {ex.Message}", ex);
-        }
-        if (root.ValueKind != JsonValueKind.Object)
-            throw new InvalidDataException($"{fileName} must hold one JSON object.");
-
-        var prompts = new Dictionary<string, string>();
-        foreach (var key in Keys)
-        {
-            if (!root.TryGetProperty(key, out var value)) continue;
-            if (value.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(value.GetString()))
-                throw new InvalidDataException($"\"{key}\" in {fileName} must be a non-empty text.");
-            prompts[key] = value.GetString()!;
-        }
+        var (_, prompts, version) = PromptFiles.Read(json, fileName, Keys);
         if (prompts.Count == 0)
             throw new InvalidDataException($"{fileName} holds none of the prompts ({string.Join(", ", Keys)}).");
-
-        var version = root.TryGetProperty("version", out var v) && v.ValueKind is JsonValueKind.String or JsonValueKind.Number
-            ? v.ToString() : string.Empty;
         return (prompts, version);
     }
 }

@@ -4,25 +4,9 @@ namespace Ralrorex.Flow.Core.Infrastructure;
 /// Where Talk Flow keeps its files: its own folder for settings, dictionary, history and prompts,
 /// and the shared models folder, in which speech folders are told apart by name.
 /// </summary>
-public sealed class AppPaths
+public sealed class AppPaths(string flowDir, string modelsDir, string logsDir) : ModulePaths(flowDir, modelsDir, logsDir)
 {
-    public AppPaths(string flowDir, string modelsDir, string logsDir)
-    {
-        DataDir = flowDir;
-        ModelsDir = modelsDir;
-        LogsDir = logsDir;
-    }
-
-    public string DataDir { get; }
-    public string ModelsDir { get; }
-    public string LogsDir { get; }
-
-    public string SettingsFile => Path.Combine(DataDir, "settings.json");
     public string DictionaryFile => Path.Combine(DataDir, "dictionary.json");
-    public string HistoryFile => Path.Combine(DataDir, "history.json");
-
-    /// <summary>User prompt files; every *.json here is layered over the built-in prompts.</summary>
-    public string PromptsDir => Path.Combine(DataDir, "prompts");
 
     public string WhisperModelsDir => Path.Combine(ModelsDir, "whisper");
     public string LlmModelsDir => Path.Combine(ModelsDir, "llm");

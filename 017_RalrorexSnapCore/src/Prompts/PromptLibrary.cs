@@ -74,16 +74,7 @@ public sealed class PromptLibrary
         var errors = new List<string>();
         var sources = new List<PromptSource>(BuiltIn.Sources);
         var library = new PromptLibrary(new(BuiltIn._prompts), [.. BuiltIn._styles], sources, errors);
-        var files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.json") : [];
-        foreach (var file in files.Order(StringComparer.OrdinalIgnoreCase))
-        {
-            var name = Path.GetFileName(file);
-            try { library.Apply(Read(File.ReadAllText(file), name), name, sources); }
-            catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)
-            {
-                errors.Add($"{name}: {ex.Message}");
-            }
-        }
+        PromptFiles.LayerFolder(folder, errors, (json, name) => library.Apply(Read(json, name), name, sources));
         return library;
     }
 
@@ -107,28 +98,7 @@ public sealed class PromptLibrary
 
     private static (Dictionary<string, string> Prompts, List<PromptStyle> Styles, string Version) Read(string json, string fileName)
     {
-        JsonElement root;
-        try
-        {
-            using var document = JsonDocument.Parse(json, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
-            root = document.RootElement.Clone();
-        }
-        catch (JsonException ex)
-        {
-            throw new InvalidDataException($"{fileName} is not valid JSON: {ex.Message}", ex);
-        }
-        if (root.ValueKind != JsonValueKind.Object)
-            throw new InvalidDataException($"{fileName} must hold one JSON object.");
-
-        var prompts = new Dictionary<string, string>();
-        foreach (var key in Keys)
-        {
-            if (!root.TryGetProperty(key, out var value)) continue;
-            if (value.ValueKind != JsonValueKind.String || string.IsNullOrWhiteSpace(value.GetString()))
-                throw new InvalidDataException($"\"{key}\" in {fileName} must be a non-empty text.");
-            prompts[key] = value.GetString()!;
-        }
-
+        var (root, prompts, version) = PromptFiles.Read(json, fileName, Keys);
         var styles = new List<PromptStyle>();
         if (root.TryGetProperty("styles", out var list))
         {
@@ -145,9 +115,6 @@ public sealed class PromptLibrary
         }
         if (prompts.Count == 0 && styles.Count == 0)
             throw new InvalidDataException($"{fileName} holds none of the prompts ({string.Join(", ", Keys)}) and no styles.");
-
-        var version = root.TryGetProperty("version", out var v) && v.ValueKind is JsonValueKind.String or JsonValueKind.Number
-            ? v.ToString() : string.Empty;
         return (prompts, styles, version);
     }
 

@@ -38,7 +38,7 @@ internal sealed class FfmpegRecorder : IRecorder, IDisposable
     {
         _ffmpeg = ffmpeg;
         // H.264 into YUV 4:2:0 needs an even size, so there is not a line of black at the edge
-        _area = new Rectangle(area.X, area.Y, Math.Max(16, area.Width & ~1), Math.Max(16, area.Height & ~1));
+        _area = IRecorder.EvenArea(area);
         _path = path;
         _fps = Math.Clamp(fps, 5, 60);
         _cursor = cursor;

@@ -31,4 +31,7 @@ internal interface IRecorder : IDisposable
 
     /// <summary>Stops the recording.</summary>
     void Stop();
+
+    /// <summary>The area as the H.264 encoders take it: an even size, at least 16 pixels each way.</summary>
+    static Rectangle EvenArea(Rectangle area) => new(area.X, area.Y, Math.Max(16, area.Width & ~1), Math.Max(16, area.Height & ~1));
 }

@@ -39,8 +39,7 @@ internal sealed class ScreenRecorder : IRecorder
 
     public ScreenRecorder(Rectangle area, string path, int fps, bool cursor, bool systemSound, bool microphone)
     {
-        // H.264 wants an even size.
-        _area = new Rectangle(area.X, area.Y, Math.Max(16, area.Width & ~1), Math.Max(16, area.Height & ~1));
+        _area = IRecorder.EvenArea(area);
         _path = path;
         _fps = Math.Clamp(fps, 5, 60);
         _cursor = cursor;
