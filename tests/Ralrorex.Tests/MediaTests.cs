@@ -93,7 +93,7 @@ public class MediaTests
         var lines = await MediaPipeline.TranslateBatchAsync(model, ["One", "Two"], "en", "de", [], default);
 
         Assert.Equal(3, model.Prompts.Count);
-        Assert.Equal(2, lines.Count);
+        Assert.Equal(["Zwei", "Zwei"], lines);
     }
 
     private static readonly IReadOnlyList<TimedSegment> Talk = Enumerable.Range(0, 24)

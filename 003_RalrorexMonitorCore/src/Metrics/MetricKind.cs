@@ -24,8 +24,8 @@ public enum MetricKind
 public enum MetricUnit
 {
     /// <summary>
-    /// Alert thresholds treat every unit except Percent as MB-scaled, so a new unit falls under
-    /// that conversion.
+    /// Alert thresholds treat only Bytes and BytesPerSecond as MB-scaled; Percent and
+    /// FramesPerSecond compare directly.
     /// </summary>
     Percent,
     Bytes,
