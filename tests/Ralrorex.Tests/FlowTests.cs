@@ -33,6 +33,15 @@ public sealed class FlowTests : IDisposable
     // ---- Dictation pipeline (push-to-talk's processing, the dictionary page's entries, translation)
 
     [Fact]
+    public void Dictionary_corrections_do_not_correct_their_own_result_again()
+    {
+        var corrector = new DictionaryCorrector([new DictionaryEntry { Written = "Node.js", Heard = "node js, node" }]);
+        var once = corrector.Apply("I use node js and node.", new List<AppliedCorrection>());
+        Assert.Equal("I use Node.js and Node.js.", once);
+        Assert.Equal(once, corrector.Apply(once, new List<AppliedCorrection>()));
+    }
+
+    [Fact]
     public async Task Dictation_is_cleaned_corrected_by_the_saved_dictionary_and_translated()
     {
         var saved = new DictionaryData();

@@ -11,36 +11,32 @@ public sealed record AppliedCorrection(string From, string To);
 /// </summary>
 public sealed class DictionaryCorrector
 {
-    private readonly List<(Regex Pattern, string To)> _rules = [];
+    private readonly Dictionary<string, string> _targets = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Regex? _pattern;
 
     public DictionaryCorrector(IEnumerable<DictionaryEntry> entries)
     {
-        var pairs = new List<(string From, string To)>();
         foreach (var entry in entries.Where(e => e.Enabled && !string.IsNullOrWhiteSpace(e.Written)))
         {
             var to = entry.Written.Trim();
-            pairs.Add((to, to));
+            _targets.TryAdd(to, to);
             foreach (var heard in entry.Heard.Split([',', '،', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-                pairs.Add((heard, to));
+                _targets.TryAdd(heard, to);
         }
 
-        // Longer forms go first, so "open ai" is replaced before a rule for "ai" can split it.
-        foreach (var (from, to) in pairs.OrderByDescending(p => p.From.Length))
-            _rules.Add((new Regex(@"(?<![\p{L}\p{M}\p{N}])" + Regex.Escape(from) + @"(?![\p{L}\p{M}\p{N}])",
-                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant), to));
+        // Longer forms go first, so "open ai" is replaced before "ai" can split it; one pass over
+        // the text, so a written term is never matched again by a shorter heard form inside it.
+        if (_targets.Count > 0)
+            _pattern = new Regex(@"(?<![\p{L}\p{M}\p{N}])(?:" + string.Join("|", _targets.Keys.OrderByDescending(k => k.Length).Select(Regex.Escape))
+                + @")(?![\p{L}\p{M}\p{N}])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
     /// <summary>Returns the corrected text and adds each change made to <paramref name="applied"/>.</summary>
-    public string Apply(string text, ICollection<AppliedCorrection> applied)
-    {
-        foreach (var (pattern, to) in _rules)
+    public string Apply(string text, ICollection<AppliedCorrection> applied) =>
+        _pattern is null ? text : _pattern.Replace(text, m =>
         {
-            text = pattern.Replace(text, m =>
-            {
-                if (m.Value != to) applied.Add(new AppliedCorrection(m.Value, to));
-                return to;
-            });
-        }
-        return text;
-    }
+            if (!_targets.TryGetValue(m.Value, out var to)) return m.Value;
+            if (m.Value != to) applied.Add(new AppliedCorrection(m.Value, to));
+            return to;
+        });
 }

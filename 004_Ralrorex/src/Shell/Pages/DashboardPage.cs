@@ -83,6 +83,7 @@ public partial class DashboardPage : UserControl, IRefreshable
     {
       Flow.Core.Settings.AiProvider.Local when File.Exists(settings.Ai.LocalModelPath) => Path.GetFileNameWithoutExtension(settings.Ai.LocalModelPath),
       Flow.Core.Settings.AiProvider.OllamaServer => "AI server",
+      Flow.Core.Settings.AiProvider.Online when FlowModule.Host.Engines.GetTextProcessor() is not null => Online.OnlineAi.Describe(settings.Ai.OnlineModel),
       _ => "no AI model",
     };
     FlowShortcuts.ItemsSource = settings.Profiles.Where(p => p.Enabled).ToList();

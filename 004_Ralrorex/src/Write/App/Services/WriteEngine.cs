@@ -76,9 +76,9 @@ internal sealed class WriteEngine : IDisposable
     /// <summary>A model on this PC, with a note saying why — for when a cloud model had a problem.</summary>
     private WriteModel Local(string? why)
     {
-        // Talk Flow only counts as a fallback when its processor is not an OnlineClient, so a
-        // cloud model never stands in for a failed cloud model.
-        var fallback = FromTalkFlow() is { Processor: not OnlineClient } talkFlow
+        // Talk Flow only counts as a fallback when it does not use an online model, so a cloud
+        // model never stands in for a failed cloud model (its AI server does).
+        var fallback = FromTalkFlow() is { } talkFlow && FlowModule.Host.Settings.Ai.Provider != AiProvider.Online
             ? talkFlow
             : (FromSnap() ?? FromFile());
 
@@ -114,7 +114,8 @@ internal sealed class WriteEngine : IDisposable
             return Own(ai.LocalModelPath, ai.UseGpu, ai.GpuLayers);
         }
 
-        return new WriteModel(processor, "AI server", null);
+        return new WriteModel(processor, processor is OnlineClient online && FlowModule.Host.Settings.Ai.Provider == AiProvider.Online
+            ? "☁ " + online.Name : "AI server", null);
     }
 
     private WriteModel? FromSnap()
