@@ -13,17 +13,20 @@ public static class WordLists
         ("en", "English", Base + "en/en_50k.txt"),
     ];
 
-    /// <summary>The first word of each line, in list order, once each, up to <paramref name="max"/>.</summary>
-    public static IEnumerable<string> Parse(IEnumerable<string> lines, int max)
+    /// <summary>The first word of each line, in list order, once each, up to <paramref name="max"/>.
+    /// Read at once: the caller's reader is closed as soon as this returns.</summary>
+    public static IReadOnlyList<string> Parse(IEnumerable<string> lines, int max)
     {
+        var words = new List<string>();
         var seen = new HashSet<string>(StringComparer.Ordinal);
         foreach (var line in lines)
         {
-            if (seen.Count >= max) yield break;
+            if (seen.Count >= max) break;
             var word = line.Trim().Split([' ', '\t'], 2)[0].TrimStart('\uFEFF');
             // Suggestions are for words: one letter, digits or punctuation are not worth offering.
             if (word.Length < 2 || !word.All(char.IsLetter) || !seen.Add(word)) continue;
-            yield return word;
+            words.Add(word);
         }
+        return words;
     }
 }
