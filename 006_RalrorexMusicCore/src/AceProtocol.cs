@@ -21,7 +21,7 @@ public static class AceProtocol
          ["lyrics"] = song.Instrumental ? "[Instrumental]" : song.Lyrics.Trim(),
          ["duration"] = song.Seconds,
          ["seed"] = song.Seed,
-         ["batch_size"] = song.Count,
+         ["lm_batch_size"] = song.Count,
          ["lm_model"] = model.Lm,
       };
 
@@ -52,7 +52,7 @@ public static class AceProtocol
             continue;
          }
 
-         recipe["dit_model"] = model.Dit;
+         recipe["synth_model"] = model.Dit;
          recipe["inference_steps"] = model.Steps;
          requests.Add(recipe);
       }

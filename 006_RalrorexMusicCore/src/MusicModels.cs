@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 
 using Ralrorex.Shared.Models;
@@ -22,16 +23,13 @@ public static class MusicModels
    private const string Weights = "https://huggingface.co/Serveurperso/ACE-Step-1.5-GGUF/resolve/main/";
    private const string Release = "https://github.com/ace-step/acestep.cpp/releases/latest/download/";
 
-   /// <summary>The engine: ace-server.exe first, then the libraries it loads.</summary>
+   /// <summary>
+   /// The engine: ace-server.exe, which the release publishes in one Windows archive with the libraries it loads. The
+   /// pack's one file is that archive, named for the ace-server.exe that tells it is installed (see <see cref="Unpack"/>).
+   /// </summary>
    public static Pack Engine { get; } = new("engine", "ACE-Step engine (acestep.cpp)",
       "Makes the sound on the graphics card (Vulkan) or the processor.", "MIT",
-      [
-         new(Release + "ace-server.exe", "ace-server.exe", 6_000_000),
-         new(Release + "ggml.dll", "ggml.dll", 200_000),
-         new(Release + "ggml-base.dll", "ggml-base.dll", 1_000_000),
-         new(Release + "ggml-cpu.dll", "ggml-cpu.dll", 1_000_000),
-         new(Release + "ggml-vulkan.dll", "ggml-vulkan.dll", 60_000_000),
-      ]);
+      [new(Release + "acestep-windows-x64.zip", "ace-server.exe", 70_000_000)]);
 
    private static readonly PackFile Dit = new(Weights + "acestep-v15-turbo-Q8_0.gguf", "acestep-v15-turbo-Q8_0.gguf", 2_600_000_000);
    private static readonly PackFile TextEncoder = new(Weights + "Qwen3-Embedding-0.6B-Q8_0.gguf", "Qwen3-Embedding-0.6B-Q8_0.gguf", 640_000_000);
@@ -53,6 +51,21 @@ public static class MusicModels
 
    /// <summary>The level with this id; an unknown id gives Standard.</summary>
    public static MusicModel Find(string id) => All.FirstOrDefault(m => m.Id == id) ?? Standard;
+
+   /// <summary>Unpacks the engine's archive, ace-server.exe with its DLLs, into the engine folder, then deletes the archive.</summary>
+   public static void Unpack(string zip, string folder)
+   {
+      using (var archive = ZipFile.OpenRead(zip))
+      {
+         // Files in a folder inside the archive go straight into the engine folder, beside ace-server.exe.
+         foreach (var entry in archive.Entries.Where(e => e.Name.Length > 0))
+         {
+            entry.ExtractToFile(Path.Combine(folder, entry.Name), overwrite: true);
+         }
+      }
+
+      File.Delete(zip);
+   }
 
    /// <summary>The model's files not yet in the folder.</summary>
    public static IReadOnlyList<PackFile> Missing(MusicModel model, string folder) =>

@@ -1,8 +1,10 @@
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using Ralrorex.Flow.Core.Ai;
 using Ralrorex.Music.Core;
 using Ralrorex.Shared;
+using Ralrorex.Shared.Models;
 
 namespace Ralrorex.Tests;
 
@@ -46,7 +48,7 @@ public class MusicTests
         Assert.Equal("arabic pop, oud", (string?)lm["caption"]);
         Assert.Equal("[Verse]\nYa leil", (string?)lm["lyrics"]);
         Assert.Equal(90, (int?)lm["duration"]);
-        Assert.Equal(2, (int?)lm["batch_size"]);
+        Assert.Equal(2, (int?)lm["lm_batch_size"]);
         Assert.Equal(-1, (long?)lm["seed"]);
         Assert.Equal("ar", (string?)lm["vocal_language"]);
         Assert.Equal(MusicModels.Light.Lm, (string?)lm["lm_model"]);
@@ -61,8 +63,38 @@ public class MusicTests
         var synth = AceProtocol.Synth(recipes, MusicModels.Best).AsArray();
         Assert.Equal(2, synth.Count);
         Assert.Equal("b", (string?)synth[1]!["caption"]);
-        Assert.Equal(MusicModels.Best.Dit, (string?)synth[0]!["dit_model"]);
-        Assert.False(recipes[0]!.AsObject().ContainsKey("dit_model"));
+        Assert.Equal(MusicModels.Best.Dit, (string?)synth[0]!["synth_model"]);
+        Assert.False(recipes[0]!.AsObject().ContainsKey("synth_model"));
+    }
+
+    [Fact]
+    public void EngineArchiveIsUnpackedBesideAceServer()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            // As MusicModule.InstallAsync joins them: the archive downloaded into the engine folder, then unpacked.
+            var folder = PackStore.FolderOf(root, MusicModels.Engine);
+            Directory.CreateDirectory(folder);
+            var zip = Path.Combine(folder, "acestep-windows-x64.zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                archive.CreateEntry("acestep-windows-x64/");
+                foreach (var name in new[] { "acestep-windows-x64/ace-server.exe", "acestep-windows-x64/ggml.dll" })
+                {
+                    using var entry = new StreamWriter(archive.CreateEntry(name).Open());
+                    entry.Write(name);
+                }
+            }
+
+            Assert.False(PackStore.IsInstalled(root, MusicModels.Engine));
+            MusicModels.Unpack(zip, folder);
+
+            Assert.True(PackStore.IsInstalled(root, MusicModels.Engine));
+            Assert.True(File.Exists(Path.Combine(folder, "ggml.dll")));
+            Assert.False(File.Exists(zip));
+        }
+        finally { Directory.Delete(root, true); }
     }
 
     [Fact]

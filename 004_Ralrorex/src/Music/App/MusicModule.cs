@@ -105,7 +105,12 @@ internal static class MusicModule
     {
         if (!EngineInstalled)
         {
-            try { await PackStore.InstallAsync(ModelsRoot, MusicModels.Engine, progress, ct).ConfigureAwait(false); }
+            try
+            {
+                var folder = PackStore.FolderOf(ModelsRoot, MusicModels.Engine);
+                MusicModels.Unpack(await ModelDownload.DownloadAsync(MusicModels.Engine.Files[0].Url, folder, progress, ct)
+                    .ConfigureAwait(false), folder);
+            }
             catch (HttpRequestException e)
             {
                 throw new InvalidOperationException(
