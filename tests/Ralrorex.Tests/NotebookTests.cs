@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Ralrorex.Notebook.Core;
 
 namespace Ralrorex.Tests;
@@ -96,5 +99,40 @@ public sealed class NotebookTests : IDisposable
 
         store.Delete(older);
         Assert.Single(store.All());
+    }
+
+    [Fact]
+    public async Task AWebPage_IsAddedAsItsReadableText_AndAFailedFetchAddsNothing()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                var page = "<html><head><title> Solar &amp; Stars </title><style>p { color: red }</style>" +
+                           "<script>var hidden = 1;</script></head><body><h1>The sun</h1><p>A star at the <b>centre</b>" +
+                           "&nbsp;of the solar system.</p><!-- note --><p>5 &lt; 7</p></body></html>";
+                context.Response.StatusCode = context.Request.Url!.AbsolutePath == "/page" ? 200 : 404;
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(page));
+                context.Response.Close();
+            }
+        });
+        var notebook = new NotebookDocument();
+
+        var source = await WebPage.AddAsync(notebook, $"http://127.0.0.1:{port}/page", CancellationToken.None);
+        Assert.Same(source, Assert.Single(notebook.Sources));
+        Assert.Equal(("web", "Solar & Stars", $"http://127.0.0.1:{port}/page"), (source.Kind, source.Title, source.Origin));
+        Assert.Equal("The sun\nA star at the centre of the solar system.\n5 < 7", source.Text);
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => WebPage.AddAsync(notebook, $"http://127.0.0.1:{port}/gone", CancellationToken.None));
+        await Assert.ThrowsAsync<ArgumentException>(() => WebPage.AddAsync(notebook, "not an address", CancellationToken.None));
+        Assert.Single(notebook.Sources);
     }
 }
