@@ -75,34 +75,7 @@ internal sealed class CloudSpeaker : IDisposable
             // join without a gap as long as the next one arrives before the buffer runs dry.
             foreach (string part in CloudVoices.Parts(text, 2500))
             {
-                // OpenAI-compatible hosts differ in route and parameters, so the URL is a setting
-                // and the body follows the voice settings.
-                (string endpoint, System.Text.Json.Nodes.JsonObject body) = settings.Cloud == "elevenlabs"
-                    ? CloudVoices.ElevenLabsRequest(settings.CloudVoice, settings.CloudModel, part, settings.Rate)
-                    : CloudVoices.OpenAiRequest(settings.CloudBaseUrl, settings.CloudVoice, settings.CloudModel, settings.CloudStyle, part, settings.Rate);
-                using System.Net.Http.HttpRequestMessage message =
-                    new(System.Net.Http.HttpMethod.Post, endpoint)
-                    {
-                        Content = new System.Net.Http.StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json")
-                    };
-                if (settings.Cloud == "elevenlabs")
-                {
-                    message.Headers.Add("xi-api-key", key);
-                }
-                else
-                {
-                    message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
-                }
-                using System.Net.Http.HttpResponseMessage response =
-                    await Http.SendAsync(message, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, mine.Token).ConfigureAwait(false);
-                // The error body is read in full only on failure and cut to 200 characters for the
-                // message, so a long HTML error page stays out of the exception text.
-                if (!response.IsSuccessStatusCode)
-                {
-                    string failure = await response.Content.ReadAsStringAsync(mine.Token).ConfigureAwait(false);
-                    throw new System.Net.Http.HttpRequestException(
-                        $"{(settings.Cloud == "elevenlabs" ? "ElevenLabs" : "OpenAI")}: {(int)response.StatusCode} {Cut(failure)}");
-                }
+                using System.Net.Http.HttpResponseMessage response = await SendAsync(settings, key, part, mine.Token).ConfigureAwait(false);
                 // ResponseHeadersRead lets this stream begin while the server is still generating;
                 // the client Timeout still covers the whole body.
                 await using Stream stream = await response.Content.ReadAsStreamAsync(mine.Token).ConfigureAwait(false);
@@ -178,6 +151,54 @@ internal sealed class CloudSpeaker : IDisposable
                 changed(false);
             }
         }
+    }
+
+    /// <summary>
+    /// Writes <paramref name="text"/> read with the key's voice into a wave file at <paramref name="path"/>,
+    /// piece by piece as the answers arrive; a failure throws.
+    /// </summary>
+    public static async Task SaveAsync(SpeechSettings settings, string key, string text, string path)
+    {
+        await using WaveFileWriter file = new(path, new WaveFormat(24000, 16, 1));
+        foreach (string part in CloudVoices.Parts(text, 2500))
+        {
+            using System.Net.Http.HttpResponseMessage response = await SendAsync(settings, key, part, CancellationToken.None).ConfigureAwait(false);
+            await (await response.Content.ReadAsStreamAsync().ConfigureAwait(false)).CopyToAsync(file).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Asks the cloud voice for one piece of text; the answer's audio streams in as it is produced.</summary>
+    private static async Task<System.Net.Http.HttpResponseMessage> SendAsync(SpeechSettings settings, string key, string part, CancellationToken ct)
+    {
+        // OpenAI-compatible hosts differ in route and parameters, so the URL is a setting
+        // and the body follows the voice settings.
+        (string endpoint, System.Text.Json.Nodes.JsonObject body) = settings.Cloud == "elevenlabs"
+            ? CloudVoices.ElevenLabsRequest(settings.CloudVoice, settings.CloudModel, part, settings.Rate)
+            : CloudVoices.OpenAiRequest(settings.CloudBaseUrl, settings.CloudVoice, settings.CloudModel, settings.CloudStyle, part, settings.Rate);
+        using System.Net.Http.HttpRequestMessage message =
+            new(System.Net.Http.HttpMethod.Post, endpoint)
+            {
+                Content = new System.Net.Http.StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json")
+            };
+        if (settings.Cloud == "elevenlabs")
+        {
+            message.Headers.Add("xi-api-key", key);
+        }
+        else
+        {
+            message.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
+        }
+        System.Net.Http.HttpResponseMessage response =
+            await Http.SendAsync(message, System.Net.Http.HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+        // The error body is read in full only on failure and cut to 200 characters for the
+        // message, so a long HTML error page stays out of the exception text.
+        if (!response.IsSuccessStatusCode)
+        {
+            string failure = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            throw new System.Net.Http.HttpRequestException(
+                $"{(settings.Cloud == "elevenlabs" ? "ElevenLabs" : "OpenAI")}: {(int)response.StatusCode} {Cut(failure)}");
+        }
+        return response;
     }
 
     /// <summary>The available voices of the key's ElevenLabs account.</summary>

@@ -75,7 +75,17 @@ internal sealed class NaturalSpeaker : IDisposable
         }
     }
 
-    private static async Task SpeakOneAsync(NaturalVoice voice, string text, double rate, CancellationToken ct)
+    /// <summary>Writes the text read with the voice into a wave file at <paramref name="path"/>.</summary>
+    public static async Task SaveAsync(NaturalVoice voice, string text, double rate, string path)
+    {
+        var started = await StartAsync(voice, text, rate, CancellationToken.None).ConfigureAwait(false);
+        using var piper = started.Piper;
+        await using var file = new WaveFileWriter(path, new WaveFormat(started.SampleRate, 16, 1));
+        await piper.StandardOutput.BaseStream.CopyToAsync(file).ConfigureAwait(false);
+    }
+
+    /// <summary>Starts Piper on the text: it writes the raw 16-bit mono audio at the sample rate given back.</summary>
+    private static async Task<(Process Piper, int SampleRate)> StartAsync(NaturalVoice voice, string text, double rate, CancellationToken ct)
     {
         var model = ModelPath(voice);
         using var config = JsonDocument.Parse(await File.ReadAllTextAsync(model + ".json", ct).ConfigureAwait(false));
@@ -94,14 +104,21 @@ internal sealed class NaturalSpeaker : IDisposable
             CreateNoWindow = true,
             StandardInputEncoding = new System.Text.UTF8Encoding(false),
         };
-        using var piper = Process.Start(start) ?? throw new InvalidOperationException("Piper did not start.");
-        using var kill = ct.Register(() => { try { piper.Kill(); } catch (InvalidOperationException) { } });
+        var piper = Process.Start(start) ?? throw new InvalidOperationException("Piper did not start.");
         _ = piper.StandardError.ReadToEndAsync(ct);
         // Piper reads a line at a time; the whole stretch is one utterance.
         await piper.StandardInput.WriteLineAsync(text.Replace('\r', ' ').Replace('\n', ' ')).ConfigureAwait(false);
         piper.StandardInput.Close();
+        return (piper, sampleRate);
+    }
 
-        var pcm = new BufferedWaveProvider(new WaveFormat(sampleRate, 16, 1))
+    private static async Task SpeakOneAsync(NaturalVoice voice, string text, double rate, CancellationToken ct)
+    {
+        var started = await StartAsync(voice, text, rate, ct).ConfigureAwait(false);
+        using var piper = started.Piper;
+        using var kill = ct.Register(() => { try { piper.Kill(); } catch (InvalidOperationException) { } });
+
+        var pcm = new BufferedWaveProvider(new WaveFormat(started.SampleRate, 16, 1))
         {
             BufferDuration = TimeSpan.FromMinutes(30),
             DiscardOnBufferOverflow = false,

@@ -104,18 +104,44 @@ internal sealed class SpeechService : IDisposable
         }
     }
 
-    private async Task PlayAsync(string text, VoiceInformation voice)
+    // Synthesizes the text into a wave file with the first voice that is set up, in SpeakAsync's
+    // order (cloud, natural, Windows), the whole text in one language; returns an error for the
+    // user, or null when the file is written.
+    public async Task<string?> SaveAsync(string text, string? language, string path)
+    {
+        language ??= TextTools.GuessLanguage(text);
+        if (_settings.Cloud.Length > 0 && Unprotect?.Invoke(_settings.CloudKey) is { Length: > 0 } key) {
+            await CloudSpeaker.SaveAsync(_settings, key, text, path);
+            return null;
+        }
+        if (_settings.Natural && NaturalSpeaker.EngineInstalled && NaturalVoice.Find(_settings.NaturalVoiceFor(language)) is { } natural
+            && NaturalSpeaker.IsInstalled(natural)) {
+            await NaturalSpeaker.SaveAsync(natural, text, _settings.Rate, path);
+            return null;
+        }
+        var (voice, error) = PickVoice(language);
+        if (voice is null) return error;
+        await using var file = File.Create(path);
+        await SynthesizeAsync(text, voice, file);
+        return null;
+    }
+
+    private async Task SynthesizeAsync(string text, VoiceInformation voice, Stream to)
     {
         using var synth = new SpeechSynthesizer { Voice = voice };
         // The rate is kept within 0.5 to 6; a setting of 10 plays at 6.
         synth.Options.SpeakingRate = Math.Clamp(_settings.Rate, 0.5, 6);
         using var stream = await synth.SynthesizeTextToStreamAsync(text);
+        await stream.AsStreamForRead().CopyToAsync(to);
+    }
 
+    private async Task PlayAsync(string text, VoiceInformation voice)
+    {
         // NAudio reads a seekable stream: copy the synthesized audio into one and hand it over.
         var data = new MemoryStream();
         // Fully buffered before playback, so a long text is synthesized completely before any
         // sound starts.
-        await stream.AsStreamForRead().CopyToAsync(data);
+        await SynthesizeAsync(text, voice, data);
         data.Position = 0;
 
         _reader = new WaveFileReader(data);
