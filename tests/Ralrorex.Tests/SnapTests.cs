@@ -77,6 +77,27 @@ public sealed class SnapTests : IDisposable
     }
 
     [Fact]
+    public async Task StoppingAnIdleQueueEndsAtOnce_ARunningJobIsCancelledAndWaitedFor()
+    {
+        var ran = new TaskCompletionSource();
+        var idle = new JobQueue((_, _) => Task.CompletedTask);
+        idle.JobFinished += _ => ran.SetResult();
+        idle.Enqueue(new SnapJob { Action = SnapAction.ExtractText });
+        await ran.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // Snap's stop blocks the UI thread on this, so it must not need another thread's turn.
+        Assert.True(idle.DisposeAsync().IsCompleted);
+
+        var started = new TaskCompletionSource();
+        SnapJob? cancelled = null;
+        var busy = new JobQueue(async (_, ct) => { started.SetResult(); await Task.Delay(Timeout.Infinite, ct); });
+        busy.JobFinished += job => cancelled = job;
+        busy.Enqueue(new SnapJob { Action = SnapAction.ExtractText });
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await busy.DisposeAsync();
+        Assert.Equal("Cancelled.", cancelled?.Error);
+    }
+
+    [Fact]
     public void HistoryDropsTheOldestBeyondTheLimit_WithTheirImages()
     {
         var history = new HistoryStore(_paths);

@@ -31,7 +31,9 @@ public sealed class JobQueue : IAsyncDisposable
     {
         job.Status = JobStatus.Pending;
         if (!_jobs.Writer.TryWrite(job)) throw new InvalidOperationException("The snap queue is closed.");
-        PendingChanged?.Invoke(Interlocked.Increment(ref _pending));
+        // Counted apart from the event, so the count holds with no handler too.
+        var pending = Interlocked.Increment(ref _pending);
+        PendingChanged?.Invoke(pending);
     }
 
     private async Task RunAsync()
@@ -55,7 +57,8 @@ public sealed class JobQueue : IAsyncDisposable
                     Log.Warn($"Snap job {job.Action} failed", ex);
                 }
                 job.DurationMs = clock.ElapsedMilliseconds;
-                PendingChanged?.Invoke(Interlocked.Decrement(ref _pending));
+                var pending = Interlocked.Decrement(ref _pending);
+                PendingChanged?.Invoke(pending);
                 JobFinished?.Invoke(job);
             }
         }
@@ -65,11 +68,13 @@ public sealed class JobQueue : IAsyncDisposable
         }
     }
 
-    /// <summary>Takes no more jobs, cancels the running one and waits for it to end.</summary>
+    /// <summary>Takes no more jobs, cancels the running one and waits for it to end. Idle, it
+    /// completes at once, so a caller that blocks its thread on it is not kept waiting.</summary>
     public async ValueTask DisposeAsync()
     {
         _jobs.Writer.TryComplete();
         _stop.Cancel();
+        if (Volatile.Read(ref _pending) == 0) return;
         await _worker.ConfigureAwait(false);
         _stop.Dispose();
     }

@@ -147,8 +147,8 @@ internal sealed class AppHost : IAsyncDisposable
         SaveNow();
         Speech.Dispose();
         // The queue is drained before the engine is disposed, so a running job never uses a freed
-        // model.
-        await Queue.DisposeAsync();
+        // model. Stop blocks the UI thread on this, so the rest must not wait for that thread.
+        await Queue.DisposeAsync().ConfigureAwait(false);
         Vision.Dispose();
     }
 }
