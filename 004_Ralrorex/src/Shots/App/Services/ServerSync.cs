@@ -75,7 +75,8 @@ internal sealed class ServerSync
     public async Task<string?> ConnectAsync(string url, string password)
     {
         url = (url ?? "").Trim().TrimEnd('/');
-        if (!Uri.TryCreate(url, UriKind.Absolute, out _)) return url;
+        // "nas:3090" reads as an address whose scheme is "nas", which HttpClient refuses.
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https")) return url;
         try
         {
             var (token, version) = await SyncClient.LoginAsync(_http, url, password);
