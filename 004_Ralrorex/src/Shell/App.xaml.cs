@@ -267,14 +267,8 @@ public partial class RalrorexApp : Application
             () => Ralrorex.Music.App.MusicModule.Start(_paths));
         if (Settings.NotebookEnabled) StartModule("Notebook",
             () => Ralrorex.Notebook.App.NotebookModule.Start(_paths));
-        if (Settings.ShotsEnabled) StartModule("Ralrorex Shot", () =>
-        {
-            var unavailable = Ralrorex.Shots.App.ShotsModule.Start(_paths);
-            // Shots returns the shortcuts it could not register. An empty list means no problem.
-            return unavailable.Count == 0 ? null
-                : $"the shortcut {string.Join(" and ", unavailable)} is used by another "
-                  + "program (the standalone Ralrorex Shot?). Change it under Ralrorex Shot → Shortcuts.";
-        });
+        if (Settings.ShotsEnabled) StartModule("Ralrorex Shot",
+            () => ShotsHotkeyProblem(Ralrorex.Shots.App.ShotsModule.Start(_paths)));
         // Ralrorex Snap's Text-to-Image button (and F11 fallback) opens the Image
         // module's window, deep-linked to the selected word.
         if (Ralrorex.Image.App.ImageModule.IsRunning)
@@ -309,6 +303,27 @@ public partial class RalrorexApp : Application
             Log.Error(name + " could not start", e);
             StartupProblems.Add(name + " could not start: " + e.Message);
         }
+    }
+
+    /// <summary>
+    /// Shots returns the shortcuts it could not register. An empty list means no problem.
+    /// </summary>
+    static string? ShotsHotkeyProblem(IReadOnlyList<string> unavailable)
+        => unavailable.Count == 0 ? null
+            : $"the shortcut {string.Join(" and ", unavailable)} is used by another "
+              + "program (the standalone Ralrorex Shot?). Change it under Ralrorex Shot → Shortcuts.";
+
+    /// <summary>
+    /// Tries Shots' shortcuts again. Those still refused replace Shots' start-up problem, and the
+    /// dashboard opens to show it.
+    /// </summary>
+    internal static void RetryShotsHotkeys()
+    {
+        StartupProblems.RemoveAll(p => p.StartsWith("Ralrorex Shot: ", StringComparison.Ordinal));
+        var problem = ShotsHotkeyProblem(Ralrorex.Shots.App.ShotsModule.RetryHotkeys());
+        if (problem is null) return;
+        StartupProblems.Add("Ralrorex Shot: " + problem);
+        (Current as RalrorexApp)?.OpenMainWindow("home");
     }
 
     static string ReadyText()
@@ -362,7 +377,7 @@ public partial class RalrorexApp : Application
             StartupEntries.RetireStandaloneApps();
             // The shots were refused only because that program held them; now
             // that it is gone, take the shortcuts over — and say when they are not.
-            Ralrorex.Shots.App.ShotsModule.RetryHotkeys();
+            RetryShotsHotkeys();
         }
     }
 

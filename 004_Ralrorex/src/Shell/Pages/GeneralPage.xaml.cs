@@ -371,7 +371,7 @@ public partial class GeneralPage : UserControl, IRefreshable
         StartupEntries.RetireStandaloneApps();
 
         // They were holding the shortcuts this app was about to take.
-        ShotsModule.RetryHotkeys();
+        RalrorexApp.RetryShotsHotkeys();
 
         // Refresh redraws the standalone card and everything else on the page in one pass.
         Refresh();

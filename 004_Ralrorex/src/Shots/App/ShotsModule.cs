@@ -82,10 +82,11 @@ public static class ShotsModule
         return missed;
     }
 
-    /// <summary>Tries the hotkeys again. No-op while the module is off.</summary>
-    public static void RetryHotkeys()
+    /// <summary>Tries the hotkeys again and returns those still refused. None while the module is
+    /// off.</summary>
+    public static IReadOnlyList<string> RetryHotkeys()
     {
-        if (IsRunning) _hotkeys!.RegisterFromSettings(ShotHost.Current!.Settings);
+        return IsRunning ? _hotkeys!.RegisterFromSettings(ShotHost.Current!.Settings) : [];
     }
 
     /// <summary>Stops the server link and the hooks, closes the window and releases the host.</summary>
