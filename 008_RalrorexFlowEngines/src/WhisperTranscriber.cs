@@ -22,6 +22,7 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
 
     private WhisperFactory? _factory;
     private string? _loadedPath;
+    private string? _failedPath;
 
     /// <summary>UTC time of the last model activity, for the idle watchdog.</summary>
     public DateTime LastUsedUtc { get; private set; } = DateTime.UtcNow;
@@ -36,6 +37,7 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
     public string Status
         => IsLoaded ? $"Loaded: {Path.GetFileName(_loadedPath)} · {RuntimeOptions.LoadedLibrary?.ToString() ?? "CPU"}"
          : !IsConfigured ? "No model selected"
+         : _failedPath == _settings.ModelPath ? $"Failed to load: {Path.GetFileName(_failedPath)}"
          : $"Ready: {Path.GetFileName(_settings.ModelPath)} (loads on first use)";
 
     /// <summary>One-time runtime selection; must run before the first WhisperFactory creation.</summary>
@@ -201,10 +203,22 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
         ConfigureRuntime(_settings.UseGpu);
 
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        // If loading throws, _factory stays null and IsLoaded is false, so the next call tries
-        // again.
-        _factory = WhisperFactory.FromPath(path, new WhisperFactoryOptions { UseGpu = _settings.UseGpu });
+        // FromPath does not read the model; the first builder does, so a damaged file throws here.
+        // Then _factory is dropped, IsLoaded is false and the next call tries again.
+        try
+        {
+            _factory = WhisperFactory.FromPath(path, new WhisperFactoryOptions { UseGpu = _settings.UseGpu });
+            _factory.CreateBuilder();
+        }
+        catch
+        {
+            _factory?.Dispose();
+            _factory = null;
+            _failedPath = path;
+            throw;
+        }
         _loadedPath = path;
+        _failedPath = null;
         Log.Info($"Whisper model loaded: {Path.GetFileName(path)} in {sw.ElapsedMilliseconds} ms, runtime={RuntimeOptions.LoadedLibrary}");
     }
 

@@ -14,6 +14,7 @@ using Ralrorex.Flow.Core.Pipeline;
 using Ralrorex.Flow.Core.Settings;
 using Ralrorex.Flow.Core.Speech;
 using Ralrorex.Flow.Engines;
+using Whisper.net;
 
 namespace Ralrorex.Tests;
 
@@ -323,6 +324,18 @@ public sealed class FlowTests : IDisposable
         Assert.Equal("en", (await client.TranscribeAsync("model.gguf", false, new float[10], null, [], null, default)).DetectedLanguage);
         client.Stop();
         listener.Stop();
+    }
+
+    [Fact]
+    public async Task A_damaged_Whisper_model_fails_at_load_and_its_status_says_so()
+    {
+        var model = Path.Combine(_paths.WhisperModelsDir, "ggml-base.bin");
+        File.WriteAllText(model, "not a model");
+        using var whisper = new WhisperTranscriber(new SpeechSettings { ModelPath = model });
+
+        await Assert.ThrowsAsync<WhisperModelLoadException>(() => whisper.WarmUpAsync());
+        Assert.False(whisper.IsLoaded);
+        Assert.Equal("Failed to load: ggml-base.bin", whisper.Status);
     }
 
     // ---- Model downloads
