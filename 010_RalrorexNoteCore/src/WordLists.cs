@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Ralrorex.Note.Core;
 
 /// <summary>The word lists that suggestions complete from: the most frequent words of each language.</summary>
@@ -24,7 +26,9 @@ public static class WordLists
             if (seen.Count >= max) break;
             var word = line.Trim().Split([' ', '\t'], 2)[0].TrimStart('\uFEFF');
             // Suggestions are for words: one letter, digits or punctuation are not worth offering.
-            if (word.Length < 2 || !word.All(char.IsLetter) || !seen.Add(word)) continue;
+            // Combining marks (Arabic harakat and tanween) belong to the word, as the editor's \p{M} says.
+            if (word.Length < 2 || !word.All(c => char.IsLetter(c) || char.GetUnicodeCategory(c) is UnicodeCategory.NonSpacingMark
+                or UnicodeCategory.SpacingCombiningMark or UnicodeCategory.EnclosingMark) || !seen.Add(word)) continue;
             words.Add(word);
         }
         return words;

@@ -170,4 +170,8 @@ public sealed class NoteTests : IDisposable
         Assert.Equal(["the", "und", "في", "straße"], WordLists.Parse(lines, 4));
         Assert.Equal(["ar", "de", "en"], WordLists.All.Select(l => l.Id));
     }
+
+    [Fact]
+    public void WordLists_KeepWordsWithCombiningMarks()
+        => Assert.Equal(["حسناً", "جداً", "شكراً"], WordLists.Parse(["حسناً 900", "جداً 800", "شكراً 700"], 10));
 }
