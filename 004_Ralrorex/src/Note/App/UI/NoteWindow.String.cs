@@ -28,6 +28,7 @@ public partial class NoteWindow
     private readonly Stack<string> _closed = new();
     private readonly List<string> _pendingFiles = new();
     private NoteSession _session = new();
+    private readonly PropertyChangedEventHandler _onSettings, _onTheme;
 
     /// <summary>
     /// Sets up the editor bridge and the timers; nothing is sent to the editor before StartAsync
@@ -49,7 +50,7 @@ public partial class NoteWindow
         _backupTimer.Interval = TimeSpan.FromSeconds(NoteModule.Settings.BackupSeconds);
         _backupTimer.Tick += async (_, _) => await BackupAsync();
 
-        NoteModule.Settings.PropertyChanged += (_, e) =>
+        _onSettings = (_, e) =>
         {
             if (e.PropertyName is "WordWrap" or "FontSize" or "ShowWhitespace" or "LineNumbers" or "TabSize"
                 or "FontFamily" or "SpellCheck" or "WordSuggestions")      // A toggle in the menu must reach the editor.
@@ -61,8 +62,9 @@ public partial class NoteWindow
                 _ = LoadWordsAsync();
             }
         };
+        NoteModule.Settings.PropertyChanged += _onSettings;
         // The editor colours itself from the app's own variables, so it follows the theme.
-        RalrorexApp.Settings.PropertyChanged += (_, e) =>
+        _onTheme = (_, e) =>
         {
             if (e.PropertyName == nameof(RalrorexSettings.Theme))
             {
@@ -70,6 +72,7 @@ public partial class NoteWindow
                 Dispatcher.BeginInvoke(SendOptions);
             }
         };
+        RalrorexApp.Settings.PropertyChanged += _onTheme;
 
         Loaded += async (_, _) => await StartAsync();
         Activated += (_, _) =>
@@ -230,7 +233,10 @@ public partial class NoteWindow
 
     protected override void OnClosed(EventArgs e)
     {
-        // The settings handlers stay subscribed; a closed window no longer posts to its editor.
+        // The settings handlers are let go, so the settings keep no closed window alive; a closed
+        // window no longer posts to its editor.
+        NoteModule.Settings.PropertyChanged -= _onSettings;
+        RalrorexApp.Settings.PropertyChanged -= _onTheme;
         _ready = false;
         _backupTimer.Stop();
         _autoSaveTimer.Stop();
