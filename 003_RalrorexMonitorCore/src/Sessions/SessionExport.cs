@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Ralrorex.Monitor.Core.Metrics;
 
 namespace Ralrorex.Monitor.Core.Sessions;
@@ -68,9 +69,9 @@ public static class SessionExport
             samples,
         };
 
-        // These options lack the named float literal handling used for settings, so a NaN or
-        // infinite value in a sample makes serialization throw.
-        var options = new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+        // These options use the named float literal handling used for settings, so a NaN or
+        // infinite value in a sample is written as a named literal.
+        var options = new JsonSerializerOptions { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
         JsonSerializer.Serialize(stream, payload, options);
     }
 }
