@@ -89,11 +89,26 @@ public partial class CallWindow : Window
             ShowStatus("The call could not start: " + ex.Message, problem: true);
             _session = null;
             UpdateState();
+            if (_closeAfterStop)
+            {
+                // Cleared here because finally runs only after Close, which would otherwise be
+                // cancelled again.
+                _starting = false;
+                Close();
+            }
+
             return;
         }
         finally
         {
             _starting = false;
+        }
+
+        // The window was asked to close while the session was starting.
+        if (_closeAfterStop)
+        {
+            _ = StopCallAsync();
+            return;
         }
 
         // Session events can arrive off the UI thread, so each one is marshalled through the
@@ -137,8 +152,21 @@ public partial class CallWindow : Window
 
         // A local copy is kept because _session is cleared before the transcript is read.
         var session = _session;
-        await session.StopAsync();
-        await session.DisposeAsync();
+        try
+        {
+            try
+            {
+                await session.StopAsync();
+            }
+            finally
+            {
+                await session.DisposeAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Calls: stopping failed", ex);
+        }
 
         _timer.Stop();
         ThemLevel.Value = 0;
@@ -179,7 +207,7 @@ public partial class CallWindow : Window
 
     protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
     {
-        if (_session is not null)
+        if (_session is not null || _starting)
         {
             // Finish the call properly — the own-translation tail must not be
             // lost — and close once the session has stopped.
