@@ -23,6 +23,7 @@ public partial class CallsPage : UserControl, IRefreshable
 
     private bool _loading;
     private CallAudio? _soundTest;       // both devices open only while testing
+    private CallAudio? _soundOpening;    // the test audio whose devices are still being opened
     private DispatcherTimer? _soundTimer;
     private DateTime _soundTestEnds;
 
@@ -105,7 +106,7 @@ public partial class CallsPage : UserControl, IRefreshable
 
     private async void OnSoundTest(object sender, RoutedEventArgs e)
     {
-        if (_soundTest is not null)
+        if (_soundTest is not null || _soundOpening is not null)
         {
             StopSoundTest();
             return;
@@ -119,6 +120,7 @@ public partial class CallsPage : UserControl, IRefreshable
         }
 
         var audio = new CallAudio(CallsModule.Settings);
+        _soundOpening = audio;
         try
         {
             // Opening devices can block, so it runs off the UI thread. After a failure the
@@ -128,11 +130,24 @@ public partial class CallsPage : UserControl, IRefreshable
         catch (Exception error)
         {
             audio.Dispose();
+            if (_soundOpening != audio)
+            {
+                return;
+            }
+            _soundOpening = null;
             SoundTestText.Text = $"The sound could not be opened: {error.Message}";
             SoundTestText.Foreground = Brush("RfWarning");
             return;
         }
 
+        // A stop during the open (second click or unload) cleared _soundOpening, so this audio is
+        // no longer wanted.
+        if (_soundOpening != audio)
+        {
+            _ = Task.Run(audio.Dispose);
+            return;
+        }
+        _soundOpening = null;
         _soundTest = audio;
         // The test stops itself after 20 s, checked on each timer tick.
         _soundTestEnds = DateTime.UtcNow.AddSeconds(20);
@@ -175,6 +190,7 @@ public partial class CallsPage : UserControl, IRefreshable
     {
         _soundTimer?.Stop();
         _soundTimer = null;
+        _soundOpening = null; // an open still in flight disposes its own audio when it finishes
         // Detaches before disposing, so a later test start or tick never sees the device being
         // shut down.
         var audio = _soundTest;
