@@ -108,8 +108,11 @@ internal static class ChatModule
         // SaveNow would skip it.
         SaveNow();
         _own?.Dispose();
+        _own = null;
         _ownVision?.Dispose();
+        _ownVision = null;
         _writeEngine?.Dispose();
+        _writeEngine = null;
         // Clearing Settings last turns IsRunning false, and later idle checks then return at once.
         Settings = null;
     }
