@@ -259,6 +259,8 @@ public partial class ChatWindow : Window
         // Streamed text arrives a token at a time; the page wants whole runs not
         // thousands of single-token messages.
         var pieces = new System.Text.StringBuilder();
+        var streamed = new System.Text.StringBuilder();
+        var asking = _conversation;
         var lastFlush = DateTime.UtcNow;
 
         // Runs on the model's thread, hence the lock; a piece arriving within 60 ms of the last
@@ -269,6 +271,7 @@ public partial class ChatWindow : Window
             lock (pieces)
             {
                 pieces.Append(piece);
+                streamed.Append(piece);
                 if (DateTime.UtcNow - lastFlush < TimeSpan.FromMilliseconds(60)) return;
                 lastFlush = DateTime.UtcNow;
                 var chunk = pieces.ToString();
@@ -338,7 +341,7 @@ public partial class ChatWindow : Window
         {
             // On stop the answer keeps whatever text streamed so far, including pieces not yet
             // flushed to the page, and is saved like a finished one.
-            lock (pieces) answer.Text = pieces.ToString();
+            lock (pieces) answer.Text = streamed.ToString();
             answer.Text = (answer.Text + "\n\n*(stopped)*").Trim();
         }
         catch (Exception ex)
@@ -354,10 +357,12 @@ public partial class ChatWindow : Window
             _cts = null;
         }
 
-        if (error == null)
+        // The question was saved above, so a missing file means the conversation was deleted
+        // while its answer streamed, and it stays deleted.
+        if (error == null && File.Exists(Path.Combine(ChatModule.Store.Folder, asking.Id + ".json")))
         {
-            _conversation.Messages.Add(answer);
-            ChatModule.Store.Save(_conversation);
+            asking.Messages.Add(answer);
+            ChatModule.Store.Save(asking);
         }
 
         Post(new { type = "done", text = answer.Text, error, title = _conversation.Title,
@@ -437,7 +442,17 @@ public partial class ChatWindow : Window
         if (dialog.ShowDialog(this) != true) return;
 
         foreach (var path in dialog.FileNames)
-            Attach(path, File.ReadAllBytes(path));
+        {
+            byte[] bytes;
+            try { bytes = File.ReadAllBytes(path); }
+            catch (Exception ex)
+            {
+                RalrorexDialog.Show(this, $"{Path.GetFileName(path)}: {ex.Message}", "Ralrorex Chat",
+                    MessageBoxButton.OK, MessageBoxImage.Information);
+                continue;
+            }
+            Attach(path, bytes);
+        }
     }
 
     /// <summary>A file dropped on the page, sent across as base64.</summary>
