@@ -111,9 +111,17 @@ public partial class CreatePage : UserControl, IRefreshable
         }
 
         var model = ModelBox.SelectedItem as SdModel ?? SdModels.ZImageTurbo;
+        // _cts is set before the first await of the run, and that makes the guard above hold for
+        // the whole run.
+        _cts = new CancellationTokenSource();
         // The engine and the chosen model both have to be installed. If the person declines or a
         // download fails, nothing is created.
-        if (!await ImageUi.EnsureAsync([_engine, _modelRows[model.Id]], this, s => StatusText.Text = s)) return;
+        if (!await ImageUi.EnsureAsync([_engine, _modelRows[model.Id]], this, s => StatusText.Text = s))
+        {
+            _cts.Dispose();
+            _cts = null;
+            return;
+        }
 
         var settings = ImageModule.Settings;
 
@@ -124,12 +132,11 @@ public partial class CreatePage : UserControl, IRefreshable
             && !long.TryParse(SeedBox.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out seed))
         {
             StatusText.Text = UiText.T("The seed must be a whole number (or empty for a new picture).");
+            _cts.Dispose();
+            _cts = null;
             return;
         }
 
-        // _cts is set before the first await of the run, and that makes the guard above hold for
-        // the whole run.
-        _cts = new CancellationTokenSource();
         SetBusy(true);
         var sw = Stopwatch.StartNew();
         try
