@@ -253,7 +253,7 @@ public partial class EditPage : UserControl, IRefreshable
         }
 
         // A non-null _cts means a change is already running, so a second click does nothing.
-        if (_cts is not null || !await ImageUi.EnsureAsync([_engine, _editModel], this, text => StatusText.Text = text))
+        if (_cts is not null || !await ImageUi.EnsureAsync([_engine, _editModel], this, text => StatusText.Text = text) || _cts is not null)
         {
             return;
         }
@@ -438,8 +438,15 @@ public partial class EditPage : UserControl, IRefreshable
         };
         if (dialog.ShowDialog(Window.GetWindow(this)) is true)
         {
-            File.WriteAllBytes(dialog.FileName, ImageUi.Png(ImageUi.ToBitmap(_picture)));
-            StatusText.Text = "Saved: " + dialog.FileName;
+            try
+            {
+                File.WriteAllBytes(dialog.FileName, ImageUi.Png(ImageUi.ToBitmap(_picture)));
+                StatusText.Text = "Saved: " + dialog.FileName;
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Saving failed: " + ex.Message;
+            }
         }
     }
 
