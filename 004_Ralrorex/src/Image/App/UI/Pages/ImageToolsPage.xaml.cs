@@ -245,17 +245,21 @@ public partial class ImageToolsPage : UserControl, IRefreshable
         var folder = _sourcePath is null
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Ralrorex")
             : Path.GetDirectoryName(_sourcePath)!;
-        Directory.CreateDirectory(folder);
+        try
+        {
+            Directory.CreateDirectory(folder);
 
-        // For photo.jpg made 4× larger this proposes "photo (4x).png".
-        var name = (_sourcePath is null ? $"Ralrorex {DateTime.Now:yyyy-MM-dd HH-mm-ss}" : Path.GetFileNameWithoutExtension(_sourcePath)) + " " + _resultSuffix + ".png";
-        var dialog = new SaveFileDialog { Title = UiText.T("Save the picture"), Filter = "PNG (*.png)|*.png", FileName = name, InitialDirectory = folder };
-        if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
+            // For photo.jpg made 4× larger this proposes "photo (4x).png".
+            var name = (_sourcePath is null ? $"Ralrorex {DateTime.Now:yyyy-MM-dd HH-mm-ss}" : Path.GetFileNameWithoutExtension(_sourcePath)) + " " + _resultSuffix + ".png";
+            var dialog = new SaveFileDialog { Title = UiText.T("Save the picture"), Filter = "PNG (*.png)|*.png", FileName = name, InitialDirectory = folder };
+            if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
 
-        var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(ToBitmap(_result)));
-        using (var stream = File.Create(dialog.FileName)) encoder.Save(stream);
-        StatusText.Text = "Saved: " + dialog.FileName;
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(ToBitmap(_result)));
+            using (var stream = File.Create(dialog.FileName)) encoder.Save(stream);
+            StatusText.Text = "Saved: " + dialog.FileName;
+        }
+        catch (Exception ex) { StatusText.Text = "Saving failed: " + ex.Message; }
     }
 
     private void OnCopy(object sender, RoutedEventArgs e)
