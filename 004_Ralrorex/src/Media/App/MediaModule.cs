@@ -361,6 +361,7 @@ internal static class MediaModule
         Hotkey = null;
         SaveNow();
         _ownEngine?.Dispose();
+        _ownEngine = null;
         Settings = null;
     }
 
