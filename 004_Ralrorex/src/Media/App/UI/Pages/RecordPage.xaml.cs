@@ -26,10 +26,15 @@ namespace Ralrorex.Media.App.UI.Pages
             InitializeComponent();
             Root.DataContext = MediaModule.Settings;
             HotkeyBox.Slot = MediaModule.Hotkey;
-            // The module event outlives this page, so the handler is detached on Unloaded;
-            // otherwise a closed page would keep getting refreshed.
+            // The module event outlives this page, so the handler is detached on Unloaded and
+            // attached again on Loaded; otherwise a closed page would keep getting refreshed.
             MediaModule.RecordingChanged += OnChanged;
             Unloaded += (_, _) => MediaModule.RecordingChanged -= OnChanged;
+            Loaded += (_, _) =>
+            {
+                MediaModule.RecordingChanged -= OnChanged;
+                MediaModule.RecordingChanged += OnChanged;
+            };
         }
 
         public void Refresh()
