@@ -42,8 +42,13 @@ namespace Ralrorex.Media.App.UI.Pages
             };
             Root.DataContext = MediaModule.Settings;
             TaskList.ItemsSource = MediaModule.Tasks;
-            MediaModule.JobFinished += OnJobFinished;
-            // The module event outlives this page, so the handler is detached on Unloaded.
+            // The module event outlives this page, so the handler is attached on Loaded and
+            // detached on Unloaded.
+            Loaded += (_, _) =>
+            {
+                MediaModule.JobFinished -= OnJobFinished;
+                MediaModule.JobFinished += OnJobFinished;
+            };
             Unloaded += (_, _) => MediaModule.JobFinished -= OnJobFinished;
         }
 
