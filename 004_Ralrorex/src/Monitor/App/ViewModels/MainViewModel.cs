@@ -194,8 +194,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             card.Fraction = double.NaN;
         }
         ChartValues = null;
+        ChartSummary = string.Empty;
         Processes = Array.Empty<ProcessRow>();
         GpuEngines = Array.Empty<BarRow>();
+        Adapters = Array.Empty<BarRow>();
+        Details = Array.Empty<InfoRow>();
+        Telemetry = Array.Empty<InfoRow>();
 
         if (target is { FollowForeground: false })
         {
