@@ -90,6 +90,7 @@ internal static class MusicModule
         SaveNow();
         StopEngine();
         _ownWriteEngine?.Dispose();
+        _ownWriteEngine = null;
         // Settings is cleared last, since SaveNow above needs it; clearing it makes IsRunning
         // false.
         Settings = null!;
