@@ -21,7 +21,7 @@ public partial class SignWindow : Window
     private const double PreviewDpi = 110;
     private readonly string _source;
     private int _pageCount;
-    private double _widthPt, _heightPt;
+    private double _widthPt, _heightPt, _placedHeightPt;
     private byte[] _signature;
     private Point? _position;
     private int _placedPage;
@@ -151,6 +151,7 @@ public partial class SignWindow : Window
         // The position belongs to this page. The overlay hides on other pages, and saving stamps
         // _placedPage, not the page being shown.
         _placedPage = _page;
+        _placedHeightPt = _heightPt;
         UpdatePlaced();
     }
 
@@ -203,8 +204,8 @@ public partial class SignWindow : Window
             // the rectangle runs from 604.5 to 679.5.
             double left = (_position.Value.X - width / 2) * pdfScale;
             double bottom = (_position.Value.Y - height / 2) * pdfScale;
-            var area = new PdfRectangle(left, _heightPt - bottom - height * pdfScale,
-                left + width * pdfScale, _heightPt - bottom);
+            var area = new PdfRectangle(left, _placedHeightPt - bottom - height * pdfScale,
+                left + width * pdfScale, _placedHeightPt - bottom);
 
             byte[] bytes = await File.ReadAllBytesAsync(_source);
             var stamped = await Task.Run(()
