@@ -134,6 +134,7 @@ public partial class OnlinePage : System.Windows.Controls.UserControl, IRefresha
         enabled.Click += (_, _) =>
         {
             provider.Enabled = enabled.IsChecked == true;
+            OnlineAi.Touch();
             // Refresh redraws the cards so this card's dimming follows its switch.
             Refresh();
         };
