@@ -85,8 +85,10 @@ internal sealed class ImageWindow : Window
         _zoom = System.Math.Clamp(_zoom * factor, 0.10, 8);
         _scroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
         _scroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-        // Fill with an explicit size replaces the DownOnly fit, so zoom can go above 100%.
+        // Fill with an explicit size, stretching both ways, replaces the DownOnly fit, so zoom can
+        // go above 100%.
         _image.Stretch = System.Windows.Media.Stretch.Fill;
+        _image.StretchDirection = StretchDirection.Both;
         _image.Width = bitmap.PixelWidth * _zoom;
         _image.Height = bitmap.PixelHeight * _zoom;
     }
@@ -97,6 +99,7 @@ internal sealed class ImageWindow : Window
         _scroll.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
         _scroll.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
         _image.Stretch = System.Windows.Media.Stretch.Uniform;
+        _image.StretchDirection = StretchDirection.DownOnly;
         // NaN clears the explicit size so the image sizes to the viewport again.
         _image.Width = double.NaN;
         _image.Height = double.NaN;
