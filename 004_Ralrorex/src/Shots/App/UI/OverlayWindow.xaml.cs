@@ -281,8 +281,8 @@ public partial class OverlayWindow : Window
             // A plain arrow moves the selection, and Shift uses steps of 10.
             _sel = Keyboard.Modifiers.HasFlag(ModifierKeys.Control)
                 ? Clamp(new Rect(_sel.X, _sel.Y, Math.Max(4, _sel.Width + dx), Math.Max(4, _sel.Height + dy)))
-                : Clamp(new Rect(Math.Clamp(_sel.X + dx, 0, ActualWidth - _sel.Width),
-                                 Math.Clamp(_sel.Y + dy, 0, ActualHeight - _sel.Height), _sel.Width, _sel.Height));
+                : Clamp(new Rect(Math.Clamp(_sel.X + dx, 0, Math.Max(0, ActualWidth - _sel.Width)),
+                                 Math.Clamp(_sel.Y + dy, 0, Math.Max(0, ActualHeight - _sel.Height)), _sel.Width, _sel.Height));
             Render();
             e.Handled = true;
         }
