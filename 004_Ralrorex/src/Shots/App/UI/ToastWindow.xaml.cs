@@ -24,6 +24,7 @@ public partial class ToastWindow : Window
         Status.Text = "✓ " + Loc.T("toast.saved");
         Where.Text = Loc.F("toast.savedIn", Path.GetDirectoryName(shot.FilePath) ?? "");
         _timer.Tick += (_, _) => Close();
+        Closed += (_, _) => _timer.Stop();
         // Placed after layout, since ActualWidth and ActualHeight are zero before Loaded. This
         // puts the toast 8 px from the bottom-right of the work area. The 7 s countdown starts
         // only then.
