@@ -123,7 +123,14 @@ public sealed class FpsMonitor : IDisposable
                 }
             }
 
-            SetState(NetworkState.Running);
+            using (_lock.EnterScope())
+            {
+                if (ct.IsCancellationRequested)
+                {
+                    return;
+                }
+                SetState(NetworkState.Running);
+            }
             using StreamReader reader = new(server);
             // Each decoded frame map replaces _latest whole, so readers of TryGetFrames see one
             // complete snapshot, never a half-filled dictionary.
