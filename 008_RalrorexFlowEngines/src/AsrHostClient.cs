@@ -169,9 +169,13 @@ public sealed class AsrHostClient : IDisposable
         // Observing the abandoned task's exception keeps it from surfacing as an unobserved task
         // exception later.
         _ = work.ContinueWith(t => t.Exception, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
-        // A cancelled wait throws here and leaves the process running; only a real timeout ends
-        // it.
-        ct.ThrowIfCancellationRequested();
+        // The abandoned work still uses the process streams, so a cancelled wait ends the process
+        // too before it throws.
+        if (ct.IsCancellationRequested)
+        {
+            Stop();
+            ct.ThrowIfCancellationRequested();
+        }
         Log.Warn($"Speech engine {what} within {limit.TotalSeconds:0} s; it was ended");
         Stop();
         throw new InvalidOperationException($"The speech engine {what} within {limit.TotalSeconds:0} seconds. " + LastLog());

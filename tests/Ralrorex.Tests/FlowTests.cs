@@ -322,6 +322,11 @@ public sealed class FlowTests : IDisposable
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => client.TranscribeAsync("model.gguf", false, new float[10], "xx", [], null, default));
         Assert.Equal("Unsupported language xx", error.Message);
         Assert.Equal("en", (await client.TranscribeAsync("model.gguf", false, new float[10], null, [], null, default)).DetectedLanguage);
+
+        // A cancelled transcription ends the helper, so no later one reads the abandoned reply.
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.TranscribeAsync("model.gguf", false, new float[10], "slow", [], null, cancel.Token));
+        Assert.False(client.IsLoaded);
         client.Stop();
         listener.Stop();
     }
@@ -419,8 +424,11 @@ public sealed class FlowTests : IDisposable
     private sealed class FakeBackend : IAsrBackend
     {
         public string Load(string modelPath) => "fake on cpu";
-        public (string Text, string? Language) Run(float[] samples, string? language, IReadOnlyList<string> vocabulary, string? prompt) =>
-            language == "xx" ? throw new ArgumentException("Unsupported language xx") : ($"{samples.Length} samples, {vocabulary.Count} words", language ?? "en");
+        public (string Text, string? Language) Run(float[] samples, string? language, IReadOnlyList<string> vocabulary, string? prompt)
+        {
+            if (language == "slow") Thread.Sleep(2000);
+            return language == "xx" ? throw new ArgumentException("Unsupported language xx") : ($"{samples.Length} samples, {vocabulary.Count} words", language ?? "en");
+        }
         public void Dispose() { }
     }
 
