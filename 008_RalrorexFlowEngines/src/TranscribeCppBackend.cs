@@ -103,7 +103,12 @@ public sealed class TranscribeCppBackend : IAsrBackend
             throw new InvalidOperationException("The speech model could not be loaded: " + StatusText(status));
         }
 
-        // A session already held is overwritten here, not freed; only Dispose releases _session.
+        // A session already held is freed before the new one takes its place.
+        if (_session != nint.Zero)
+        {
+            transcribe_session_free(_session);
+        }
+
         _session = session;
 
         nint model = transcribe_get_model(session);
