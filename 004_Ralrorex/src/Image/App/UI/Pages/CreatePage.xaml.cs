@@ -251,8 +251,15 @@ public partial class CreatePage : UserControl, IRefreshable
         if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
         // overwrite is true because the save dialog has already asked before the person could pick
         // an existing file.
-        File.Copy(_shown.Path, dialog.FileName, overwrite: true);
-        StatusText.Text = "Saved: " + dialog.FileName;
+        try
+        {
+            File.Copy(_shown.Path, dialog.FileName, overwrite: true);
+            StatusText.Text = "Saved: " + dialog.FileName;
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "Saving failed: " + ex.Message;
+        }
     }
 
     private void OnCopy(object sender, RoutedEventArgs e)
