@@ -38,7 +38,12 @@ public partial class XPage : UserControl, IRefreshable
             Refresh();
         };
 
-        XModule.ConnectionsChanged += OnConnections;
+        // Attached on every Loaded, since the shell shows the same page again after Unloaded.
+        Loaded += (_, _) =>
+        {
+            XModule.ConnectionsChanged -= OnConnections;
+            XModule.ConnectionsChanged += OnConnections;
+        };
 
         // XModule is static, so without this its event would keep the unloaded page alive and keep
         // updating it.

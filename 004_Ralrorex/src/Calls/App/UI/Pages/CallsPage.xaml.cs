@@ -48,8 +48,13 @@ public partial class CallsPage : UserControl, IRefreshable
         LoadSources();
         _loading = false;
 
-        // A saved call can arrive after a call ended — keep the list fresh.
-        CallsModule.Changed += OnModuleChanged;
+        // A saved call can arrive after a call ended — keep the list fresh. Attached on every
+        // Loaded, since the shell shows the same page again after Unloaded.
+        Loaded += (_, _) =>
+        {
+            CallsModule.Changed -= OnModuleChanged;
+            CallsModule.Changed += OnModuleChanged;
+        };
         // Unsubscribes from the static module event so the page can be collected, and closes any
         // test devices.
         Unloaded += (_, _) =>

@@ -38,8 +38,13 @@ public partial class EditPage : UserControl, IRefreshable
         };
 
         // A picture sent here from the Upscale page arrives once; it is taken
-        // when the page comes in, not only the next time it is opened.
-        ImageModule.PendingEditChanged += OnPending;
+        // when the page comes in, not only the next time it is opened. Attached on every Loaded,
+        // since the shell shows the same page again after Unloaded.
+        Loaded += (_, _) =>
+        {
+            ImageModule.PendingEditChanged -= OnPending;
+            ImageModule.PendingEditChanged += OnPending;
+        };
         // Without unsubscribing, the module's event would keep an unloaded page alive and keep
         // feeding it pictures.
         Unloaded += (_, _) => ImageModule.PendingEditChanged -= OnPending;

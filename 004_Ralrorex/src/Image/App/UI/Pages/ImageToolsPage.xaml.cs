@@ -43,7 +43,12 @@ public partial class ImageToolsPage : UserControl, IRefreshable
         Root.DataContext = ImageModule.Settings;
         _models = ImageModels.All.Select(m => new ModelRow(m)).ToList();
         ModelList.ItemsSource = _models;
-        ImageModule.PendingChanged += OnPending;
+        // Attached on every Loaded, since the shell shows the same page again after Unloaded.
+        Loaded += (_, _) =>
+        {
+            ImageModule.PendingChanged -= OnPending;
+            ImageModule.PendingChanged += OnPending;
+        };
         // The module is static, so the handler is removed on unload; otherwise the static event
         // would keep this page alive.
         Unloaded += (_, _) => ImageModule.PendingChanged -= OnPending;
