@@ -117,7 +117,13 @@ public sealed class NetworkMonitor : IDisposable
                 }
             }
 
-            SetState(NetworkState.Running);
+            // A Stop that came in meanwhile has set Off, and that state stays.
+            using (_lock.EnterScope())
+            {
+                if (ct.IsCancellationRequested)
+                    return;
+                SetState(NetworkState.Running);
+            }
             using var reader = new StreamReader(server);
             await NetProtocol.ReadFramesAsync(reader, frame => _latest = frame, ct).ConfigureAwait(false);
             // Frames ending without cancellation means the helper exited or closed the pipe.
