@@ -1,645 +1,887 @@
-using System.Diagnostics;
+using Microsoft.Web.WebView2.Wpf;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
-using System.Net.Http;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Threading;
 using Ralrorex.Note.App.Services;
 using Ralrorex.Note.Core;
 using Ralrorex.Shared;
 using Ralrorex.Shared.Localization;
 using Ralrorex.Shell;
-using Brush = System.Windows.Media.Brush;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using MenuItem = System.Windows.Controls.MenuItem;
+using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace Ralrorex.Note.App.UI;
 
-/// <summary>
-/// Ralrorex Note: a text editor that opens several files in one window as tabs, keeps notes
-/// in a notes folder and restores the session.
-/// </summary>
 public partial class NoteWindow
 {
-    /// <summary>
-    /// Every change restarts nothing here: the timer ticks on its own every 1.5 s once started, so
-    /// a note kept in the folder reaches disk at most about 1.5 s after the last edit plus the time
-    /// of one save.
-    /// </summary>
-    private readonly DispatcherTimer _autoSaveTimer = new() { Interval = TimeSpan.FromSeconds(1.5) };
-
-    private readonly EditorBridge _editor;
-    private NoteDocument? _active;
-    private bool _ready;
-    private bool _newNoteWhenReady;
-    private bool _newNoteShotWhenReady;
-
-    private static string NotesFolder => NoteModule.Settings.NotesFolderPath;
+    private readonly ObservableCollection<NoteDocument> _docs = new();
+    private readonly DispatcherTimer _backupTimer = new();
+    private readonly Stack<string> _closed = new();
+    private readonly List<string> _pendingFiles = new();
+    private NoteSession _session = new();
+    private readonly PropertyChangedEventHandler _onSettings, _onTheme;
 
     /// <summary>
-    /// True when this file lives inside the notes folder and the notes folder is in use.
-    /// An untitled tab is kept there too: creating one goes straight into the folder.
+    /// Sets up the editor bridge and the timers; nothing is sent to the editor before StartAsync
+    /// marks it ready.
     /// </summary>
-    private static bool KeptInFolder(NoteDocument doc) =>
-        NoteModule.Settings.KeepNotesInFolder &&
-        (doc.IsUntitled || NoteLibrary.Contains(NotesFolder, doc.Path));
-
-    /// <summary>
-    /// Loads each word list for suggestions, downloading it once into the words folder when it is
-    /// not there yet. A list that cannot be fetched or read is skipped and the others still go to
-    /// the editor.
-    /// </summary>
-    private async Task LoadWordsAsync()
+    public NoteWindow()
     {
-        if (!NoteModule.Settings.WordSuggestions)
+        InitializeComponent();
+        TabStrip.ItemsSource = _docs;
+
+        _editor = new EditorBridge(Web);
+        _editor.Message += OnEditorMessage;
+        // Each dropped file goes through OpenFile, so drops before the editor is ready are queued
+        // like any other open.
+        _editor.FilesDropped += files => files.ToList().ForEach(OpenFile);
+
+        // The backup interval is read once here; a later change to BackupSeconds does not reach
+        // this timer.
+        _backupTimer.Interval = TimeSpan.FromSeconds(NoteModule.Settings.BackupSeconds);
+        _backupTimer.Tick += async (_, _) => await BackupAsync();
+
+        _onSettings = (_, e) =>
         {
-            return;
-        }
-        var lists = new Dictionary<string, List<string>>();
-        foreach (var (id, _, url) in WordLists.All)
-        {
-            var file = Path.Combine(NoteModule.WordsFolder, id + ".txt");
-            try
+            if (e.PropertyName is "WordWrap" or "FontSize" or "ShowWhitespace" or "LineNumbers" or "TabSize"
+                or "FontFamily" or "SpellCheck" or "WordSuggestions")      // A toggle in the menu must reach the editor.
             {
-                if (!File.Exists(file))
-                {
-                    // The download and parse run off the UI thread; only the parsed list comes
-                    // back, capped at 200000 entries by the second argument.
-                    var list = await Task.Run(async () =>
-                    {
-                        using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
-                        client.DefaultRequestHeaders.UserAgent.ParseAdd("Ralrorex");
-                        using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-                        response.EnsureSuccessStatusCode();
-                        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
-                        return WordLists.Parse(ReadLines(reader), 200000);
-                    });
-                    Directory.CreateDirectory(NoteModule.WordsFolder);
-                    // Written to a .tmp file and moved over the real name, so a download cut short
-                    // never leaves a half list that the File.Exists check above would then accept
-                    // forever.
-                    await File.WriteAllLinesAsync(file + ".tmp", list);
-                    File.Move(file + ".tmp", file, true);
-                    Log.Info($"Note word list {id} downloaded");
-                }
-                // Empty lines are dropped so the editor never gets an empty word.
-                lists[id] = new List<string>(
-                    (await File.ReadAllLinesAsync(file)).Where(l => l.Length > 0));
+                SendOptions();
             }
-            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException)
+            if (e.PropertyName == "WordSuggestions" && NoteModule.Settings.WordSuggestions && _ready)
             {
-                Log.Info($"Note word list {id} not available: {e.Message}");
+                _ = LoadWordsAsync();
             }
-        }
-        // Nothing is posted when every list failed, so the editor keeps whatever it had.
-        if (lists.Count > 0)
+        };
+        NoteModule.Settings.PropertyChanged += _onSettings;
+        // The editor colours itself from the app's own variables, so it follows the theme.
+        _onTheme = (_, e) =>
         {
-            _editor.Post(new { type = "words", lists });
-        }
+            if (e.PropertyName == nameof(RalrorexSettings.Theme))
+            {
+                // Dispatched so the theme has been applied before the editor reads its colours.
+                Dispatcher.BeginInvoke(SendOptions);
+            }
+        };
+        RalrorexApp.Settings.PropertyChanged += _onTheme;
+
+        Loaded += async (_, _) => await StartAsync();
+        Activated += (_, _) =>
+        {
+            // The editor is focused again only when focus is on nothing, a button or the web view,
+            // so a text box that holds focus keeps it.
+            if (_ready && (FocusManager.GetFocusedElement(this) is null
+                or System.Windows.Controls.Primitives.ButtonBase
+                or Microsoft.Web.WebView2.Wpf.WebView2))
+            {
+                _editor.FocusEditor();
+            }
+        };
     }
 
     /// <summary>
-    /// Yields lines one at a time so the parser can stop at its cap without reading the whole
-    /// response into memory.
+    /// Brings the editor up, then restores the session and any files asked for meanwhile, in that
+    /// order, so restored tabs come before newly opened ones.
     /// </summary>
-    private static IEnumerable<string> ReadLines(StreamReader reader)
+    private async Task StartAsync()
     {
-        while (reader.ReadLine() is { } line)
-        {
-            yield return line;
-        }
-    }
-
-    private bool _autoSaving;
-
-    /// <summary>
-    /// Writes the notes that live in the notes folder back where they are. The file is
-    /// already its own save, so there is no "save?" question: writing, pausing to think,
-    /// and coming back finds every note where it was left.
-    /// </summary>
-    private async Task AutoSaveAsync()
-    {
-        // A tick that comes while the previous round is still awaiting the editor is dropped
-        // rather than starting a second round that would save the same notes twice.
-        if (!_ready || _autoSaving)
-        {
-            return;
-        }
-        _autoSaving = true;
         try
         {
-            // ToList takes a snapshot: a save or a tab closing during an await must not change the
-            // collection being enumerated.
-            foreach (var doc in _docs.Where(d => d.Dirty && KeptInFolder(d)).ToList())
-            {
-                await SaveIntoFolderAsync(doc);
-            }
+            await _editor.InitializeAsync(NoteModule.WebViewFolder);
+            await _editor.Ready;
+        }
+        catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException e)
+        {
+            // With no runtime the window stays not ready: opens, saves and backups all return
+            // early from then on.
+            Log.Warn("WebView2 runtime missing", e); MissingRuntime.Visibility = Visibility.Visible; return;
+        }
+        catch (Exception e)
+        {
+            Log.Error("Ralrorex Note editor failed to start", e); MissingRuntime.Visibility = Visibility.Visible; return;
+        }
+
+        _ready = true;
+        SendOptions();
+        RestoreSession();
+        // Only after _ready is set, since OpenFile queues the path again while not ready.
+        foreach (var file in _pendingFiles)
+        {
+            OpenFile(file);
+        }
+        _pendingFiles.Clear();
+        // Runs after the pending files, so a file opened on start is not joined by an extra empty
+        // note unless one was asked for.
+        if (_newNoteShotWhenReady)
+        {
+            _newNoteShotWhenReady = false;
+            NewNoteShot();
+        }
+        else if (_docs.Count == 0 || _newNoteWhenReady)
+        {
+            // Nothing came from the session, or a new note was asked for while the editor
+            // was still loading.
+            _newNoteWhenReady = false;
+            NewNoteFromShortcut();
+        }
+
+        // The backup timer starts only now so it never writes a session with no tabs over the one
+        // just restored.
+        _backupTimer.Start();
+        StartNotes();
+        _editor.Command("focus");
+    }
+
+    private bool _closingForReal;
+    private bool _preparingToClose;
+
+    /// <summary>
+    /// The first close is always cancelled so the async save and question can run; CloseForReal
+    /// then closes again with _closingForReal set and this passes straight through.
+    /// </summary>
+    protected override async void OnClosing(System.ComponentModel.CancelEventArgs e)
+    {
+        if (_closingForReal)
+        {
+            base.OnClosing(e);
+            return;
+        }
+        e.Cancel = true;
+        // A second close while the first is still preparing is swallowed instead of asking the
+        // questions twice.
+        if (_preparingToClose)
+        {
+            return;
+        }
+        _preparingToClose = true;
+        bool close;
+        try
+        {
+            // When the session is restored, unsaved files are not asked about: their text goes
+            // into the backup and comes back next time.
+            close = await PrepareToCloseAsync(!NoteModule.Settings.RestoreSession);
+        }
+        catch (Exception ex)
+        {
+            // A faulted close cancels every close that comes after it; closing is saying yes.
+            Log.Error("Preparing Ralrorex Note to close failed", ex);
+            close = true;
         }
         finally
         {
-            _autoSaving = false;
+            _preparingToClose = false;
+        }
+        if (close)
+        {
+            CloseForReal();
         }
     }
 
     /// <summary>
-    /// Saves a note into the notes folder under its own name, keeping the previous
-    /// version beside it. A note started here gets a name from its first words, or the
-    /// one the user chose for it.
+    /// Closes the window again after the unsaved-file question was answered. Dispatched so
+    /// it runs once the closing that triggered this has unwound.
     /// </summary>
-    private async Task<bool> SaveIntoFolderAsync(NoteDocument doc, bool userAsked = false)
+    private void CloseForReal()
     {
-        string? text;
-        try
+        _closingForReal = true;
+        Dispatcher.BeginInvoke(() =>
         {
-            // GetTextAsync can throw TimeoutException; that is treated as a failed save, not an
-            // error shown to the user.
-            text = await _editor.GetTextAsync(doc.Id);
-        }
-        catch (TimeoutException)
-        {
-            return false;   // The editor is not there.
-        }
-        // The tab may have closed while the text was being fetched; a closed tab is not written.
-        if (text is null || !_docs.Contains(doc))
-        {
-            return false;
-        }
-
-        // An untitled tab that is still empty has nothing to put in the folder yet: it is
-        // written the moment there is something in it, so an empty note never appears.
-        if (doc.IsUntitled && text.Trim().Length == 0)
-        {
-            // Returns true so a close treats the empty note as handled and does not ask about it.
-            return true;
-        }
-
-        // A note changed on disk by another program is not overwritten by the autosave;
-        // a save the user asked for still writes it.
-        if (!doc.IsUntitled && !userAsked && (doc.ChangedOnDisk || doc.ChangedSinceStamp()))
-        {
-            // The banner and log message are raised only the first time; later ticks return
-            // quietly while the flag stays set.
-            if (!doc.ChangedOnDisk)
+            // The window may already be gone by the time this runs; Close on an unloaded, hidden
+            // window is skipped.
+            if (IsLoaded || IsVisible)
             {
-                Log.Info("Note autosave skipped: the file changed on disk");
-                doc.ChangedOnDisk = true;
-                if (doc == _active)
-                {
-                    UpdateChrome();
-                }
+                Close();
             }
-            return false;
-        }
-
-        try
-        {
-            Directory.CreateDirectory(NotesFolder);
-            // An untitled note gets its path here, on its first non-empty save, and from then on
-            // is an ordinary file in the folder.
-            if (doc.IsUntitled)
-            {
-                // What the user typed wins; otherwise a name from the first words.
-                var basic = doc.NameChosen ? NoteLibrary.SafeName(doc.UntitledName) : NoteLibrary.NameFor(text, DateTime.Now);
-                // A chosen name that SafeName reduces to nothing falls back to the first-words
-                // name; FreePath picks a name not already taken so no existing note is
-                // overwritten.
-                doc.Path = NoteLibrary.FreePath(NotesFolder,
-                    basic.Length > 0 ? basic : NoteLibrary.NameFor(text, DateTime.Now), ".txt");
-                doc.Encoding = TextEncoding.Utf8;
-                NoteModule.Settings.AddRecent(doc.Path);
-            }
-            else
-            {
-                // Before overwriting an existing note, the current file is kept as a dated
-                // version; the date is today's, which gives at most one kept copy per day per
-                // note.
-                NoteLibrary.KeepVersion(NotesFolder, doc.Path, DateTime.Today);
-            }
-
-            // A note typed into can hold characters it was opened without.
-            if (!TextFile.CanEncode(text, doc.Encoding))
-            {
-                // Switches silently to UTF-8 instead of asking as SaveAsync does, since the
-                // autosave runs without the user present.
-                doc.Encoding = TextEncoding.Utf8;
-            }
-
-            // Recorded before writing and again after: the watcher reports even the first
-            // write of a created file, and it can arrive one tick after this method returns.
-            doc.LastSavedUtc = DateTime.UtcNow;
-            TextFile.Save(doc.Path, text, doc.Encoding, doc.LineEnding);
-            doc.LastSavedUtc = DateTime.UtcNow;
-            doc.StampDisk();
-            doc.ChangedOnDisk = false;
-            doc.FormatChanged = false;
-            // Passing the text lets the editor compare against exactly what was written; edits
-            // made during this save still count as unsaved.
-            _editor.Post(new { type = "markSaved", id = doc.Id, text });
-            AfterSave(doc, text);
-            if (doc == _active)
-            {
-                UpdateChrome();
-            }
-            return true;
-        }
-        catch (Exception e)
-        {
-            Log.Warn("Saving a note into the notes folder failed", e);
-            ShowMessage("Could not save into the notes folder: " + e.Message);
-            return false;
-        }
-    }
-
-    private void OnRename(object sender, RoutedEventArgs e) => Rename(_active);
-
-    private void OnTabMenuRename(object sender, RoutedEventArgs e) => Rename(DocOf(sender));
-
-    // Double-click a tab to rename it.
-    private void OnTabDoubleClick(object sender, MouseButtonEventArgs e)
-    {
-        if (e.ClickCount == 2 && DocOf(sender) is { } doc)
-        {
-            e.Handled = true;
-            Rename(doc);
-        }
+        });
     }
 
     /// <summary>
-    /// Renames a note on disk and keeps everything that refers to it: the recent list, the
-    /// tab and its versions. A note the user never saved gets a name of their own in place
-    /// of the one its first words would have given it. A file name never carries a
-    /// character Windows would refuse, and an existing file is never overwritten.
+    /// This window's part of closing the program for real (Ralrorex's Exit item): the save and
+    /// the backup are finished like any other close, then the window really goes.
     /// </summary>
-    private void Rename(NoteDocument? doc)
+    internal async Task CloseForExitAsync()
     {
-        if (doc is null)
+        // A window already closing has done its saving; doing it again would back up a list of
+        // tabs that is being emptied.
+        if (_closingForReal)
         {
             return;
         }
-
-        var current = doc.IsUntitled
-            ? doc.UntitledName
-            : Path.GetFileNameWithoutExtension(doc.Path!);
-        var asked = AskName(current);
-        if (asked is null)
-        {
-            return;
-        }
-        var name = NoteLibrary.SafeName(asked);
-        // Cancel, a name SafeName empties, or the same name all leave the note untouched.
-        if (name.Length == 0 || name == current)
-        {
-            return;
-        }
-
-        // An untitled note has no file yet: only its name changes, and NameChosen makes
-        // SaveIntoFolderAsync use it over the first-words name.
-        if (doc.IsUntitled)
-        {
-            doc.UntitledName = name;
-            doc.NameChosen = true;
-            UpdateChrome();
-            return;
-        }
-
-        var oldPath = doc.Path!;
-        var extension = Path.HasExtension(name) && Path.GetExtension(name).Length <= 6
-            ? string.Empty
-            : Path.GetExtension(oldPath);
-        var newPath = Path.Combine(Path.GetDirectoryName(oldPath)!, name + extension);
-        // Renaming to the same file with only a case change is allowed; any other existing file
-        // blocks the rename.
-        if (File.Exists(newPath) && !string.Equals(newPath, oldPath, StringComparison.OrdinalIgnoreCase))
-        {
-            RalrorexDialog.Show(this, "A file named " + Path.GetFileName(newPath) + " already exists here.",
-                "Ralrorex Note", icon: MessageBoxImage.Information);
-            return;
-        }
-
+        // Never asks about unsaved files, and closes even if preparing failed to save something;
+        // the backup keeps that work.
+        await PrepareToCloseAsync(false);
+        _closingForReal = true;
         try
         {
-            // The watcher may report this rename: mark the file as written first.
-            doc.LastSavedUtc = DateTime.UtcNow;
-            // A file already gone from disk is not moved, but the tab still takes the new path so
-            // its next save writes there.
-            if (File.Exists(oldPath))
-            {
-                File.Move(oldPath, newPath);
-                // The note's previous versions move with the note.
-                if (NoteLibrary.Contains(NotesFolder, oldPath))
-                {
-                    NoteLibrary.MoveVersions(NotesFolder, oldPath, newPath);
-                }
-            }
-            doc.Path = newPath;
-            Shots.App.ShotsModule.NoteMoved(oldPath, newPath);
-            // The old recent entry is found case-insensitively, as Windows paths are compared,
-            // before the new path is added.
-            var recent = NoteModule.Settings.RecentFiles
-                .FirstOrDefault(p => string.Equals(p, oldPath, StringComparison.OrdinalIgnoreCase));
-            if (recent is not null)
-            {
-                NoteModule.Settings.RecentFiles.Remove(recent);
-            }
-            NoteModule.Settings.AddRecent(newPath);
-            ShowMessage("Renamed to " + Path.GetFileName(newPath));
-            UpdateChrome();
+            // Close throws InvalidOperationException when the window is already closing; that case
+            // is ignored because the window goes anyway.
+            Close();
         }
-        catch (Exception e)
+        catch (InvalidOperationException)
         {
-            RalrorexDialog.Show(this, "Could not rename " + Path.GetFileName(oldPath) + ":\n" + e.Message,
-                "Ralrorex Note", icon: MessageBoxImage.Warning);
         }
     }
 
-    private string? AskName(string current)
+    protected override void OnClosed(EventArgs e)
     {
-        var box = new System.Windows.Controls.TextBox { Text = current, Padding = new Thickness(6, 4, 6, 4), MinWidth = 320 };
-        // The text box's direction follows its own text through the TextDirection converter, so a
-        // right-to-left name is typed right to left.
-        box.SetBinding(System.Windows.Controls.TextBox.FlowDirectionProperty,
-            new System.Windows.Data.Binding("Text") { Source = box, Converter = TryFindResource("TextDirection") as System.Windows.Data.IValueConverter });
-        var ok = new System.Windows.Controls.Button { Content = UiText.T("Rename"), IsDefault = true, MinWidth = 90,
-            Margin = new Thickness(0, 0, 8, 0), Style = TryFindResource("AccentButton") as Style };
-        var cancel = new System.Windows.Controls.Button { Content = UiText.T("Cancel"), IsCancel = true, MinWidth = 90,
-            Style = TryFindResource("PlainButton") as Style };
-        var buttons = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
-            HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
-        buttons.Children.Add(ok);
-        buttons.Children.Add(cancel);
-        var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(18) };
-        panel.Children.Add(new System.Windows.Controls.TextBlock { Text = UiText.T("Name"), Margin = new Thickness(0, 0, 0, 6), Foreground = (Brush)FindResource("RfTextMuted") });
-        panel.Children.Add(box);
-        panel.Children.Add(buttons);
-        var dialog = new Window { Title = UiText.T("Rename — Ralrorex Note"), Content = panel, Owner = this, SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize, WindowStartupLocation = WindowStartupLocation.CenterOwner, ShowInTaskbar = false,
-            Background = Background, Foreground = Foreground, FontFamily = FontFamily, FontSize = FontSize };
-        ok.Click += (_, _) => dialog.DialogResult = true;
-        dialog.Loaded += (_, _) => { box.Focus(); box.SelectAll(); };
-        return dialog.ShowDialog() == true ? box.Text : null;
+        // The settings handlers are let go, so the settings keep no closed window alive; a closed
+        // window no longer posts to its editor.
+        NoteModule.Settings.PropertyChanged -= _onSettings;
+        RalrorexApp.Settings.PropertyChanged -= _onTheme;
+        _ready = false;
+        _backupTimer.Stop();
+        _autoSaveTimer.Stop();
+        foreach (var doc in _docs)
+        {
+            // Each document is disposed here, so the disk-change handlers stop firing after the
+            // window is gone.
+            doc.Dispose();
+        }
+        base.OnClosed(e);
     }
 
-    private void OnNotesMenuOpened(object sender, RoutedEventArgs e)
+    /// <summary>
+    /// Everything a window does while it closes: the notes that live in the notes folder are
+    /// saved first (they are their own save, no question is asked about them), and the
+    /// backup runs before they leave the window's list.
+    /// </summary>
+    private async Task<bool> PrepareToCloseAsync(bool askForUnsaved)
     {
-        NotesMenu.Items.Clear();
-
-        var newNote = new MenuItem { Header = "_New note", InputGestureText = "Ctrl+N" };
-        newNote.Click += (_, _) => NewDocument();
-        NotesMenu.Items.Add(newNote);
-
-        if (Shots.App.ShotsModule.IsRunning)
-        {
-            var shot = new MenuItem { Header = UiText.T("New note _shot") };
-            shot.Click += (_, _) => NewNoteShot();
-            NotesMenu.Items.Add(shot);
-
-            var make = new MenuItem { Header = _active?.IsNoteShot == true
-                ? "Stop being a Note shot…" : "Make this a Note _shot",
-                IsEnabled = _active is not null };
-            make.Click += async (_, _) => await ToggleNoteShotAsync(_active);
-            NotesMenu.Items.Add(make);
-
-            var open = new MenuItem { Header = UiText.T("Open Ralrorex Shot — Note shots") };
-            open.Click += (_, _) => Shots.App.ShotsModule.Open("notes");
-            NotesMenu.Items.Add(open);
-        }
-
-        var rename = new MenuItem { Header = "_Rename…", InputGestureText = "F2", IsEnabled = _active is not null };
-        rename.Click += OnRename;
-        NotesMenu.Items.Add(rename);
-
-        NotesMenu.Items.Add(new Separator());
-
-        if (!NoteModule.Settings.KeepNotesInFolder)
-        {
-            NotesMenu.Items.Add(new MenuItem
-            {
-                Header = UiText.T("Turn on “Keep my notes in the notes folder” in Ralrorex → Note to save notes by themselves."),
-                IsEnabled = false
-            });
-        }
-
-        var notes = NoteLibrary.List(NotesFolder);
-        if (notes.Count == 0)
-        {
-            NotesMenu.Items.Add(new MenuItem { Header = UiText.T("(no notes yet)"), IsEnabled = false });
-        }
-        // At most 40 notes are listed; the rest are counted in a disabled item below.
-        foreach (var note in notes.Take(40))
-        {
-            var opened = _docs.Any(d => string.Equals(d.Path, note.FullName, StringComparison.OrdinalIgnoreCase));
-            var item = new MenuItem
-            {
-                Header = Path.GetFileNameWithoutExtension(note.Name).Replace("_", "__"),
-                InputGestureText = note.LastWriteTime.ToString("g"),
-                IsChecked = opened
-            };
-            var path = note.FullName;
-            item.Click += (_, _) => OpenFile(path);
-            NotesMenu.Items.Add(item);
-        }
-        if (notes.Count > 40)
-        {
-            NotesMenu.Items.Add(new MenuItem { Header = $"… and {notes.Count - 40} more in the folder", IsEnabled = false });
-        }
-
-        NotesMenu.Items.Add(new Separator());
-        var folder = new MenuItem { Header = UiText.T("Open the notes _folder") };
-        folder.Click += (_, _) =>
-        {
-            Directory.CreateDirectory(NotesFolder);
-            Process.Start("explorer.exe", "\"" + NotesFolder + "\"");
-        };
-        NotesMenu.Items.Add(folder);
-
-        var activePath = _active?.Path;
-        if (activePath is not null && Directory.Exists(NoteLibrary.VersionsFolder(NotesFolder, activePath)))
-        {
-            var versions = new MenuItem { Header = UiText.T("Earlier copies of this note (one per day)…") };
-            versions.Click += (_, _) => Process.Start("explorer.exe", "\"" + NoteLibrary.VersionsFolder(NotesFolder, activePath) + "\"");
-            NotesMenu.Items.Add(versions);
-        }
-    }
-
-    private void OnSpellingMessage(string type, System.Text.Json.Nodes.JsonObject message)
-    {
-        var spell = NoteModule.Spelling;
-        // A message without a word gives the empty string, which every case below passes on as it
-        // is.
-        var word = message["word"]?.GetValue<string>() ?? string.Empty;
-        switch (type)
-        {
-            case "spell":
-                var results = new Dictionary<string, bool>();
-                foreach (var checkedWord in (message["words"] as System.Text.Json.Nodes.JsonArray ?? [])
-                    .Select(n => n?.GetValue<string>()).OfType<string>())
-                {
-                    // With no spelling service, every word counts as correct, so nothing is
-                    // underlined.
-                    results[checkedWord] = spell?.IsCorrect(checkedWord) != false;
-                }
-                _editor.Post(new { type = "spellResult", words = results });
-                break;
-            case "suggest":
-                _editor.Post(new
-                {
-                    type = "suggestions",
-                    ask = message["ask"]?.GetValue<string>(),
-                    words = spell?.Suggest(word, 6) ?? Array.Empty<string>()
-                });
-                break;
-            case "spellAdd":
-                spell?.Add(word);
-                ShowMessage("“" + word + "” added to your Windows dictionary");
-                break;
-            case "spellIgnore":
-                spell?.Ignore(word);
-                break;
-        }
-    }
-
-    private static bool SpellingOn => NoteModule.Settings.SpellCheck && NoteModule.Spelling is { Languages.Count: > 0 };
-
-    internal void NewNoteShot()
-    {
-        // Before the editor is ready there is no tab to mark; StartAsync opens the note shot once
-        // loading ends.
         if (!_ready)
         {
-            _newNoteShotWhenReady = true;
+            return true;
+        }
+        // Notes in the folder are saved before any question, so a Cancel below leaves them saved
+        // anyway.
+        foreach (var doc in _docs.Where(d => d.Dirty && KeptInFolder(d)).ToList())
+        {
+            await SaveIntoFolderAsync(doc);
+        }
+        if (askForUnsaved)
+        {
+            foreach (var doc in _docs.Where(d => d.IsModified && !KeptInFolder(d)).ToList())
+            {
+                // The tab asked about is brought to the front so the user sees what the question
+                // is about.
+                Activate(doc);
+                if (!await ConfirmCloseAsync(doc))
+                {
+                    // Cancel stops the whole close; the documents already answered stay as they
+                    // are.
+                    return false;
+                }
+            }
+        }
+        // Before the tabs leave the list: what was saved a moment ago must be on disk.
+        await BackupAsync(final: true);
+        return true;
+    }
+
+    private void RestoreSession()
+    {
+        _session = NoteSession.Load(NoteModule.Folder);
+        // The loaded session is kept even when not restoring, with its tabs cleared, so the next
+        // backup starts from an empty list.
+        if (!NoteModule.Settings.RestoreSession)
+        {
+            _session.Tabs.Clear();
             return;
         }
-        NewDocument();
-        var doc = _active;
-        if (doc is not null)
+        // A copy of the tabs is iterated, so a tab that throws while restoring is skipped without
+        // stopping the others.
+        var restoring = _session.Tabs.ToList();
+        var activeId = _session.ActiveId;
+        foreach (var tab in restoring)
         {
-            // The shot itself is made in AfterSave on the first save, once the note has a file for
-            // it to point at.
-            doc.PendingNoteShot = true;
-            UpdateNoteShot(doc);
-            ShowMessage("New note shot: write it here — it appears in Ralrorex Shot and on your phone, and follows every edit.");
+            try
+            {
+                RestoreTab(tab);
+            }
+            catch (Exception e)
+            {
+                Log.Warn("Could not restore a tab", e);
+            }
+        }
+        // The active tab is looked up by id; if it was not restored, the last added tab stays
+        // active.
+        var active = _docs.FirstOrDefault(d => d.Id == activeId);
+        if (active is not null)
+        {
+            Activate(active);
+        }
+    }
+
+    private void RestoreTab(SessionTab tab)
+    {
+        // A backup is read only for tabs saved as dirty; a clean tab is reloaded from its file.
+        var backup = tab.Dirty ? NoteSession.ReadBackup(NoteModule.Folder, tab.BackupFile) : null;
+
+        if (tab.Path is null)
+        {
+            if (backup is null)
+            {
+                return;   // An empty untitled note came back from last time; nothing to show.
+            }
+            // The untitled note comes back dirty with an empty saved text, so the editor treats
+            // all its content as unsaved.
+            var untitled = new NoteDocument(tab.Id, null, tab.Title)
+            {
+                Language = Languages.FromId(tab.Language),
+                Dirty = true,
+                NameChosen = tab.NameChosen,
+                PendingNoteShot = tab.PendingNoteShot,
+                IsNoteShot = tab.PendingNoteShot
+            };
+            AddDocument(untitled, backup, savedText: string.Empty);
+            return;
+        }
+
+        if (!File.Exists(tab.Path))
+        {
+            if (backup is not null)
+            {
+                // The file is gone but the window was closed with unsaved changes: keep
+                // the work and remember where it belonged.
+                var gone = new NoteDocument(tab.Id, tab.Path, Path.GetFileName(tab.Path))
+                {
+                    Language = Languages.FromId(tab.Language),
+                    Dirty = true
+                };
+                AddDocument(gone, backup, string.Empty);
+            }
+            return;
+        }
+
+        var loaded = TextFile.Load(tab.Path);
+        var doc = new NoteDocument(tab.Id, tab.Path, Path.GetFileName(tab.Path))
+        {
+            Language = Languages.FromId(tab.Language),
+            Encoding = backup is null ? loaded.Encoding : TextEncoding.FromId(tab.Encoding),
+            LineEnding = backup is null ? loaded.LineEnding : tab.LineEnding,
+            Dirty = backup is not null
+        };
+        // The file's text is passed as the saved text so the editor can tell whether the backup
+        // still differs from disk.
+        AddDocument(doc, backup ?? loaded.Text, savedText: backup is null ? null : loaded.Text);
+    }
+
+    /// <summary>
+    /// Writes the session: each tab's path, format and, for unsaved tabs, a backup of the editor's
+    /// text. With final set, backup files no longer named by the session are cleaned as well.
+    /// </summary>
+    private async Task BackupAsync(bool final = false)
+    {
+        if (!_ready)
+        {
+            return;
+        }
+        var tabs = new List<SessionTab>();
+        foreach (var doc in _docs)
+        {
+            var tab = new SessionTab
+            {
+                Id = doc.Id,
+                Path = doc.Path,
+                Title = doc.UntitledName,
+                NameChosen = doc.NameChosen,
+                Language = doc.Language.Id,
+                Encoding = doc.Encoding.Id,
+                LineEnding = doc.LineEnding,
+                Dirty = doc.IsModified,
+                PendingNoteShot = doc.IsUntitled && doc.PendingNoteShot
+            };
+            if (doc.IsModified)
+            {
+                // What the editor holds may not have been synced yet; a missed tab must
+                // not abort the rest of the backup.
+                try
+                {
+                    var text = await _editor.GetTextAsync(doc.Id);
+                    if (text is not null)
+                    {
+                        tab.BackupFile = NoteSession.WriteBackup(NoteModule.Folder, doc.Id, text);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Log.Warn("Backup of an unsaved tab failed", e);
+                }
+            }
+            // An untitled tab with no backup is dropped, so an empty note never comes back next
+            // session.
+            if (doc.Path is not null || tab.BackupFile is not null)
+            {
+                tabs.Add(tab);
+            }
+        }
+        _session.Tabs = tabs;
+        _session.ActiveId = _active?.Id;
+        try
+        {
+            _session.Save(NoteModule.Folder);
+            if (final)
+            {
+                _session.CleanBackups(NoteModule.Folder);
+            }
+        }
+        catch (Exception e)
+        {
+            Log.Warn("Saving the Note session failed", e);
+        }
+    }
+
+    // Files asked for before the editor has loaded wait until it is ready.
+    internal void OpenFile(string path)
+    {
+        if (!_ready)
+        {
+            _pendingFiles.Add(path);
+            return;
+        }
+        // Full paths make the open-tab check below work for relative and absolute forms of the
+        // same file.
+        path = Path.GetFullPath(path);
+
+        var existing = _docs.FirstOrDefault(d => string.Equals(d.Path, path, StringComparison.OrdinalIgnoreCase));
+        if (existing is not null)
+        {
+            Activate(existing);
+            return;
+        }
+
+        LoadedText loaded;
+        try
+        {
+            loaded = TextFile.Load(path);
+        }
+        catch (Exception e)
+        {
+            RalrorexDialog.Show(this, "Cannot open " + Path.GetFileName(path) + ":\n" + e.Message,
+                "Ralrorex Note", icon: MessageBoxImage.Warning);
+            return;
+        }
+
+        // Replace a single empty untitled tab instead of leaving it behind.
+        if (_docs.Count == 1 && _docs[0] is { IsUntitled: true, IsModified: false } blank)
+        {
+            RemoveDocument(blank);
+        }
+
+        var doc = new NoteDocument(Guid.NewGuid().ToString("N"), path, Path.GetFileName(path))
+        {
+            Language = Languages.ForFile(path),
+            Encoding = loaded.Encoding,
+            LineEnding = loaded.LineEnding
+        };
+        AddDocument(doc, loaded.Text);
+        NoteModule.Settings.AddRecent(path);
+        ShowMessage($"Opened {Path.GetFileName(path)} · {loaded.Encoding.Name} · {TextFile.Label(loaded.LineEnding)}");
+    }
+
+    private void NewDocument()
+    {
+        // The number comes from the untitled names already open, so two new tabs never share a
+        // name.
+        var name = UntitledNames.Next(_docs.Where(d => d.IsUntitled).Select(d => d.UntitledName));
+        var doc = new NoteDocument(Guid.NewGuid().ToString("N"), null, $"Untitled {name}");
+        AddDocument(doc, string.Empty);
+    }
+
+    /// <summary>
+    /// A new note asked for from outside the window; a fresh untitled note already in
+    /// front is used instead of a second one.
+    /// </summary>
+    internal void NewNoteFromShortcut()
+    {
+        if (!_ready)
+        {
+            // The editor is still loading: the new note waits.
+            _newNoteWhenReady = true;
+            return;
+        }
+        // Already on a fresh note: a second one would only pile up next to it.
+        if (_active is not { IsUntitled: true, IsModified: false })
+        {
+            NewDocument();
         }
         _editor.FocusEditor();
     }
 
-    /// <summary>
-    /// A saved note is pushed to Ralrorex Shot if it is one. A note made from here gets its
-    /// Note shot on its first save, because until then it has no file for the shot to
-    /// point at.
-    /// </summary>
-    private void AfterSave(NoteDocument doc, string text)
+    private void AddDocument(NoteDocument doc, string text, string? savedText = null)
     {
-        if (doc.Path is null || !Shots.App.ShotsModule.IsRunning)
+        // The disk watcher fires on another thread; the handler is moved onto the UI thread.
+        doc.DiskChanged += d => Dispatcher.BeginInvoke(() => OnDiskChanged(d));
+        _docs.Add(doc);
+        // hasSaved tells the editor whether savedText is given: null means the text is itself the
+        // saved state, and the empty string means everything is unsaved.
+        _editor.Post(new
         {
-            return;
-        }
-        if (doc.PendingNoteShot)
-        {
-            doc.PendingNoteShot = false;
-            Shots.App.ShotsModule.MakeNoteShot(doc.Path, text);
-        }
-        else
-        {
-            Shots.App.ShotsModule.NoteSaved(doc.Path, text);
-        }
-        UpdateNoteShot(doc);
+            type = "open",
+            id = doc.Id,
+            text,
+            language = doc.Language.Id,
+            hasSaved = savedText is not null,
+            savedText
+        });
+        Activate(doc);
     }
 
-    private void UpdateNoteShot(NoteDocument? doc)
-    {
-        if (doc is null)
-        {
-            return;
-        }
-        // A pending shot counts as a shot already so the button shows it as on before the first
-        // save.
-        doc.IsNoteShot = doc.PendingNoteShot || Shots.App.ShotsModule.NoteShotFor(doc.Path) is not null;
-        // Only the active tab's state is shown in the button; other tabs just keep their flag.
-        if (doc != _active)
-        {
-            return;
-        }
-        NoteShotButton.Visibility = Shots.App.ShotsModule.IsRunning ? Visibility.Visible : Visibility.Collapsed;
-        NoteShotText.Text = UiText.T(doc.IsNoteShot ? "Note shot ✓" : "Note shot");
-        NoteShotButton.ToolTip = UiText.T(doc.IsNoteShot
-            ? "This note is a Note shot in Ralrorex Shot: every save updates it there and on your phone. Click to stop."
-            : "Make this note a Note shot: it appears in Ralrorex Shot and on your phone, is reviewed easy / medium / hard, and follows every edit.");
-        NoteShotButton.Tag = doc.IsNoteShot ? "on" : null;
-    }
-
-    private async void OnNoteShot(object sender, RoutedEventArgs e)
+    private void Activate(NoteDocument doc)
     {
         if (_active is not null)
         {
-            await ToggleNoteShotAsync(_active);
+            _active.IsActive = false;
         }
-    }
-
-    private async Task ToggleNoteShotAsync(NoteDocument? doc)
-    {
-        if (doc is null)
-        {
-            return;
-        }
-        if (!Shots.App.ShotsModule.IsRunning)
-        {
-            RalrorexDialog.Show(this, "Turn on Ralrorex Shot under Ralrorex → General to make Note shots.", "Ralrorex Note",
-                icon: MessageBoxImage.Information);
-            return;
-        }
-
-        if (doc.IsNoteShot)
-        {
-            // A pending shot exists only in this window, so stopping it needs no question and
-            // touches nothing in Ralrorex Shot.
-            if (doc.PendingNoteShot)
-            {
-                // Never saved: there is no Note shot to stop.
-                doc.PendingNoteShot = false;
-                UpdateNoteShot(doc);
-                return;
-            }
-            var remove = RalrorexDialog.Show(this,
-                "Stop making this note a Note shot?\n\nYes: also delete the Note shot from Ralrorex Shot and your phone.\nNo: keep the Note shot as it is now; this note no longer changes it.",
-                "Ralrorex Note", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
-            if (remove == MessageBoxResult.Cancel)
-            {
-                return;
-            }
-            Shots.App.ShotsModule.StopNoteShot(doc.Path!, remove == MessageBoxResult.Yes);
-            UpdateNoteShot(doc);
-            ShowMessage(remove == MessageBoxResult.Yes ? "The Note shot was deleted." : "This note is no longer a Note shot.");
-            return;
-        }
-
-        var text = await _editor.GetTextAsync(doc.Id) ?? string.Empty;
-        if (doc.Path is null)
-        {
-            // An untitled tab in the notes folder becomes a Note shot straight from its
-            // first words; the note appears where it is written, never with a dialog.
-            if (text.Trim().Length == 0 && KeptInFolder(doc))
-            {
-                doc.PendingNoteShot = true;
-                UpdateNoteShot(doc);
-                ShowMessage("This note becomes a Note shot as soon as you write.");
-                return;
-            }
-            doc.PendingNoteShot = true;
-            // Any other untitled note is saved first, which may ask for a place; if that save is
-            // cancelled or fails, the pending flag is dropped again.
-            if (!await SaveAsync(doc))
-            {
-                doc.PendingNoteShot = false;
-            }
-            UpdateNoteShot(doc);
-            return;
-        }
-        Shots.App.ShotsModule.MakeNoteShot(doc.Path, text);
+        _active = doc;
+        doc.IsActive = true;
+        _editor.Post(new { type = "switch", id = doc.Id });
+        UpdateChrome();
         UpdateNoteShot(doc);
-        ShowMessage("This note is now a Note shot in Ralrorex Shot: every save updates it there and on your phone.");
     }
 
-    /// <summary>True once the window is closing for real.</summary>
-    internal bool IsClosing => _closingForReal;
+    private void RemoveDocument(NoteDocument doc)
+    {
+        // The index is taken before removal so the tab that slides into its place becomes active.
+        var index = _docs.IndexOf(doc);
+        _editor.Post(new { type = "close", id = doc.Id });
+        _docs.Remove(doc);
+        doc.Dispose();
+        if (doc.Path is not null)
+        {
+            // Only tabs with a file can be reopened; untitled tabs are not pushed.
+            _closed.Push(doc.Path);
+        }
+
+        if (_active == doc)
+        {
+            _active = null;
+            if (_docs.Count > 0)
+            {
+                // Clamped so closing the last tab activates the one before it.
+                Activate(_docs[Math.Clamp(index, 0, _docs.Count - 1)]);
+            }
+        }
+    }
+
+    private async Task CloseDocumentAsync(NoteDocument doc)
+    {
+        // A note Ralrorex itself is keeping is never asked about: it is already saved.
+        var saved = doc.Dirty && KeptInFolder(doc) && await SaveIntoFolderAsync(doc);
+        if (!saved && doc.IsModified)
+        {
+            Activate(doc);
+            // Cancel keeps the tab; callers check whether the tab is still there to know that.
+            if (!await ConfirmCloseAsync(doc))
+            {
+                return;
+            }
+        }
+
+        RemoveDocument(doc);
+        if (_docs.Count == 0)
+        {
+            if (NoteModule.Settings.CloseWithLastTab)
+            {
+                Close();
+            }
+            else
+            {
+                NewDocument();
+            }
+        }
+    }
+
+    private async Task<bool> ConfirmCloseAsync(NoteDocument doc)
+    {
+        var answer = RalrorexDialog.Show(this, "Save the changes to " + doc.Title + "?", "Ralrorex Note",
+            MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+        return answer switch
+        {
+            MessageBoxResult.Yes => await SaveAsync(doc),
+            MessageBoxResult.No => true,
+            _ => false
+        };
+    }
+
+    private async Task<bool> SaveAsync(NoteDocument doc, bool saveAs = false)
+    {
+        // A note that lives in the notes folder saves itself under its own name. Save As
+        // is the exception: it asks where this one goes.
+        if (!saveAs && KeptInFolder(doc))
+        {
+            var kept = await SaveIntoFolderAsync(doc, userAsked: true);
+            if (kept && doc.Path is not null)
+            {
+                ShowMessage("Saved in the notes folder: " + Path.GetFileName(doc.Path));
+            }
+            return kept;
+        }
+
+        var path = doc.Path;
+        // An untitled note outside the folder has no path, so it always gets the dialog.
+        if (saveAs || path is null)
+        {
+            var dialog = new SaveFileDialog
+            {
+                Title = UiText.T("Save as"),
+                FileName = doc.IsUntitled ? doc.UntitledName + ".txt" : doc.Title,
+                InitialDirectory = path is null
+                    ? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
+                    : Path.GetDirectoryName(path),
+                Filter = "All files (*.*)|*.*|Text (*.txt)|*.txt|Markdown (*.md)|*.md"
+            };
+            if (dialog.ShowDialog(this) != true)
+            {
+                return false;
+            }
+            path = dialog.FileName;
+        }
+
+        var text = await _editor.GetTextAsync(doc.Id);
+        if (text is null)
+        {
+            return false;
+        }
+
+        if (!TextFile.CanEncode(text, doc.Encoding))
+        {
+            // The user must agree to UTF-8; refusing aborts the save instead of writing characters
+            // that would be lost.
+            var offer = RalrorexDialog.Show(this, "Some characters (for example Arabic) cannot be stored in " + doc.Encoding.Name
+                + ".\n\nSave as UTF-8 instead? (Recommended.)",
+                "Ralrorex Note", MessageBoxButton.YesNo, MessageBoxImage.Warning);
+            if (offer != MessageBoxResult.Yes)
+            {
+                return false;
+            }
+            doc.Encoding = TextEncoding.Utf8;
+        }
+
+        try
+        {
+            // See SaveIntoFolderAsync: the watcher may report this write late.
+            doc.LastSavedUtc = DateTime.UtcNow;
+            TextFile.Save(path, text, doc.Encoding, doc.LineEnding);
+            doc.LastSavedUtc = DateTime.UtcNow;
+        }
+        catch (Exception e)
+        {
+            RalrorexDialog.Show(this, "Could not save " + Path.GetFileName(path) + ":\n" + e.Message,
+                "Ralrorex Note", icon: MessageBoxImage.Warning);
+            return false;
+        }
+
+        // Compared case-insensitively: a path differing only in case is the same file, not a move.
+        var renamed = !string.Equals(doc.Path, path, StringComparison.OrdinalIgnoreCase);
+        if (renamed && doc.Path is not null)
+        {
+            // A moved note's shot follows it; a first save of an untitled note has no old path to
+            // move from.
+            Shots.App.ShotsModule.NoteMoved(doc.Path, path);
+        }
+        doc.Path = path;
+        doc.StampDisk();
+        doc.FormatChanged = false;
+        doc.ChangedOnDisk = false;
+        _editor.Post(new { type = "markSaved", id = doc.Id });
+        AfterSave(doc, text);
+
+        // Saving an untitled note under a recognised extension turns the language on.
+        if (renamed && doc.Language == Languages.Plain && Languages.ForFile(path) != Languages.Plain)
+        {
+            SetLanguage(doc, Languages.ForFile(path));
+        }
+        NoteModule.Settings.AddRecent(path);
+        ShowMessage($"Saved {Path.GetFileName(path)} · {doc.Encoding.Name} · {TextFile.Label(doc.LineEnding)}");
+        UpdateChrome();
+        return true;
+    }
+
+    private async Task ReloadAsync(NoteDocument doc)
+    {
+        if (doc.Path is null || !File.Exists(doc.Path))
+        {
+            return;
+        }
+        // Only unsaved edits are asked about; a clean tab reloads without a question.
+        if (doc.Dirty && RalrorexDialog.Show(this, "Discard your changes to " + doc.Title + " and reload it from disk?",
+            "Ralrorex Note", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+        {
+            return;
+        }
+
+        try
+        {
+            var loaded = TextFile.Load(doc.Path);
+            doc.Encoding = loaded.Encoding;
+            doc.LineEnding = loaded.LineEnding;
+            doc.FormatChanged = false;
+            doc.StampDisk();
+            doc.ChangedOnDisk = false;
+            // setText replaces the editor content and marks it saved.
+            _editor.Post(new { type = "setText", id = doc.Id, text = loaded.Text });
+            ShowMessage("Reloaded " + doc.Title);
+        }
+        catch (Exception e)
+        {
+            RalrorexDialog.Show(this, e.Message, "Ralrorex Note");
+        }
+        UpdateChrome();
+        await Task.CompletedTask;
+    }
+
+    private void OnDiskChanged(NoteDocument doc)
+    {
+        if (!_docs.Contains(doc) || doc.Path is null)
+        {
+            return;
+        }
+        // A clean tab follows the disk on its own; an edited one or a deleted file only raises the
+        // banner.
+        if (!doc.Dirty && File.Exists(doc.Path))
+        {
+            _ = ReloadAsync(doc);   // Reloads itself and says so.
+            return;
+        }
+        doc.ChangedOnDisk = true;
+        UpdateChrome();
+    }
+
+    private void SetLanguage(NoteDocument doc, NoteLanguage language)
+    {
+        doc.Language = language;
+        _editor.Post(new { type = "lang", id = doc.Id, language = language.Id });
+        UpdateChrome();
+    }
+
+    private void OnEditorMessage(JsonObject message)
+    {
+        switch (message["type"]?.GetValue<string>())
+        {
+            case "dirty":
+                var doc = _docs.FirstOrDefault(d => d.Id == message["id"]?.GetValue<string>());
+                if (doc is not null)
+                {
+                    // A missing or false dirty value both mean clean.
+                    doc.Dirty = message["dirty"]?.GetValue<bool>() == true;
+                    UpdateTitle();
+                }
+                break;
+
+            case "status":
+                var selected = message["selected"]?.GetValue<int>() ?? 0;
+                // The editor counts the main cursor as one, so extra cursors show only from two.
+                var extra = message["cursors"]?.GetValue<int>() ?? 1;
+                PositionText.Text = $"Ln {message["line"]}, Col {message["col"]}"
+                    + (selected > 0 ? $" · {selected} selected" : string.Empty)
+                    + (extra > 1 ? $" · {extra} cursors" : string.Empty)
+                    + $" · {message["lines"]} lines";
+                DirectionText.Text = message["rtl"]?.GetValue<bool>() == true ? "RTL" : "LTR";
+                break;
+
+            case "fontSize":
+                NoteModule.Settings.FontSize = message["size"]?.GetValue<int>() ?? NoteModule.Settings.FontSize;
+                break;
+
+            case "key":
+                OnEditorKey(message["name"]?.GetValue<string>());
+                break;
+
+            // Spelling messages carry their own type further so one handler covers all four.
+            case "spell" or "spellAdd" or "suggest" or "spellIgnore":
+                OnSpellingMessage(message["type"]!.GetValue<string>(), message);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// async void so it can be called from the message handler; exceptions from saves are not
+    /// caught here.
+    /// </summary>
+    private async void OnEditorKey(string? name)
+    {
+        switch (name)
+        {
+            case "save" when _active is not null: await SaveAsync(_active); break;
+            case "saveAs" when _active is not null: await SaveAsync(_active, saveAs: true); break;
+            case "saveAll": await SaveAllAsync(); break;
+            case "open": ShowOpenDialog(); break;
+            case "new": NewDocument(); break;
+            case "close" when _active is not null: await CloseDocumentAsync(_active); break;
+            case "reopen": Reopen(); break;
+            case "nextTab": Cycle(1); break;
+            case "prevTab": Cycle(-1); break;
+            case "rename": Rename(_active); break;
+        }
+    }
+
+    /// <summary>
+    /// Sends every editor option at once; also refreshes the View menu checks, so settings changed
+    /// elsewhere show in the menu.
+    /// </summary>
+    private void SendOptions()
+    {
+        if (!_ready)
+        {
+            return;
+        }
+        var s = NoteModule.Settings;
+        _editor.Post(new
+        {
+            type = "options",
+            options = new
+            {
+                wrap = s.WordWrap,
+                whitespace = s.ShowWhitespace,
+                numbers = s.LineNumbers,
+                tab = s.TabSize,
+                size = s.FontSize,
+                font = s.FontFamily,
+                dark = ThemeManager.IsDark,
+                words = s.WordSuggestions,
+                spell = SpellingOn
+            }
+        });
+        WrapItem.IsChecked = s.WordWrap;
+        WhitespaceItem.IsChecked = s.ShowWhitespace;
+        NumbersItem.IsChecked = s.LineNumbers;
+    }
+
+    private void UpdateChrome()
+    {
+        UpdateTitle();
+        if (_active is null)
+        {
+            return;
+        }
+        LanguageButton.Content = _active.Language.Name;
+        EncodingButton.Content = _active.Encoding.Name;
+        EolButton.Content = _active.LineEnding switch
+        {
+            LineEnding.CrLf => "CRLF",
+            LineEnding.Lf => "LF",
+            _ => "CR"
+        };
+        // The banner follows the active tab only; switching tabs shows or hides it for that tab.
+        DiskBanner.Visibility = _active.ChangedOnDisk ? Visibility.Visible : Visibility.Collapsed;
+        // The text depends on whether the file still exists, so a deleted file asks for a save
+        // instead of a reload.
+        DiskBannerText.Text = _active.Path is not null && File.Exists(_active.Path)
+            ? _active.Title + " was changed by another program."
+            : _active.Title + " was moved or deleted on disk. Save it to keep it.";
+    }
+
+    private void UpdateTitle()
+        => Title = _active is null ? "Ralrorex Note" : (_active.IsModified ? "● " : string.Empty) + _active.Title + " — Ralrorex Note";
+
+    private void ShowMessage(string text) => MessageText.Text = text;
 }
