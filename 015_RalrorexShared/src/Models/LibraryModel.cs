@@ -57,8 +57,8 @@ public sealed record GgufInfo(string? Architecture, string? Name,
                 break; // general.* all sit before the vocabulary
             // Every value must be read in full, even for unwanted keys. The next key starts only
             // after it, and its size depends on its type.
-            var type2 = reader.ReadUInt32();
-            var value = ReadValue(reader, type2);
+            var valueType = reader.ReadUInt32();
+            var value = ReadValue(reader, valueType);
             switch (key)
             {
                 case "general.architecture": architecture = value as string; break;

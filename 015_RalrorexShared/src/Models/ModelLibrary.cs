@@ -123,7 +123,7 @@ public sealed class ModelLibrary
 			p.StartsWith("speech-engine", StringComparison.OrdinalIgnoreCase)))
 			return true;
 
-		var stem = global::System.IO.Path.GetFileNameWithoutExtension(path);
+		var stem = Path.GetFileNameWithoutExtension(path);
 		if (HasSpeechKeyword(stem))
 			return true;
 
@@ -199,7 +199,7 @@ public sealed class ModelLibrary
 
 	static HashSet<string> Words(string path)
 	{
-		var name = global::System.IO.Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
+		var name = Path.GetFileNameWithoutExtension(path).ToLowerInvariant();
 		return name.Split(['-', '_', '.', ' '])
 			.Where(w => w.Length > 1 && !CommonWords.Contains(w) &&
 				!w.All(char.IsDigit) && !IsSize(w))

@@ -77,10 +77,10 @@ public static class PackStore
 			var target = PathOf(root, pack, file);
 			if (!File.Exists(target))
 			{
-				long base_ = done;
+				long doneBefore = done;
 				var syncProgress = progress is null ? null : new SyncProgress(p =>
 				{
-					progress.Report((base_ + p.Done, Math.Max(total, base_ + p.Total)));
+					progress.Report((doneBefore + p.Done, Math.Max(total, doneBefore + p.Total)));
 				});
 
 				var downloaded = await ModelDownload.DownloadAsync(
