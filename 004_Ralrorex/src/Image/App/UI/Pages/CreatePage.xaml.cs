@@ -59,9 +59,9 @@ public partial class CreatePage : UserControl, IRefreshable
 
     private void ShowPromptModel()
     {
-        var (_, name, online) = ImageStudio.TextModel();
-        PromptModelText.Text = online is null ? "Prompts are written by: " + name
-            : "Prompts: " + online;
+        var (_, name, problem) = ImageStudio.TextModel();
+        PromptModelText.Text = problem is null ? "Prompts are written by: " + name
+            : "Prompts: " + problem;
     }
 
     private void ShowGallery(CreatedPicture? select = null)

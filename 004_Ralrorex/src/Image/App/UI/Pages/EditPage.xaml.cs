@@ -217,7 +217,7 @@ public partial class EditPage : UserControl, IRefreshable
         try
         {
             StatusText.Text = "Erasing…";
-            var (picture2, device) = await Task.Run(() =>
+            var (erased, device) = await Task.Run(() =>
             {
                 // The module stays marked busy for exactly as long as the model runs, including
                 // when it throws.
@@ -226,7 +226,7 @@ public partial class EditPage : UserControl, IRefreshable
                 return (Eraser.Erase(picture, mask, model), model.Device);
             });
 
-            SetPicture(picture2, keepUndo: true);
+            SetPicture(erased, keepUndo: true);
             StatusText.Text = $"Erased in {sw.Elapsed.TotalSeconds:0.0} s on the {device}. " +
                               "Paint again to remove more, or Undo.";
         }
