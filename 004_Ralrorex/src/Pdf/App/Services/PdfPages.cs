@@ -54,10 +54,10 @@ internal static class PdfPages
 
         // The bitmap is decoded again because the renderer may round the height; the returned
         // pixel size is read from the actual PNG, not computed.
-        var size = System.Windows.Media.Imaging.BitmapDecoder.Create(
+        var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(
             new MemoryStream(png), System.Windows.Media.Imaging.BitmapCreateOptions.None,
             System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[0];
-        return (png, size.PixelWidth, size.PixelHeight, widthPt, heightPt);
+        return (png, frame.PixelWidth, frame.PixelHeight, widthPt, heightPt);
     }
 
     /// <summary>

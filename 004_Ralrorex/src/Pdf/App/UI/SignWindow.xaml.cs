@@ -203,9 +203,9 @@ public partial class SignWindow : Window
             // click at y=200 with a 100-unit-high signature: 150 × 0.75 = 112.5pt from the top, so
             // the rectangle runs from 604.5 to 679.5.
             double left = (_position.Value.X - width / 2) * pdfScale;
-            double bottom = (_position.Value.Y - height / 2) * pdfScale;
-            var area = new PdfRectangle(left, _placedHeightPt - bottom - height * pdfScale,
-                left + width * pdfScale, _placedHeightPt - bottom);
+            double top = (_position.Value.Y - height / 2) * pdfScale;
+            var area = new PdfRectangle(left, _placedHeightPt - top - height * pdfScale,
+                left + width * pdfScale, _placedHeightPt - top);
 
             byte[] bytes = await File.ReadAllBytesAsync(_source);
             var stamped = await Task.Run(()

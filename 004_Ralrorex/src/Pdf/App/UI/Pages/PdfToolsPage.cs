@@ -203,9 +203,9 @@ public partial class PdfToolsPage : UserControl, IRefreshable
             // When every dropped file is a picture and the tool cannot take pictures, switching to
             // Pictures → PDF first makes the pictures accepted. Checking the button also runs
             // UpdateTool, which clears the files that tool refuses.
-            var pictures = files.All(f => ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()));
+            var allPictures = files.All(f => ImageExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()));
 
-            if (pictures && !AcceptsImages)
+            if (allPictures && !AcceptsImages)
             {
                 ImagesTool.IsChecked = true;
             }
