@@ -129,16 +129,16 @@ internal static class CallSources
                 for (var i = 0; i < sessions.Count; i++)
                 {
                     var session = sessions[i];
-                    var process = (int)session.GetProcessID;
+                    var processId = (int)session.GetProcessID;
                     // Sessions with process 0, this app's own sessions and the system sounds
                     // session are not applications to choose.
-                    if (process == 0 || process == self || session.IsSystemSoundsSession)
+                    if (processId == 0 || processId == self || session.IsSystemSoundsSession)
                     {
                         continue;
                     }
                     try
                     {
-                        names.Add(Process.GetProcessById(process).ProcessName);
+                        names.Add(Process.GetProcessById(processId).ProcessName);
                     }
                     catch
                     {

@@ -70,7 +70,7 @@ public partial class CallsPage : UserControl, IRefreshable
         // while _loading is already true. Setting ItemsSource and SelectedValue fires
         // SelectionChanged, and the flag keeps those events from writing settings back or
         // restarting the test.
-        var was = _loading;
+        var wasLoading = _loading;
         _loading = true;
         var s = CallsModule.Settings;
         ThemBox.ItemsSource = WithSaved(CallSources.ForThem(), s.TheirSource);
@@ -79,7 +79,7 @@ public partial class CallsPage : UserControl, IRefreshable
         MicBox.ItemsSource = WithSaved(CallSources.Microphones(), s.MicrophoneSource);
         MicBox.SelectedValuePath = nameof(SoundSource.Key);
         MicBox.SelectedValue = s.MicrophoneSource;
-        _loading = was;
+        _loading = wasLoading;
     }
 
     /// <summary>A saved device that isn't in today's list (unplugged) stays
