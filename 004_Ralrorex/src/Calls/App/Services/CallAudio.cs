@@ -23,6 +23,7 @@
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Ralrorex.Calls.Core;
+using Ralrorex.Flow.Core.Speech;
 using Ralrorex.Shared;
 using Timer = System.Threading.Timer;
 
@@ -122,7 +123,7 @@ sealed class CallAudio : IDisposable
             throw new InvalidOperationException( $"{name} is not running. Start the call in {name} first, or choose another sound source under Calls." );
 
          var app = new ProcessLoopbackCapture( pid );
-         _themResampler = new Resampler( app.WaveFormat.SampleRate, app.WaveFormat.Channels, 16000 );
+         _themResampler = new Resampler( app.WaveFormat.SampleRate, app.WaveFormat.Channels, AudioAnalysis.SampleRate );
 
          app.DataAvailable += ( _, e ) => OnThem( app.WaveFormat, e );
          app.RecordingStopped += ( _, e ) => Stopped( "app's sound", e.Exception );
@@ -156,7 +157,7 @@ sealed class CallAudio : IDisposable
       }
 
       var format = capture.WaveFormat;
-      _themResampler = new Resampler( format.SampleRate, format.Channels, 16000 );
+      _themResampler = new Resampler( format.SampleRate, format.Channels, AudioAnalysis.SampleRate );
 
       capture.DataAvailable += ( _, e ) => OnThem( format, e );
       capture.RecordingStopped += ( _, e ) => Stopped( "call sound", e.Exception );
@@ -178,7 +179,7 @@ sealed class CallAudio : IDisposable
 
       var capture = new WasapiCapture( device );
       var format = capture.WaveFormat;
-      _meResampler = new Resampler( format.SampleRate, format.Channels, 16000 );
+      _meResampler = new Resampler( format.SampleRate, format.Channels, AudioAnalysis.SampleRate );
 
       capture.DataAvailable += ( _, e ) => OnMe( format, e );
       capture.RecordingStopped += ( _, e ) => Stopped( "microphone", e.Exception );
