@@ -30,8 +30,8 @@ public sealed class FrameAccumulator
         {
             // First frame for a PID allocates both slots, so a PID seen on one source still has a
             // zero in the other.
-            if (!_counts.TryGetValue(pid, out var rank)) _counts[pid] = rank = new long[2];
-            rank[(int)source]++;
+            if (!_counts.TryGetValue(pid, out var bySource)) _counts[pid] = bySource = new long[2];
+            bySource[(int)source]++;
         }
     }
 
@@ -49,7 +49,7 @@ public sealed class FrameAccumulator
         {
             var snap = new Dictionary<int, long>(_counts.Count);
             // A PID whose Api count is 0 falls back to its Kernel count, even when that is also 0.
-            foreach (var (pid, rank) in _counts) snap[pid] = rank[0] > 0 ? rank[0] : rank[1];
+            foreach (var (pid, bySource) in _counts) snap[pid] = bySource[0] > 0 ? bySource[0] : bySource[1];
             return snap;
         }
     }
