@@ -434,11 +434,11 @@ public sealed class MonitorEngine : IDisposable
         // stale baseline.
         _netRates.Sweep();
 
-        var testSeconds = elapsed.TotalSeconds;
+        var seconds = elapsed.TotalSeconds;
 
         // Byte deltas are divided by the real elapsed time, not the configured interval; 3,000,000
         // bytes over 1.5 s reports 2,000,000 B/s.
-        return testSeconds > 0 ? (down / testSeconds, up / testSeconds, loopback / testSeconds) : (0, 0, 0);
+        return seconds > 0 ? (down / seconds, up / seconds, loopback / seconds) : (0, 0, 0);
     }
 
     private SelfUsage SampleSelf(List<ProcessEntry> table)
