@@ -606,8 +606,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // Early in a session the history is shorter than the window, so the series holds only the
         // samples that exist.
-        var count2 = Math.Min(count, _history.Count);
-        var result = new double[count2];
+        var length = Math.Min(count, _history.Count);
+        var result = new double[length];
         _history.CopyTo(result, selector);
         return result;
     }
