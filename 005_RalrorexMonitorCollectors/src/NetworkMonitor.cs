@@ -94,7 +94,7 @@ public sealed class NetworkMonitor : IDisposable
                     WindowStyle = ProcessWindowStyle.Hidden,
                 });
             }
-            catch (Win32Exception ex) when (ex.NativeErrorCode == 1223)
+            catch (Win32Exception ex) when (ex.NativeErrorCode == PipeNative.ERROR_CANCELLED)
             {
                 SetState(NetworkState.Denied);
                 return;
@@ -110,7 +110,7 @@ public sealed class NetworkMonitor : IDisposable
                 // The connected client must be the process we launched; any other pid ends the run
                 // as Failed.
                 if (!PipeNative.GetNamedPipeClientProcessId(server.SafePipeHandle, out var clientPid)
-                    || (ulong)clientPid != (ulong)helper!.Id)
+                    || clientPid != (ulong)helper!.Id)
                 {
                     SetState(NetworkState.Failed);
                     return;
