@@ -46,7 +46,7 @@ public static class TextFile
     /// <summary>Refuse files above this size rather than read them into memory wholesale.</summary>
     public const long MaxBytes = 64L * 1024 * 1024;
 
-    private static bool _codePages;
+    private static bool _codePagesRegistered;
 
     /// <summary>
     /// Windows-1252 and Windows-1256 are available through Encoding.GetEncoding only after the
@@ -54,9 +54,9 @@ public static class TextFile
     /// </summary>
     internal static void EnsureCodePages()
     {
-        if (_codePages) return;
+        if (_codePagesRegistered) return;
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        _codePages = true;
+        _codePagesRegistered = true;
     }
 
     public static LoadedText Load(string path)
@@ -73,10 +73,10 @@ public static class TextFile
     /// <summary>Decode raw bytes: detect encoding and line ending, normalize to LF.</summary>
     public static LoadedText Decode(byte[] bytes)
     {
-        var encoding = DetectEncoding(bytes, out var bom);
+        var encoding = DetectEncoding(bytes, out var bomLength);
         // Skipping bomLength bytes keeps the BOM out of the text instead of leaving a U+FEFF at
         // the start.
-        var content = encoding.Create().GetString(bytes, bom, bytes.Length - bom);
+        var content = encoding.Create().GetString(bytes, bomLength, bytes.Length - bomLength);
         if (LooksBinary(content))
             throw new InvalidDataException("This looks like a binary file (not text).");
         var ending = DetectLineEnding(content);
