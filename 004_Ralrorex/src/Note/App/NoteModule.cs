@@ -148,23 +148,23 @@ internal static class NoteModule
         var mods = hotkey.Modifiers;
         // Maps each flag by name rather than casting, so the two enums need not share bit values;
         // unknown flags are dropped.
-        var snap =
+        var modifiers =
             (mods.HasFlag(KeyModifiers.Control) ? HotkeyModifiers.Control : 0) |
             (mods.HasFlag(KeyModifiers.Shift) ? HotkeyModifiers.Shift : 0) |
             (mods.HasFlag(KeyModifiers.Alt) ? HotkeyModifiers.Alt : 0) |
             (mods.HasFlag(KeyModifiers.Win) ? HotkeyModifiers.Win : 0);
-        return new HotkeyBinding(hotkey.Key, snap);
+        return new HotkeyBinding(hotkey.Key, modifiers);
     }
 
     public static GlobalHotkey FromSnap(HotkeyBinding binding)
     {
         var mods = binding.Modifiers;
-        var note =
+        var modifiers =
             (mods.HasFlag(HotkeyModifiers.Control) ? KeyModifiers.Control : 0) |
             (mods.HasFlag(HotkeyModifiers.Shift) ? KeyModifiers.Shift : 0) |
             (mods.HasFlag(HotkeyModifiers.Alt) ? KeyModifiers.Alt : 0) |
             (mods.HasFlag(HotkeyModifiers.Win) ? KeyModifiers.Win : 0);
-        return new GlobalHotkey(binding.Key, note);
+        return new GlobalHotkey(binding.Key, modifiers);
     }
 
     private static string? RegisterHotkey(GlobalHotkey hotkey)

@@ -39,8 +39,8 @@ internal sealed class WindowsSpelling
                 available.Add(next[0]);
             }
 
-            var checker = new WindowsSpelling();
-            var languageNames = new Dictionary<string, string>();
+            var spelling = new WindowsSpelling();
+            var languageTags = new Dictionary<string, string>();
             foreach (var wanted in Wanted)
             {
                 // A language the machine has, under any of its own tags: "en" covers
@@ -55,15 +55,15 @@ internal sealed class WindowsSpelling
                 // Checkers are keyed by the short code, so CheckersFor can single out "ar"
                 // whatever variant was installed.
                 factory.CreateSpellChecker(tag, out var spellChecker);
-                checker._checkers[wanted] = spellChecker;
-                languageNames[wanted] = tag;
+                spelling._checkers[wanted] = spellChecker;
+                languageTags[wanted] = tag;
             }
 
-            checker.Languages = languageNames;
-            Log.Info("Note spelling: " + (languageNames.Count == 0
+            spelling.Languages = languageTags;
+            Log.Info("Note spelling: " + (languageTags.Count == 0
                 ? "no Arabic, German or English checker in Windows"
-                : string.Join(", ", languageNames.Values)));
-            return checker;
+                : string.Join(", ", languageTags.Values)));
+            return spelling;
         }
         catch (Exception ex) when (ex is COMException or InvalidCastException or NotSupportedException or TypeLoadException)
         {

@@ -491,8 +491,8 @@ public partial class NoteWindow
     {
         // The number comes from the untitled names already open, so two new tabs never share a
         // name.
-        var name = UntitledNames.Next(_docs.Where(d => d.IsUntitled).Select(d => d.UntitledName));
-        var doc = new NoteDocument(Guid.NewGuid().ToString("N"), null, $"Untitled {name}");
+        var number = UntitledNames.Next(_docs.Where(d => d.IsUntitled).Select(d => d.UntitledName));
+        var doc = new NoteDocument(Guid.NewGuid().ToString("N"), null, $"Untitled {number}");
         AddDocument(doc, string.Empty);
     }
 
@@ -780,10 +780,10 @@ public partial class NoteWindow
             case "status":
                 var selected = message["selected"]?.GetValue<int>() ?? 0;
                 // The editor counts the main cursor as one, so extra cursors show only from two.
-                var extra = message["cursors"]?.GetValue<int>() ?? 1;
+                var cursors = message["cursors"]?.GetValue<int>() ?? 1;
                 PositionText.Text = $"Ln {message["line"]}, Col {message["col"]}"
                     + (selected > 0 ? $" · {selected} selected" : string.Empty)
-                    + (extra > 1 ? $" · {extra} cursors" : string.Empty)
+                    + (cursors > 1 ? $" · {cursors} cursors" : string.Empty)
                     + $" · {message["lines"]} lines";
                 DirectionText.Text = message["rtl"]?.GetValue<bool>() == true ? "RTL" : "LTR";
                 break;
