@@ -457,9 +457,9 @@ public partial class NoteWindow
         }
         // The message only warns; the action is still run, and a rewrite of longer text goes to a
         // new tab instead of replacing it.
-        if (text.Length > 6000)
+        if (text.Length > WritePrompts.MaxChars)
         {
-            ShowMessage($"Only the first {6000} characters are used. Select a part to work on all of it.");
+            ShowMessage($"Only the first {WritePrompts.MaxChars} characters are used. Select a part to work on all of it.");
         }
 
         ShowMessage(action.Name + ": writing…");
@@ -482,7 +482,7 @@ public partial class NoteWindow
         }
         // Only a rewrite of text up to 6000 characters replaces the source; the editor undo takes
         // it back.
-        if (action.Kind == WriteKind.Rewrite && text.Length <= 6000)
+        if (action.Kind == WriteKind.Rewrite && text.Length <= WritePrompts.MaxChars)
         {
             if (whole)
             {
