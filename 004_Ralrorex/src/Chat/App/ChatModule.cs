@@ -36,8 +36,8 @@ internal static class ChatModule
 
     /// <summary>Chat's own engines, and the Write engine it keeps while Write isn't running.</summary>
     private static WriteEngine? _writeEngine;
-    private static LlamaTextProcessor? _own;
-    private static string? _ownKey;
+    private static LlamaTextProcessor? _ownText;
+    private static string? _ownTextKey;
     private static VisionEngine? _ownVision;
     private static string? _ownVisionKey;
 
@@ -107,8 +107,8 @@ internal static class ChatModule
         // A change still waiting on the timer is written before Settings is cleared; after that
         // SaveNow would skip it.
         SaveNow();
-        _own?.Dispose();
-        _own = null;
+        _ownText?.Dispose();
+        _ownText = null;
         _ownVision?.Dispose();
         _ownVision = null;
         _writeEngine?.Dispose();
@@ -125,7 +125,7 @@ internal static class ChatModule
         // The same limit covers the text and vision models; zero or less turns unloading off.
         var idle = TimeSpan.FromMinutes(Settings!.UnloadAfterMinutes);
 
-        if (Settings!.UnloadAfterMinutes > 0 && _own is { IsLoaded: true } own
+        if (Settings!.UnloadAfterMinutes > 0 && _ownText is { IsLoaded: true } own
             && DateTime.UtcNow - own.LastUsedUtc > idle)
             own.Unload();
 
@@ -139,7 +139,7 @@ internal static class ChatModule
 
     public static void Unload()
     {
-        _own?.Unload();
+        _ownText?.Unload();
         _ownVision?.Unload();
         _writeEngine?.Unload();
     }
@@ -168,13 +168,13 @@ internal static class ChatModule
             // Any change to path, GPU choice, layer count or context size makes a new key, so the
             // old engine is disposed and reloaded with the new options.
             var key = $"{Settings.ModelPath}|{useGpu}|{layers}|{Settings.ContextSize}";
-            if (_own is null || _ownKey != key)
+            if (_ownText is null || _ownTextKey != key)
             {
-                _own?.Dispose();
-                _own = new LlamaTextProcessor(Settings.ModelPath, useGpu, layers, Settings.ContextSize, owner: "Chat");
-                _ownKey = key;
+                _ownText?.Dispose();
+                _ownText = new LlamaTextProcessor(Settings.ModelPath, useGpu, layers, Settings.ContextSize, owner: "Chat");
+                _ownTextKey = key;
             }
-            return (_own, Path.GetFileNameWithoutExtension(Settings.ModelPath), null);
+            return (_ownText, Path.GetFileNameWithoutExtension(Settings.ModelPath), null);
         }
 
         // A running Write lends its engine; a Write that isn't running

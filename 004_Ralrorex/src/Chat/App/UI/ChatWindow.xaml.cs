@@ -297,15 +297,15 @@ public partial class ChatWindow : Window
                 var prompt = ChatPrompts.Build(_conversation, DateOnly.FromDateTime(DateTime.Today),
                     budgetChars: 200_000, maxTokens: 4000);
 
-                var asked = await Task.Run(() => online.CompleteAsync(
+                var reply = await Task.Run(() => online.CompleteAsync(
                     prompt, images.Count > 0 ? images : null, Buffer, ct), ct);
-                answer.Text = LlmOutputSanitizer.Sanitize(asked).Trim();
+                answer.Text = LlmOutputSanitizer.Sanitize(reply).Trim();
             }
             else if (images.Count > 0)
             {
-                var (vision, visionName, error2) = ChatModule.VisionModel();
+                var (vision, visionName, visionProblem) = ChatModule.VisionModel();
                 if (vision == null)
-                    throw new InvalidOperationException(error2!);
+                    throw new InvalidOperationException(visionProblem!);
 
                 answer.Model = visionName;
                 Post(new { type = "start", model = visionName });
@@ -331,10 +331,10 @@ public partial class ChatWindow : Window
                 var prompt = ChatPrompts.Build(_conversation, DateOnly.FromDateTime(DateTime.Today),
                     ChatModule.Settings.ContextSize * 2, maxTokens: 1500);
 
-                var asked = processor is Ralrorex.Flow.Core.Ai.IStreamingTextProcessor streaming
+                var reply = processor is Ralrorex.Flow.Core.Ai.IStreamingTextProcessor streaming
                     ? await Task.Run(() => streaming.CompleteAsync(prompt, Buffer, ct), ct)
                     : await Task.Run(() => processor.CompleteAsync(prompt, ct), ct);
-                answer.Text = LlmOutputSanitizer.Sanitize(asked).Trim();
+                answer.Text = LlmOutputSanitizer.Sanitize(reply).Trim();
             }
         }
         catch (OperationCanceledException)
