@@ -311,9 +311,9 @@ internal static class MediaModule
         // the result into the bubble and the status line.
         var caption = surface && Settings!.SubtitleRecordings && (Settings!.RecordSystemSound || Settings!.RecordMicrophone)
                       && Problem() is null;
-        var length1 = (reported ?? elapsed).ToString("mm\\:ss");
+        var lengthText = (reported ?? elapsed).ToString("mm\\:ss");
         Notice?.Invoke("Recording saved",
-            Path.GetFileName(recorder.Path) + " (" + length1 + ")"
+            Path.GetFileName(recorder.Path) + " (" + lengthText + ")"
             + (recorder.Problem is { } _ ? " — " + recorder.Problem : string.Empty)
             + (caption ? " — subtitles are being made" : string.Empty),
             recorder.Path);

@@ -169,9 +169,9 @@ internal static class ClipMaker
             string titled = Safe(clip.Title.Length > 0 ? clip.Title : "Clip");
             // The two-digit number keeps clips in order when sorted by name, e.g. "03 Title.mp4".
             string output = Path.Combine(folder, $"{number:00} {titled}.mp4");
-            var command = ClipFraming.Filter(source.Width, source.Height, options.Framing, path, subtitle);
+            var filter = ClipFraming.Filter(source.Width, source.Height, options.Framing, path, subtitle);
             progress.Report("Cutting and captioning…");
-            var run = await RunAsync(ffmpeg, ClipFraming.Command(source.Path, clip.Start, clip.Length, command, Ffmpeg.HasX264(ffmpeg), output), work, ct).ConfigureAwait(false);
+            var run = await RunAsync(ffmpeg, ClipFraming.Command(source.Path, clip.Start, clip.Length, filter, Ffmpeg.HasX264(ffmpeg), output), work, ct).ConfigureAwait(false);
             if (run.Exit != 0 || !File.Exists(output))
             {
                 Shared.Log.Warn($"Clips: ffmpeg {run.Exit}: {run.Text}", null);

@@ -120,7 +120,7 @@ public partial class ClipsPage : UserControl, IRefreshable
             var settings = MediaModule.Settings;
             // The flag is true for languages written right to left.
             var options = settings.ClipOptions(_source.Language is "ar" or "fa" or "ur" or "he");
-            var (clips, sentAs) = await Task.Run(() => ClipMaker.FindAsync(
+            var (clips, report) = await Task.Run(() => ClipMaker.FindAsync(
                 _source, options, settings.ClipLanguage,
                 new Progress<string>(s => StatusText.Text = s), _cts.Token));
 
@@ -132,7 +132,7 @@ public partial class ClipsPage : UserControl, IRefreshable
             ClipsCard.Visibility = _rows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             StatusText.Text = _rows.Count == 0
                 ? "No moments of the chosen length were found. Try another length."
-                : $"{_rows.Count} moments found in {stopwatch.Elapsed.TotalSeconds:0} s. {sentAs} " +
+                : $"{_rows.Count} moments found in {stopwatch.Elapsed.TotalSeconds:0} s. {report} " +
                   "Untick the ones you do not want, then make the clips.";
         }
         catch (OperationCanceledException)
