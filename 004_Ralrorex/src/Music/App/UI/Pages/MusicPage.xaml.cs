@@ -207,8 +207,8 @@ public partial class MusicPage : UserControl, IRefreshable
     /// </summary>
     void ShowLyricsModel()
     {
-        var (_, automatic, autoModel) = MusicModule.TextModel();
-        LyricsModelText.Text = autoModel is null ? "Lyrics are written by: " + automatic : "Lyrics: " + autoModel;
+        var (_, name, problem) = MusicModule.TextModel();
+        LyricsModelText.Text = problem is null ? "Lyrics are written by: " + name : "Lyrics: " + problem;
     }
 
     /// <summary>The song list, playing one kept.
