@@ -63,9 +63,9 @@ internal static class ClipMaker
         // which is why the exit code is ignored.
         var probe = VideoProbe.Parse(shown.Text)
             ?? throw new InvalidOperationException("This file has no video.");
-        int width = probe.Item1;
-        int height = probe.Item2;
-        TimeSpan duration = probe.Item3;
+        int width = probe.Width;
+        int height = probe.Height;
+        TimeSpan duration = probe.Duration;
 
         progress.Report((0.02, "Reading the sound…"));
         // Progress is split into bands: 0–2 % setup, 2–7 % decoding, 7–100 % recognition.
@@ -223,7 +223,7 @@ internal static class ClipMaker
             if (read < frame.Length) break;
             // A frame with no face is kept with a null center, so times stay two a second for
             // framing.
-            samples.Add((i * 0.5, finder.Find(frame)?.Item1));
+            samples.Add((i * 0.5, finder.Find(frame)?.X));
         }
         await process.WaitForExitAsync(ct).ConfigureAwait(false);
         return samples;

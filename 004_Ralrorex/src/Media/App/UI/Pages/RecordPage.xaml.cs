@@ -62,7 +62,7 @@ namespace Ralrorex.Media.App.UI.Pages
             string found = Ffmpeg.Find(MediaModule.Settings.FfmpegPath);
             // Only the first tuple item is read, and it is compared with the literal "FFmpeg"; any
             // other value is shown as Windows' encoder.
-            string engine = MediaModule.ChooseEngine().Item1;
+            string engine = MediaModule.ChooseEngine().Name;
             EngineText.Text = found != null
                 ? $"FFmpeg: {found}\nRecordings use {(engine == "FFmpeg" ? "FFmpeg" : "Windows' encoder")}."
                 : "FFmpeg is not installed. Recordings use Windows' encoder.";
