@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using Microsoft.Win32;
 using Ralrorex.Flow.Core.Speech;
 using Ralrorex.Image.App.UI;
 using Ralrorex.Shared;
@@ -12,7 +13,6 @@ using Ralrorex.Shell;
 using UiText = Ralrorex.Shared.Localization.UiText;
 using Ralrorex.Media.App.Services;
 using Ralrorex.Media.Core;
-using FileDialogOpen = Microsoft.Win32.OpenFileDialog;
 
 namespace Ralrorex.Media.App.UI.Pages;
 
@@ -42,7 +42,7 @@ public partial class ClipsPage : UserControl, IRefreshable
     private void OnChoose(object sender, RoutedEventArgs e)
     {
         var extensions = string.Join(";", VideoExtensions.Select(x => "*" + x));
-        var dlg = new FileDialogOpen
+        var dlg = new OpenFileDialog
         {
             Title = UiText.T("Choose a video"),
             Filter = "Videos (" + extensions + ")|" + extensions,
