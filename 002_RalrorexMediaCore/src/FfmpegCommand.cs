@@ -24,7 +24,7 @@ public static class FfmpegCommand
         {
             // Raw PCM carries no header, so format, rate and channel count must match what the
             // pipe writes.
-            args.AddRange(["-thread_queue_size", "1024", "-f", "s16le", "-ar", "48000", "-ac", "2",
+            args.AddRange(["-thread_queue_size", "1024", "-f", "s16le", "-ar", I(SoundSource.Rate), "-ac", "2",
                 "-i", Quote(soundPipe)]);
         }
         args.AddRange(["-map", "0:v"]);

@@ -80,7 +80,7 @@ public class MediaTests
         Assert.Null(result.Summary);
         Assert.Equal(2, result.Notes.Count);
 
-        var silent = await MediaPipeline.RunAsync(new float[16000], settings,
+        var silent = await MediaPipeline.RunAsync(new float[AudioChunker.SampleRate], settings,
             (_, _, _, _) => Task.FromResult(((IReadOnlyList<TimedSegment>)[], "en")), null, null, default);
         Assert.Equal("No speech was found in this file.", Assert.Single(silent.Notes));
     }

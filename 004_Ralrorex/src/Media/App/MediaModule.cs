@@ -418,7 +418,7 @@ internal static class MediaModule
                 () => AudioDecoder.Decode(task.SourcePath, new Progress<double>(p => _ui!.BeginInvoke(() => task.Progress = p * 0.05)), ct),
                 ct);
             // At 16,000 samples per second this is one second of sound.
-            if (samples.Length < 16_000) throw new InvalidOperationException("This file has no sound (or less than a second).");
+            if (samples.Length < AudioChunker.SampleRate) throw new InvalidOperationException("This file has no sound (or less than a second).");
 
             var settings = Settings!;
             var transcriber = Ralrorex.Flow.App.FlowModule.Host.Engines.Transcriber;

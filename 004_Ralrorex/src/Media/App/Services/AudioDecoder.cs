@@ -1,5 +1,6 @@
 using NAudio.Wave;
 using Ralrorex.Calls.Core;
+using Ralrorex.Media.Core;
 
 namespace Ralrorex.Media.App.Services;
 
@@ -34,12 +35,12 @@ internal static class AudioDecoder
         using var reader = new MediaFoundationReader(path);
         var source = reader.ToSampleProvider();
         var format = source.WaveFormat;
-        var resampler = new Resampler(format.SampleRate, format.Channels, 16000);
+        var resampler = new Resampler(format.SampleRate, format.Channels, AudioChunker.SampleRate);
         double length = reader.TotalTime.TotalSeconds;
         // Capacity is the expected count of 16 kHz samples, capped so a very long file cannot ask
         // List for more than it can hold; at least 1 second is reserved when the length is
         // unknown.
-        var output = new List<float>((int)Math.Min(1_073_741_823, Math.Max(1, length) * 16000));
+        var output = new List<float>((int)Math.Min(1_073_741_823, Math.Max(1, length) * AudioChunker.SampleRate));
         // One second of interleaved input per read, e.g. 48000 × 2 = 96000 floats for 48 kHz
         // stereo.
         var block = new float[format.SampleRate * format.Channels];

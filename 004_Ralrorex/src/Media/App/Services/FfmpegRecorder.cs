@@ -157,7 +157,7 @@ internal sealed class FfmpegRecorder : IRecorder, IDisposable
         process.WaitForExit();
         string code = SafeExitCode(process);
         long size = File.Exists(_path) ? new FileInfo(_path).Length : 0;
-        Log.Info($"Recording finished (FFmpeg): exit code {code}, {size / 1024} KB, {_soundFrames / 48000.0:0.0} s of sound, {_clock.Elapsed:mm\\:ss} → {_path}");
+        Log.Info($"Recording finished (FFmpeg): exit code {code}, {size / 1024} KB, {_soundFrames / (double)SoundSource.Rate:0.0} s of sound, {_clock.Elapsed:mm\\:ss} → {_path}");
         if (size < 1024) throw new InvalidOperationException("FFmpeg saved no video: " + Messages());
     }
 
@@ -179,8 +179,8 @@ internal sealed class FfmpegRecorder : IRecorder, IDisposable
                 var pipe = _pipe;
                 if (pipe is null || !pipe.IsConnected) break;
                 Thread.Sleep(40);
-                long shouldHave = (long)(_clock.Elapsed.TotalSeconds * 48000);
-                int count = (int)Math.Min(48_000, shouldHave - _soundFrames);
+                long shouldHave = (long)(_clock.Elapsed.TotalSeconds * SoundSource.Rate);
+                int count = (int)Math.Min(SoundSource.Rate, shouldHave - _soundFrames);
                 if (count <= 0) continue;
                 byte[] pcm = _sound!.Take(count);
                 pipe.Write(pcm, 0, pcm.Length);
