@@ -183,7 +183,7 @@ internal sealed class ShellTray : IDisposable
         }
 
         // The media hotkey is appended only while it is enabled.
-        string Label(string text)
+        string MediaLabel(string text)
         {
             var h = MediaModule.Hotkey;
             return h is { Enabled: true } ? $"{text}    {h.Text}" : text;
@@ -209,8 +209,8 @@ internal sealed class ShellTray : IDisposable
         {
             m.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             if (MediaModule.IsRecording)
-                m.Items.Add(Label("■ Stop recording"), null, (_, _) => MediaModule.StopRecordingAsync(surface: true));
-            else m.Items.Add(Label("Record the screen"), null, (_, _) => MediaModule.StartRecordingScreen());
+                m.Items.Add(MediaLabel("■ Stop recording"), null, (_, _) => MediaModule.StopRecordingAsync(surface: true));
+            else m.Items.Add(MediaLabel("Record the screen"), null, (_, _) => MediaModule.StartRecordingScreen());
             m.Items.Add("Transcribe a file…", null, (_, _) => _open("media.transcribe"));
         }
         m.Items.Add(new System.Windows.Forms.ToolStripSeparator());

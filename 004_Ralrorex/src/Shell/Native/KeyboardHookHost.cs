@@ -189,11 +189,11 @@ internal static class KeyboardHookHost
         // A negative code must be passed straight on without processing.
         if (code >= 0)
         {
-            var timer = Stopwatch.GetTimestamp();
-            var kb = Marshal.ReadInt32(lParam); // KBDLLHOOKSTRUCT.vkCode
+            var started = Stopwatch.GetTimestamp();
+            var vk = Marshal.ReadInt32(lParam); // KBDLLHOOKSTRUCT.vkCode
             // flags sits at offset 8 in KBDLLHOOKSTRUCT, after vkCode and scanCode.
             var flags = unchecked((uint)Marshal.ReadInt32(lParam, 8)); // ...flags
-            var key = new HookKey(kb, wParam.ToInt32() is WmKeyDown or WmSysKeyDown,
+            var key = new HookKey(vk, wParam.ToInt32() is WmKeyDown or WmSysKeyDown,
                                   (flags & LlkhfInjected) != 0);
             var consumed = false;
             foreach (var handler in _snapshot)
@@ -203,7 +203,7 @@ internal static class KeyboardHookHost
                 try { consumed |= handler(key); }
                 catch (Exception ex) { Log.Error("Keyboard hook handler failed", ex); }
             }
-            var took = Stopwatch.GetElapsedTime(timer).TotalMilliseconds;
+            var took = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
             // Warned once per run so a slow handler doesn't flood the log on every key.
             if (took > 50 && !_slowWarned)
             {

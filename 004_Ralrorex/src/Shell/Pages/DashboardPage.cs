@@ -166,11 +166,11 @@ public partial class DashboardPage : UserControl, IRefreshable
     var today = DateOnly.FromDateTime(DateTime.Today);
     var open = LettersModule.Store.All().Where(l => l.Status == Ralrorex.Letters.Core.LetterStatus.Open).ToList();
     // Letters with no upcoming deadline are dropped, and the earliest one is kept. If none remain,
-    // FirstOrDefault gives the default tuple, so next.l is null and the deadline part is left out.
-    var next = open.Select(l => (l, d: l.NextDeadline(today))).Where(x => x.d != null).OrderBy(x => x.d!.Date).FirstOrDefault();
+    // FirstOrDefault gives the default tuple, so next.Letter is null and the deadline part is left out.
+    var next = open.Select(l => (Letter: l, Deadline: l.NextDeadline(today))).Where(x => x.Deadline != null).OrderBy(x => x.Deadline!.Date).FirstOrDefault();
     LettersText.Text = open.Count == 0
       ? "Drop a German letter in: it is explained in Arabic and you can answer it in German."
-      : $"{open.Count} letter{(open.Count == 1 ? string.Empty : "s")} to do" + (next.l != null ? $" · next deadline {next.d!.Date:dd.MM.yyyy}: {next.l.Title}" : ".");
+      : $"{open.Count} letter{(open.Count == 1 ? string.Empty : "s")} to do" + (next.Letter != null ? $" · next deadline {next.Deadline!.Date:dd.MM.yyyy}: {next.Letter.Title}" : ".");
   }
 
   void OnLetters(object sender, RoutedEventArgs e) => Navigation.Go("letters.inbox");

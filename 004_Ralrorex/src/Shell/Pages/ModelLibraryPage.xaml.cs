@@ -57,17 +57,17 @@ public partial class ModelLibraryPage : UserControl, IRefreshable
         if (FlowModule.IsRunning)
         {
             var flow = FlowModule.Host.Settings;
-            if (Is(flow.Speech.ModelPath)) used.Add("Talk Flow speech");
-            if (flow.Ai.Provider == Ralrorex.Flow.Core.Settings.AiProvider.Local && Is(flow.Ai.LocalModelPath)) used.Add("Talk Flow AI");
+            if (IsThisModel(flow.Speech.ModelPath)) used.Add("Talk Flow speech");
+            if (flow.Ai.Provider == Ralrorex.Flow.Core.Settings.AiProvider.Local && IsThisModel(flow.Ai.LocalModelPath)) used.Add("Talk Flow AI");
         }
-        if (SnapModule.IsRunning && Is(SnapModule.Host.Settings.Vision.ModelPath)) used.Add("Snap");
+        if (SnapModule.IsRunning && IsThisModel(SnapModule.Host.Settings.Vision.ModelPath)) used.Add("Snap");
         if (WriteModule.IsRunning && WriteModule.Settings.ModelSource == Ralrorex.Write.Core.WriteModelSource.CustomPath
-            && Is(WriteModule.Settings.ModelPath)) used.Add("Write, Letters, Calls");
+            && IsThisModel(WriteModule.Settings.ModelPath)) used.Add("Write, Letters, Calls");
         return used.Count == 0 ? string.Empty : "In use: " + string.Join(", ", used);
 
         // model.Path is compared as stored, while the setting's path is made full first. A blank
         // setting never matches.
-        bool Is(string path)
+        bool IsThisModel(string path)
             => !string.IsNullOrEmpty(path)
                && string.Equals(Path.GetFullPath(path), model.Path, StringComparison.OrdinalIgnoreCase);
     }
