@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         Navigation.Requested += Navigate;
         // BeginInvoke queues UpdateMemory on the window's dispatcher. It runs on the UI thread
         // whichever thread raised Changed, and it never runs inside the raiser's call.
-        Ai.ModelRegistry.Changed += () => Dispatcher.BeginInvoke(new Action(UpdateMemory));
+        Ai.ModelRegistry.Changed += () => Dispatcher.BeginInvoke(UpdateMemory);
         UpdateMemory();
         // The settings object is only touched while the module runs. If Flow is off there is
         // nothing to subscribe to, and UpdatePaused checks IsRunning again for the same reason.

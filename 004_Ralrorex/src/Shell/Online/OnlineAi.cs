@@ -140,10 +140,10 @@ internal static class OnlineAi
         {
             // The cache key is the reference text, and Touch empties the cache, so a client never
             // outlives a settings change.
-            if (!Clients.TryGetValue(reference!, out var client))
+            if (!Clients.TryGetValue(reference, out var client))
             {
                 client = new OnlineClient(provider, model.Id, Key(provider), TimeSpan.FromSeconds(Settings.TimeoutSeconds), null);
-                Clients[reference!] = client;
+                Clients[reference] = client;
             }
             return client;
         }
@@ -163,7 +163,7 @@ internal static class OnlineAi
 
     /// <summary>Says whether the chosen model is marked as able to see pictures.</summary>
     public static bool SeesPictures(string? reference) =>
-        reference is not null && Settings.Find(reference) is { } found && found.Item2.Vision;
+        reference is not null && Settings.Find(reference) is { } found && found.Model.Vision;
 
     /// <summary>"Provider · model id", for a picker.</summary>
     public static string Describe(string? reference)

@@ -55,7 +55,7 @@ public partial class ShortcutsOverviewPage : UserControl, IRefreshable
         var conflicts = ShortcutConflicts.Find(shortcuts);
         ConflictCard.Visibility = conflicts.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         ConflictText.Text = string.Join("\n", conflicts.Select(c =>
-            $"{c.Item1.Display} is used by {c.Item1.Module} ({c.Item1.Action}) and by {c.Item2.Module} ({c.Item2.Action}). Change one of them."));
+            $"{c.A.Display} is used by {c.A.Module} ({c.A.Action}) and by {c.B.Module} ({c.B.Action}). Change one of them."));
     }
 
     /// <summary>Every registered shortcut.</summary>
