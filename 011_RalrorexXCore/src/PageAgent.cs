@@ -105,14 +105,14 @@ public sealed class PageAgent(ITextProcessor model, Budget budget, string langua
         IReadOnlyDictionary<string, string> pagesByLink = await reading.ConfigureAwait(false);
 
         // Each item's evidence: search results first, then its own page, each numbered.
-        var blocks = new List<(int File, PageItem Item, string Text)>();
+        var blocks = new List<(int Number, PageItem Item, string Text)>();
         Dictionary<int, List<Source>> sourcesOf = [];
         // Evidence room per item is a fifth of a batch, kept between 500 and 2400. For example,
         // 8000 gives 1600, 2000 gives 500, and 20000 gives 2400.
         int evidenceRoom = Math.Clamp(budget.BatchChars / 5, 500, 2400);
-        for (int file = 0; file < chunk.Count; file++)
+        for (int index = 0; index < chunk.Count; index++)
         {
-            PageItem item = chunk[file].Item;
+            PageItem item = chunk[index].Item;
             List<Source> sources = [];
             StringBuilder evidence = new();
             if (bySearch.TryGetValue(phrases[item.Id], out IReadOnlyList<SearchResult>? found))
@@ -132,9 +132,9 @@ public sealed class PageAgent(ITextProcessor model, Budget budget, string langua
             }
             if (evidence.Length is 0) evidence.Append("   (no evidence found)\n");
             // Keys start at 1 to match the numbers the prompt and the parsed verdicts use for each
-            // file.
-            sourcesOf[file + 1] = sources;
-            blocks.Add((file + 1, item, evidence.Length > evidenceRoom ? evidence.ToString(0, evidenceRoom) : evidence.ToString()));
+            // item.
+            sourcesOf[index + 1] = sources;
+            blocks.Add((index + 1, item, evidence.Length > evidenceRoom ? evidence.ToString(0, evidenceRoom) : evidence.ToString()));
         }
 
         // The final verdicts, each against its own evidence.
@@ -214,7 +214,7 @@ public sealed class PageAgent(ITextProcessor model, Budget budget, string langua
             {
                 // The fetched page replaces the snippet only when it is longer. Only the first
                 // three results are fetched, so the others always use their snippets.
-                string body = pages.TryGetValue(result.Url, out string? page2) && page2.Length > result.Snippet.Length ? page2 : result.Snippet;
+                string body = pages.TryGetValue(result.Url, out string? fetched) && fetched.Length > result.Snippet.Length ? fetched : result.Snippet;
                 web.Add((new Source(web.Count + 1, PageSnapshot.Clean(result.Title, 140, false), result.Url), PageSnapshot.Clean(body, each, false)));
             }
         }

@@ -108,9 +108,9 @@ public static class Prompts
         var name = item.Title.Length > 0 ? item.Title : item.Text;
         // The separators are tried in order, and each cut shortens the name further, so the
         // earliest separator of all wins.
-        foreach (var break_ in new[] { " - ", " – ", " | ", ": ", " — " })
+        foreach (var separator in new[] { " - ", " – ", " | ", ": ", " — " })
         {
-            var at = name.IndexOf(break_, StringComparison.Ordinal);
+            var at = name.IndexOf(separator, StringComparison.Ordinal);
             // A separator at position 0 or 1 is ignored, so a name that starts with one is not cut
             // down to nothing.
             if (at > 1) name = name[..at];

@@ -284,14 +284,14 @@ public sealed partial class ResearchAgent
         {
             steps?.Report(new AgentStep("verify", string.Empty));
 
-            string checked_ = (await this._model.CompleteAsync(Prompts.AgentCheck(task, findings, answer, this._language), ct).ConfigureAwait(false)).Trim();
+            string checkReply = (await this._model.CompleteAsync(Prompts.AgentCheck(task, findings, answer, this._language), ct).ConfigureAwait(false)).Trim();
 
             // The verifier's reply replaces the draft only when it does not start with "OK" and is
             // longer than a third of the draft. For example, a 900-character draft needs a
             // correction of more than 300 characters; shorter replies are ignored.
-            if (!checked_.StartsWith("OK", StringComparison.OrdinalIgnoreCase) && checked_.Length > answer.Length / 3)
+            if (!checkReply.StartsWith("OK", StringComparison.OrdinalIgnoreCase) && checkReply.Length > answer.Length / 3)
             {
-                answer = checked_;
+                answer = checkReply;
                 Corrected = true;
             }
         }
