@@ -557,7 +557,7 @@ public sealed partial class ResearchAgent
 
                 // An operand that resolves to no known note or web link is ignored. At most 4
                 // pages per step, matching MaxOpensPerStep.
-                case "VISIT" or "OPEN" or "READ" when ResolveUrl(value, findings) is { } visit && opens.Count < 4:
+                case "VISIT" or "OPEN" or "READ" when ResolveUrl(value, findings) is { } visit && opens.Count < MaxOpensPerStep:
                     opens.Add(visit);
                     break;
 
@@ -684,14 +684,13 @@ public sealed partial class ResearchAgent
                 this._native = false;
                 // The sentence that promises tools is cut from the system message. The Replace
                 // only works while this text matches the prompt exactly.
-                LlmPrompt demoted = prompt with
+                prompt = prompt with
                 {
                     Messages = new List<LlmMessage>
                     {
-                        new LlmMessage("system", prompt.Messages[0].Content.Replace("\nYou have these actions as tools: call them (several per step are fine) and write your short thought as plain text.", string.Empty))
+                        new LlmMessage("system", prompt.Messages[0].Content.Replace(Prompts.NativeToolsNote, string.Empty))
                     }.Concat(prompt.Messages.Skip(1)).ToList()
                 };
-                prompt = demoted;
             }
         }
 
