@@ -144,7 +144,7 @@ internal sealed class XSession : IDisposable
 
             var choice = Str(message, "model");
             // Runs on the UI thread's dispatcher and blocks this worker until the model is chosen.
-            var (model, modelName, modelError, capable) = System.Windows.Application.Current.Dispatcher
+            var (model, modelName, modelError, online) = System.Windows.Application.Current.Dispatcher
                 .Invoke(() => XModule.TextModel(choice));
             if (model is null)
             {
@@ -158,7 +158,7 @@ internal sealed class XSession : IDisposable
             }
             Log.Info($"Ralrorex X: {task} on a {page.Kind} ({page.Items.Count} entries, {page.Text.Length} chars) with {modelName}");
 
-            var agent = new PageAgent(model, XModule.BudgetFor(model, capable), responseLanguage);
+            var agent = new PageAgent(model, XModule.BudgetFor(model, online), responseLanguage);
             var progress = new Progress(this, id);
             var pieces = new Pieces(this, id);
 
@@ -168,7 +168,7 @@ internal sealed class XSession : IDisposable
                     {
                         // A bool sent with the request wins; when it is absent or not a bool, the
                         // stored setting decides.
-                        var web = (message["research"] as JsonValue)?.TryGetValue(out bool ask) == true ? ask : XModule.Settings.WebResearch;
+                        var web = (message["research"] as JsonValue)?.TryGetValue(out bool research) == true ? research : XModule.Settings.WebResearch;
                         var reRead = (message["read"] as JsonValue)?.TryGetValue(out bool recheck) == true ? recheck : XModule.Settings.Recheck;
                         var tools = new WebTools(
                             web ? ((q, token) => SearchAsync(id, q, token)) : null,
@@ -212,19 +212,19 @@ internal sealed class XSession : IDisposable
                         // A research chat runs the research agent: the web tools and the optional browser tools,
                         // with every step reported back.
                         var answer = (message["web"] as JsonValue)?.TryGetValue(out bool web) == true && web
-                            ? await new ResearchAgent(model, XModule.BudgetFor(model, capable), responseLanguage, capable)
+                            ? await new ResearchAgent(model, XModule.BudgetFor(model, online), responseLanguage, online)
                                 {
                                     Memory = Strings(message, "memory", 30, 200),
                                     SeesPictures = (message["vision"] as JsonValue)?.TryGetValue(out bool vision) == true
                                         && vision && XModule.SeesPictures(choice),
                                     // Off when the person has turned it off; otherwise the model decides.
-                                    Verify = capable && Bool(message, "verify") != false
+                                    Verify = online && Bool(message, "verify") != false
                                 }
                                 .RunAsync(instruction, History(message), page,
                                     new AgentTools((q, token) => SearchAsync(id, q, token), (u, token) => OpenAsync(id, u, token),
                                         (message["browse"] as JsonValue)?.TryGetValue(out bool browse) == true && browse
                                             ? ((actions, token) => ActAsync(id, actions, token)) : null,
-                                        (message["remember"] as JsonValue)?.TryGetValue(out bool copilot) == true && copilot
+                                        (message["remember"] as JsonValue)?.TryGetValue(out bool remember) == true && remember
                                             ? ((fact, token) => RememberAsync(id, fact, token)) : null)
                                     {
                                         // Only a research chat is waiting for the person: a watch has noone to ask.
@@ -575,7 +575,7 @@ internal sealed class XSession : IDisposable
     {
         // Same rule as a panel task: only "ar" and "de", otherwise English.
         var language = Str(message, "lang") is "ar" or "de" ? Str(message, "lang") : "en";
-        var (model, modelName, modelError, capable) =
+        var (model, modelName, modelError, online) =
             System.Windows.Application.Current.Dispatcher.Invoke(() => XModule.TextModel(Str(message, "model")));
         if (model is null)
         {
@@ -590,7 +590,7 @@ internal sealed class XSession : IDisposable
         var report = Str(message, "task") == "report";
         Log.Info($"Ralrorex X {(report ? "scheduled report" : "watch check")} with {modelName}: {Cut(task, 80)}");
 
-        var agent = new ResearchAgent(model, XModule.BudgetFor(model, capable), language, capable)
+        var agent = new ResearchAgent(model, XModule.BudgetFor(model, online), language, online)
         {
             Memory = Strings(message, "memory", 30, 200)
         };
