@@ -40,7 +40,7 @@ internal sealed class WriteEngine : IDisposable
     {
         // Automatic tries Talk Flow, then Snap, then the model file. Online falls back to a local
         // model, carrying the online problem as a note.
-        var resolved = _settings.ModelSource switch
+        return _settings.ModelSource switch
         {
             WriteModelSource.TalkFlow => FromTalkFlow()
                 ?? new WriteModel(null, string.Empty, "Talk Flow has no AI model. Choose one under Talk Flow → AI model, or pick another model for writing."),
@@ -56,8 +56,6 @@ internal sealed class WriteEngine : IDisposable
             _ => FromTalkFlow() ?? FromSnap() ?? FromFile()
                 ?? new WriteModel(null, string.Empty, NoModel)
         };
-
-        return resolved;
     }
 
     /// <summary>
