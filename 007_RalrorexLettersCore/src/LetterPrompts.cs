@@ -310,7 +310,7 @@ public static partial class LetterPrompts
 
     private static string Str(JsonObject obj, string key) =>
         obj[key] is JsonValue v && v.TryGetValue<string>(out string? s) ? s.Trim()
-            : obj[key] is JsonValue n ? Convert.ToString(n.ToString(), System.Globalization.CultureInfo.InvariantCulture)!.Trim()
+            : obj[key] is JsonValue n ? n.ToString().Trim()
             : string.Empty;
 
     private static List<string> Strings(JsonObject obj, string key)
