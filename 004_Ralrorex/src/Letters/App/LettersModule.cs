@@ -197,7 +197,7 @@ internal static class LettersModule
     var today = System.DateOnly.FromDateTime(System.DateTime.Today);
     foreach (var (letter, deadline) in LetterStore.DueSoon(Store!.All(), today, Settings!.ReminderDays))
     {
-      // DeadlineDate is read without a null check, so every deadline DueSoon yields must carry a
+      // deadline.Date is read without a null check, so every deadline DueSoon yields must carry a
       // date. Zero days reads "today" and one day reads "tomorrow"; a deadline five days off reads
       // "in 5 days".
       var days = deadline.Date!.Value.DayNumber - today.DayNumber;

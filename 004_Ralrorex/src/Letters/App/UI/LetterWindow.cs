@@ -63,13 +63,13 @@ public partial class LetterWindow : Window
 
     private void Render()
     {
-        var a = _letter.Analysis;
+        var analysis = _letter.Analysis;
 
         Title = _letter.Title + " — Ralrorex Letters";
         SenderText.Text = _letter.Title;
         // Joins only the parts that are present, so with no date there is no trailing separator,
         // and with no analysis the line is empty.
-        SubjectText.Text = string.Join(" · ", new[] { a?.Subject, a?.LetterDate }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        SubjectText.Text = string.Join(" · ", new[] { analysis?.Subject, analysis?.LetterDate }.Where(s => !string.IsNullOrWhiteSpace(s)));
 
         // The reading. Its direction follows the language so a transcribed German letter reads left to
         // right even on an Arabic screen, and an Arabic one right to left.
@@ -95,8 +95,8 @@ public partial class LetterWindow : Window
             LetterStatus.Working => ("Working…", "RfAccent"),
             LetterStatus.Failed => ("Problem", "RfDanger"),
             LetterStatus.Done => ("Done", "RfTextMuted"),
-            _ when a?.Urgency == "high" => ("Urgent", "RfDanger"),
-            _ when a?.Urgency == "low" => ("For information", "RfSuccess"),
+            _ when analysis?.Urgency == "high" => ("Urgent", "RfDanger"),
+            _ when analysis?.Urgency == "low" => ("For information", "RfSuccess"),
             _ => ("To do", "RfWarning"),
         };
 
@@ -118,15 +118,15 @@ public partial class LetterWindow : Window
         // Writing needs the letter text and must not overlap a running analysis or another reply.
         WriteButton.IsEnabled = !_writing && _letter.Text.Length > 0 && _letter.Status != LetterStatus.Working;
 
-        RenderExplanation(a);
+        RenderExplanation(analysis);
         RenderPreviousReplies();
     }
 
-    private void RenderExplanation(LetterAnalysis? a)
+    private void RenderExplanation(LetterAnalysis? analysis)
     {
         Explanation.Children.Clear();
 
-        if (a is null)
+        if (analysis is null)
         {
             // An analysis that has not arrived yet gives an early return before the closing hint,
             // which applies only when there is an explanation to check.
@@ -141,62 +141,62 @@ public partial class LetterWindow : Window
         }
 
         // The explanation as the model wrote it, followed by the structured fields extracted alongside it.
-        if (a.RawText is not null)
+        if (analysis.RawText is not null)
         {
             Explanation.Children.Add(Heading("الشرح"));
-            Explanation.Children.Add(Paragraph(a.RawText, size: 14));
+            Explanation.Children.Add(Paragraph(analysis.RawText, size: 14));
         }
 
-        if (a.Summary.Length > 0)
+        if (analysis.Summary.Length > 0)
         {
             Explanation.Children.Add(Heading("ما هذه الرسالة؟"));
-            Explanation.Children.Add(Paragraph(a.Summary, size: 15));
+            Explanation.Children.Add(Paragraph(analysis.Summary, size: 15));
         }
 
-        if (a.Actions.Count > 0)
+        if (analysis.Actions.Count > 0)
         {
             Explanation.Children.Add(Heading("ماذا عليك أن تفعل"));
-            foreach (var action in a.Actions)
+            foreach (var action in analysis.Actions)
             {
                 Explanation.Children.Add(Bullet(action, "\uE73E"));
             }
         }
 
-        if (a.Deadlines.Count > 0)
+        if (analysis.Deadlines.Count > 0)
         {
             Explanation.Children.Add(Heading("المواعيد"));
             var today = DateOnly.FromDateTime(DateTime.Today);
-            foreach (var deadline in a.Deadlines)
+            foreach (var deadline in analysis.Deadlines)
             {
                 Explanation.Children.Add(DeadlineRow(deadline, today));
             }
         }
 
-        if (a.Amounts.Count > 0)
+        if (analysis.Amounts.Count > 0)
         {
             Explanation.Children.Add(Heading("المبالغ"));
-            foreach (var amount in a.Amounts)
+            foreach (var amount in analysis.Amounts)
             {
                 Explanation.Children.Add(Bullet(amount.Amount + " — " + amount.Purpose, "\uE8C7"));
             }
         }
 
-        if (a.Documents.Count > 0)
+        if (analysis.Documents.Count > 0)
         {
             Explanation.Children.Add(Heading("المستندات المطلوبة"));
-            foreach (var document in a.Documents)
+            foreach (var document in analysis.Documents)
             {
                 Explanation.Children.Add(Bullet(document, "\uE8A5"));
             }
         }
 
-        if (a.Consequences.Length > 0)
+        if (analysis.Consequences.Length > 0)
         {
             Explanation.Children.Add(Heading("ماذا يحدث إذا لم تفعل شيئاً"));
-            Explanation.Children.Add(Paragraph(a.Consequences, foreground: "RfWarning"));
+            Explanation.Children.Add(Paragraph(analysis.Consequences, foreground: "RfWarning"));
         }
 
-        if (a.References.Count > 0)
+        if (analysis.References.Count > 0)
         {
             Explanation.Children.Add(Heading("أرقام المرجع (اذكرها في ردّك)"));
 
@@ -204,7 +204,7 @@ public partial class LetterWindow : Window
             // keeps Latin numbers and IBANs in their written order, and right alignment keeps the
             // row on the Arabic side.
             var row = new WrapPanel { FlowDirection = System.Windows.FlowDirection.LeftToRight, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-            foreach (var reference in a.References)
+            foreach (var reference in analysis.References)
             {
                 // Click to copy — a BIC or an opposition number is something the tenant will paste
                 // somewhere, and retyping it by hand is where mistakes come from.
@@ -234,7 +234,7 @@ public partial class LetterWindow : Window
 
     private static readonly System.Globalization.CultureInfo Arabic = System.Globalization.CultureInfo.GetCultureInfo("ar-SY");
 
-    private System.Windows.UIElement DeadlineRow(LetterDeadline d, DateOnly today)
+    private System.Windows.UIElement DeadlineRow(LetterDeadline deadline, DateOnly today)
     {
         var panel = new DockPanel { Margin = new System.Windows.Thickness(0, 3, 0, 3) };
 
@@ -243,7 +243,7 @@ public partial class LetterWindow : Window
         string distance;
         string brush = "RfText";
 
-        if (d.Date is { } date)
+        if (deadline.Date is { } date)
         {
             // Whole calendar days between the two dates, so the time of day never changes the
             // count. A deadline on 14.03 seen on 10.03 gives 4, which falls in the 4–10 range and
@@ -289,9 +289,9 @@ public partial class LetterWindow : Window
         var text = new StackPanel();
         text.Children.Add(chip);
 
-        if (d.What.Length > 0)
+        if (deadline.What.Length > 0)
         {
-            text.Children.Add(Paragraph(d.What));
+            text.Children.Add(Paragraph(deadline.What));
         }
 
         panel.Children.Add(text);
@@ -485,12 +485,12 @@ public partial class LetterWindow : Window
 
             // The stored reply on screen is replaced too — otherwise reopening it brings the old
             // translation back, and the edited German carries an Arabic that was never read by anyone.
-            var last = _letter.Replies.FirstOrDefault(r => r.Created == _shown?.Created);
+            var stored = _letter.Replies.FirstOrDefault(r => r.Created == _shown?.Created);
 
-            if (last is not null)
+            if (stored is not null)
             {
-                last.German = GermanBox.Text;
-                last.Arabic = ArabicText.Text;
+                stored.German = GermanBox.Text;
+                stored.Arabic = ArabicText.Text;
                 LettersModule.Save(_letter);
             }
         }
