@@ -174,7 +174,7 @@ public class LettersTests
                 File.WriteAllBytes(Path.Combine(dir, "text.pdf"), builder.Build());
             }
 
-            File.WriteAllBytes(Path.Combine(dir, "scan.pdf"), PdfTools_scan());
+            File.WriteAllBytes(Path.Combine(dir, "scan.pdf"), ScannedPdf());
 
             var text = LetterPdf.ExtractText(Path.Combine(dir, "text.pdf"));
             Assert.Equal("Jobcenter Berlin Mitte\nSehr geehrte Frau Haddad,\nbitte senden Sie uns die Kontoauszüge der letzten drei Monate.", text);
@@ -189,7 +189,7 @@ public class LettersTests
         }
 
         // A page that is only a picture, with a page number as its one text.
-        static byte[] PdfTools_scan()
+        static byte[] ScannedPdf()
         {
             using var builder = new PdfDocumentBuilder();
             var font = builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
