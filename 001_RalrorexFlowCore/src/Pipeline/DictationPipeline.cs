@@ -180,13 +180,13 @@ public sealed class DictationPipeline
 
             // Every report from the refiner is treated as the switch to translating, whatever its
             // value.
-            var onCleaning = new SyncProgress(() => progress?.Report(PipelineStage.Translating));
+            var onTranslating = new SyncProgress(() => progress?.Report(PipelineStage.Translating));
 
             RefineResult refined = await TextRefiner.RefineAsync(
                 processor!, text, detected ?? "ar", finalTarget,
                 settings.Speech.Dialect, settings.Cleanup.ArabicStyle, vocabulary,
                 settings.Ai.Temperature, wantsTranslation,
-                onCleaning, ct, _prompts()).ConfigureAwait(false);
+                onTranslating, ct, _prompts()).ConfigureAwait(false);
 
             aiMs = sw.ElapsedMilliseconds;
 

@@ -50,9 +50,9 @@ namespace Ralrorex.Flow.Core.Speech
 
             // At 250 ms: 16000 * 250 / 1000 = 4000 samples on each side, clamped to the buffer.
             int pad = SampleRate * padMs / 1000;
-            int a = System.Math.Max(0, first - pad);
-            int b = System.Math.Min(samples.Length, last + pad);
-            return a == 0 && b == samples.Length ? samples : samples[a..b];
+            int start = System.Math.Max(0, first - pad);
+            int end = System.Math.Min(samples.Length, last + pad);
+            return start == 0 && end == samples.Length ? samples : samples[start..end];
         }
 
         public static float[] Normalize(float[] samples, float targetPeak = 0.9f, float maxGain = 8f)
