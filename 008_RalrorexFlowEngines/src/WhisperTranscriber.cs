@@ -89,7 +89,7 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
             LastUsedUtc = DateTime.UtcNow;
 
             // Assumes 16 kHz samples, e.g. 48000 samples log as 3.0s.
-            Log.Info($"Whisper: {request.Samples.Length / 16000.0:0.0}s audio in {sw.ElapsedMilliseconds} ms " +
+            Log.Info($"Whisper: {AudioAnalysis.Seconds(request.Samples.Length):0.0}s audio in {sw.ElapsedMilliseconds} ms " +
                      $"(lang={request.LanguageCode ?? "auto"}→{detected}, translate={request.TranslateToEnglish}, {(_settings.BestAccuracy ? "beam 5" : "greedy")})");
 
             return new TranscriptionResult(text.ToString().Trim(), detected);
@@ -131,7 +131,7 @@ public sealed class WhisperTranscriber : ITranscriber, IDisposable
                     segments.Add(new TimedSegment(seg.Start + offset, seg.End + offset, seg.Text.Trim()));
             }
             LastUsedUtc = DateTime.UtcNow;
-            Log.Info($"Whisper (timed): {request.Samples.Length / 16000.0:0.0}s audio in {sw.ElapsedMilliseconds} ms, {segments.Count} segments, lang={detected}");
+            Log.Info($"Whisper (timed): {AudioAnalysis.Seconds(request.Samples.Length):0.0}s audio in {sw.ElapsedMilliseconds} ms, {segments.Count} segments, lang={detected}");
             return (segments, detected);
         }
         finally

@@ -78,7 +78,7 @@ public sealed class DictationPipeline
         double seconds = AudioAnalysis.Seconds(samples.Length);
 
         // Never transcribe silence or sub-300ms taps — Whisper hallucinates on empty input.
-        if (seconds < 0.3 || !AudioAnalysis.ContainsSpeech(samples))
+        if (seconds < AudioAnalysis.MinSpeechSeconds || !AudioAnalysis.ContainsSpeech(samples))
             return DictationResult.Empty(seconds, "No speech detected");
 
         // Checked after speech detection, so a silent tap never shows a configuration error.
