@@ -81,11 +81,11 @@ public sealed class AsrHostClient : IDisposable
             // The allowance only has to cover the recogniser failing to finish at all; where the bound
             // sits decides how long a stuck request holds the gate — and with it every recording behind it.
             TimeSpan limit = TimeSpan.FromSeconds(Math.Max(60.0, 3.0 * samples.Length / 16000.0));
-            JsonObject result = await WithinAsync(Task.Run((Func<JsonObject>)(() =>
+            JsonObject result = await WithinAsync(Task.Run(() =>
             {
                 AsrProtocol.Write(_process!.StandardInput.BaseStream, request, samples);
                 return AsrProtocol.Check(AsrProtocol.Read(_process!.StandardOutput.BaseStream));
-            }), ct), limit, "did not answer", ct).ConfigureAwait(false);
+            }, ct), limit, "did not answer", ct).ConfigureAwait(false);
 
             LastUsedUtc = DateTime.UtcNow;
             // samples.Length / 16000.0 is the recording length in seconds at 16 kHz.
@@ -140,11 +140,11 @@ public sealed class AsrHostClient : IDisposable
 
         // A broken install otherwise leaves the first recording waiting on a process that never answers.
         Stopwatch timer = Stopwatch.StartNew();
-        Task<JsonObject> loading = Task.Run((Func<JsonObject>)(() =>
+        Task<JsonObject> loading = Task.Run(() =>
         {
             AsrProtocol.Write(process.StandardInput.BaseStream, new JsonObject { ["op"] = "load", ["model"] = modelPath });
             return AsrProtocol.Check(AsrProtocol.Read(process.StandardOutput.BaseStream));
-        }));
+        });
         // The model path and device are recorded only after the host replies, so a failed load
         // leaves nothing marked loaded.
         JsonObject info = await WithinAsync(loading, TimeSpan.FromMinutes(10), "did not load the model", ct).ConfigureAwait(false);
