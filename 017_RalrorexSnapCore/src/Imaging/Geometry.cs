@@ -8,7 +8,7 @@ public readonly record struct Box(double X, double Y, double Width, double Heigh
 }
 
 /// <summary>A point in overlay units.</summary>
-public readonly record struct P(double X, double Y);
+public readonly record struct Point(double X, double Y);
 
 /// <summary>What part of the selection the pointer is on.</summary>
 public enum Handle { None, Move, TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
@@ -61,12 +61,12 @@ public static class Geometry
     /// The two back corners of an arrow head at (x2, y2) pointing away from (x1, y1):
     /// <paramref name="length"/> long, each side <paramref name="angleDeg"/> off the shaft.
     /// </summary>
-    public static (P Left, P Right) ArrowHead(double x1, double y1, double x2, double y2, double length, double angleDeg)
+    public static (Point Left, Point Right) ArrowHead(double x1, double y1, double x2, double y2, double length, double angleDeg)
     {
         var back = Math.Atan2(y1 - y2, x1 - x2);
         var spread = angleDeg * Math.PI / 180;
-        return (new P(x2 + length * Math.Cos(back + spread), y2 + length * Math.Sin(back + spread)),
-                new P(x2 + length * Math.Cos(back - spread), y2 + length * Math.Sin(back - spread)));
+        return (new Point(x2 + length * Math.Cos(back + spread), y2 + length * Math.Sin(back + spread)),
+                new Point(x2 + length * Math.Cos(back - spread), y2 + length * Math.Sin(back - spread)));
     }
 }
 
