@@ -50,18 +50,18 @@ public partial class VoicesPage : UserControl, IRefreshable
     public void Refresh()
     {
         _loading = true;
-        var s = AppHost.Current.Settings.Speech;
+        var speech = AppHost.Current.Settings.Speech;
         var missing = new List<string>();
-        Fill(ArabicBox, "ar", s.ArabicVoice, "Arabic", missing);
-        Fill(EnglishBox, "en", s.EnglishVoice, "English", missing);
-        Fill(GermanBox, "de", s.GermanVoice, "German", missing);
+        Fill(ArabicBox, "ar", speech.ArabicVoice, "Arabic", missing);
+        Fill(EnglishBox, "en", speech.EnglishVoice, "English", missing);
+        Fill(GermanBox, "de", speech.GermanVoice, "German", missing);
         FillCloud();
-        NaturalBox.IsChecked = s.Natural;
+        NaturalBox.IsChecked = speech.Natural;
         FillNatural();
-        RateSlider.Value = s.Rate;
+        RateSlider.Value = speech.Rate;
         // The rate is printed here as well because OnRateChanged ignores changes made while
         // _loading is set.
-        RateText.Text = $"{s.Rate:0.0}×";
+        RateText.Text = $"{speech.Rate:0.0}×";
         MissingCard.Visibility = missing.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         // The text is set even when the card is hidden. With two languages missing it reads "No
         // Arabic / German voice is installed on this PC."
