@@ -378,13 +378,13 @@ public sealed class ShotLibrary
     {
         // Uses the default All filter and no search, so neighbours follow the unfiltered browse
         // order, not a filtered view.
-        var list2 = list is null
+        var order = list is null
             ? Query(kind: shot.Kind)
             : Query(list: list);
-        int i = list2.ToList().FindIndex(s => s.Id == shot.Id);
+        int i = order.ToList().FindIndex(s => s.Id == shot.Id);
         // A shot outside the current order, such as a deleted one, has no neighbours.
         if (i < 0) return (null, null);
-        return (i > 0 ? list2[i - 1] : null, i < list2.Count - 1 ? list2[i + 1] : null);
+        return (i > 0 ? order[i - 1] : null, i < order.Count - 1 ? order[i + 1] : null);
     }
 
     /// <summary>Drops tombstones whose change has already been seen by the server.</summary>

@@ -555,9 +555,9 @@ public partial class OverlayWindow : Window
     {
         var x = Math.Clamp(r.Left, 0, ActualWidth);
         var y = Math.Clamp(r.Top, 0, ActualHeight);
-        var w = Math.Clamp(r.Right, 0, ActualWidth);
-        var h = Math.Clamp(r.Bottom, 0, ActualHeight);
-        return new Rect(new Point(x, y), new Point(w, h));
+        var right = Math.Clamp(r.Right, 0, ActualWidth);
+        var bottom = Math.Clamp(r.Bottom, 0, ActualHeight);
+        return new Rect(new Point(x, y), new Point(right, bottom));
     }
 
     /// <summary>

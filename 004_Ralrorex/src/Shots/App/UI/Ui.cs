@@ -61,7 +61,7 @@ internal static class Ui
         var grid = new UniformGrid { Columns = 3, Margin = new Thickness(-3, 0, -3, 0) };
         // Counts 1 to 3 alongside Easy, Medium and Hard so each label and tooltip shows its
         // number-key shortcut.
-        var easiest = 1;
+        var shortcut = 1;
         foreach (var d in new[] { Difficulty.Easy, Difficulty.Medium, Difficulty.Hard })
         {
             var brush = DifficultyBrush(d);
@@ -72,14 +72,14 @@ internal static class Ui
                 Foreground = selected ? Brush("RfOnAccent") : brush,
                 Background = selected ? brush : Brushes.Transparent,
                 BorderBrush = brush,
-                Content = new TextBlock { Text = $"{Loc.T(DifficultyKey(d))}  ·  {easiest}" },
-                ToolTip = easiest.ToString(CultureInfo.InvariantCulture),
+                Content = new TextBlock { Text = $"{Loc.T(DifficultyKey(d))}  ·  {shortcut}" },
+                ToolTip = shortcut.ToString(CultureInfo.InvariantCulture),
             };
             // Each click handler captures its own copy of the difficulty.
             var rating = d;
             button.Click += (_, _) => onRate(rating);
             grid.Children.Add(button);
-            easiest++;
+            shortcut++;
         }
         return grid;
     }
@@ -176,7 +176,7 @@ internal static class Ui
         // Text counts as right-to-left when its first letter falls in U+0590..U+08FF, so "שלום
         // abc" flows right to left and "abc שלום" left to right. A line with no letters yields
         // '\0' and stays left to right.
-        var hebrew = text.FirstOrDefault(char.IsLetter) is >= (char)0x0590 and <= (char)0x08FF;
+        var rightToLeft = text.FirstOrDefault(char.IsLetter) is >= (char)0x0590 and <= (char)0x08FF;
         var block = new TextBlock
         {
             FontSize = size,
@@ -184,7 +184,7 @@ internal static class Ui
             LineHeight = size * 1.6,
             TextWrapping = TextWrapping.Wrap,
             Foreground = Brush("RfText"),
-            FlowDirection = hebrew ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
+            FlowDirection = rightToLeft ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
             TextAlignment = TextAlignment.Left,
             Margin = margin,
         };

@@ -140,7 +140,7 @@ public sealed class ReviewPage : UserControl, IRefreshable
             // rated in this pass.
             stack.Children.Add(Ui.RateButtons(null, Rate));
 
-            var skip = new Button
+            var open = new Button
             {
                 Content = Loc.T("review.open"),
                 Style = (Style)FindResource("LinkButton"),
@@ -148,8 +148,8 @@ public sealed class ReviewPage : UserControl, IRefreshable
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
             };
             // The open link only acts when the page is hosted in a ShotWindow.
-            skip.Click += (_, _) => (System.Windows.Window.GetWindow(this) as ShotWindow)?.ShowShot(shot);
-            stack.Children.Add(skip);
+            open.Click += (_, _) => (System.Windows.Window.GetWindow(this) as ShotWindow)?.ShowShot(shot);
+            stack.Children.Add(open);
             body.Children.Add(new Border { Child = stack, Style = (Style)FindResource("Card") });
         }
 

@@ -232,8 +232,8 @@ public sealed class SettingsPage : UserControl, IRefreshable
 
     private void ShowConnection()
     {
-        var ss = ServerSync.Current;
-        if (!ss.IsConfigured)
+        var sync = ServerSync.Current;
+        if (!sync.IsConfigured)
         {
             _connState.Foreground = Ui.Brush("RfTextMuted");
             _connState.Text = Loc.T("settings.notConnected");
@@ -241,20 +241,20 @@ public sealed class SettingsPage : UserControl, IRefreshable
         }
         // Any state other than Offline and LoginNeeded, including Working, is shown as connected,
         // so it gets the success colour.
-        _connState.Foreground = ss.State switch
+        _connState.Foreground = sync.State switch
         {
             SyncState.Offline => Ui.Brush("RfWarning"),
             SyncState.LoginNeeded => Ui.Brush("RfDanger"),
             _ => Ui.Brush("RfSuccess"),
         };
-        _connState.Text = ss.State switch
+        _connState.Text = sync.State switch
         {
-            SyncState.Offline => Loc.F("sync.offline", ss.Waiting) + (ss.LastError.Length > 0 ? " (" + ss.LastError + ")" : ""),
+            SyncState.Offline => Loc.F("sync.offline", sync.Waiting) + (sync.LastError.Length > 0 ? " (" + sync.LastError + ")" : ""),
             SyncState.LoginNeeded => Loc.T("sync.login"),
             SyncState.Working => Loc.F("settings.connected", Settings.ServerUrl) + " · " + Loc.T("sync.working"),
             _ => Loc.F("settings.connected", Settings.ServerUrl)
-                 + (ss.ServerVersion.Length > 0 ? " · " + Loc.F("settings.serverVersion", ss.ServerVersion) : "")
-                 + (ss.LastSync is { } t ? " · " + Loc.F("sync.ok", t.ToString("t", Strings.Culture)) : ""),
+                 + (sync.ServerVersion.Length > 0 ? " · " + Loc.F("settings.serverVersion", sync.ServerVersion) : "")
+                 + (sync.LastSync is { } t ? " · " + Loc.F("sync.ok", t.ToString("t", Strings.Culture)) : ""),
         };
     }
 }

@@ -84,9 +84,9 @@ public sealed class ShotPage : UserControl, IRefreshable
         // buttons on each call.
         _top.Children.Clear();
         // In a right-to-left language the back arrow points right, toward where the way back lies.
-        var forward = UiStrings.Instance.FlowDirection == FlowDirection.RightToLeft;
+        var rtl = UiStrings.Instance.FlowDirection == FlowDirection.RightToLeft;
 
-        _top.Children.Add(Plain((forward ? "→ " : "← ") + UiStrings.T("viewer.back"),
+        _top.Children.Add(Plain((rtl ? "→ " : "← ") + UiStrings.T("viewer.back"),
             () => Main?.Navigate(Home)));
         // Each button captures the neighbours found in this Refresh, so they are rebuilt along
         // with the page whenever the shot changes.
