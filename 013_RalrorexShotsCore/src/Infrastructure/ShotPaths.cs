@@ -1,7 +1,7 @@
 namespace Ralrorex.Shots.Core.Infrastructure;
 
 /// <summary>
-/// The standalone install's footprint (README §9.1).
+/// The standalone install's footprint.
 /// </summary>
 public sealed class ShotPaths
 {

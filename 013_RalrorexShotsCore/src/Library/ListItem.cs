@@ -1,7 +1,7 @@
 namespace Ralrorex.Shots.Core.Library;
 
 /// <summary>
-/// A shot's membership of one list (README §7.3) — a row of its own.
+/// A shot's membership of one list — a row of its own.
 ///
 /// Soft-deleted like everything else, so a removal is remembered and synced.
 /// </summary>

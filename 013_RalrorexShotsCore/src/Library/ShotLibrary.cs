@@ -73,7 +73,7 @@ public sealed class ShotLibrary
 
     // ---- notes -------------------------------------------------------------
 
-    /// <summary>A standalone note, not captured from the screen (README §7.3).</summary>
+    /// <summary>A standalone note, not captured from the screen.</summary>
     public Shot AddNoteShot(string body, string subject, string title = "", string sourceFile = "")
     {
         long now = Now;
@@ -119,7 +119,7 @@ public sealed class ShotLibrary
 
     // ---- shot lists --------------------------------------------------------
 
-    /// <summary>Live lists, by name (README §7.3).</summary>
+    /// <summary>Live lists, by name.</summary>
     public IReadOnlyList<ShotList> Lists =>
         Data.Lists.Where(l => !l.IsDeleted)
             .OrderBy(l => l.Name, StringComparer.CurrentCultureIgnoreCase)
@@ -166,7 +166,7 @@ public sealed class ShotLibrary
     }
 
     /// <summary>
-    /// Soft-deletes the list only — the shots it held stay in the library (README §7.3),
+    /// Soft-deletes the list only — the shots it held stay in the library,
     /// so there is no shot to keep in step with it.
     /// </summary>
     public void DeleteList(ShotList list)

@@ -1,13 +1,13 @@
 namespace Ralrorex.Shots.Core.Library;
 
 /// <summary>
-/// A named, manual collection of shots (README §7.3).
+/// A named, manual collection of shots.
 ///
 /// Deleting a list removes only the list — its shots stay in the library.
 /// </summary>
 public sealed class ShotList
 {
-    /// <summary>The default colours a new list is given, in turn (README §7.3).</summary>
+    /// <summary>The default colours a new list is given, in turn.</summary>
     public static IReadOnlyList<string> Colors { get; } =
         ["#7B93FF", "#5FD3A4", "#F5C76B", "#FF8A7A", "#B48CFF", "#5EB8FF", "#F48CC8", "#4FD1C5"];
 

@@ -1,7 +1,7 @@
 namespace Ralrorex.Shots.Core.Settings;
 
 /// <summary>
-/// The viewer/browse window's size preset (README §7.7).
+/// The viewer/browse window's size preset.
 /// </summary>
 public enum ViewerSize
 {
