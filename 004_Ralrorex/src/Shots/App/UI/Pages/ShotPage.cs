@@ -5,7 +5,6 @@ using System.Windows.Media;
 using Ralrorex.Shell;
 using Ralrorex.Shots.App.Services;
 using Ralrorex.Shots.Core.Library;
-using UiStrings = Ralrorex.Shots.App.Services.Loc;
 
 namespace Ralrorex.Shots.App.UI.Pages;
 
@@ -84,14 +83,14 @@ public sealed class ShotPage : UserControl, IRefreshable
         // buttons on each call.
         _top.Children.Clear();
         // In a right-to-left language the back arrow points right, toward where the way back lies.
-        var rtl = UiStrings.Instance.FlowDirection == FlowDirection.RightToLeft;
+        var rtl = Loc.Instance.FlowDirection == FlowDirection.RightToLeft;
 
-        _top.Children.Add(Plain((rtl ? "→ " : "← ") + UiStrings.T("viewer.back"),
+        _top.Children.Add(Plain((rtl ? "→ " : "← ") + Loc.T("viewer.back"),
             () => Main?.Navigate(Home)));
         // Each button captures the neighbours found in this Refresh, so they are rebuilt along
         // with the page whenever the shot changes.
-        _top.Children.Add(Plain(UiStrings.T("viewer.newer"), () => Go(newer), newer is not null, leftMargin: 12));
-        _top.Children.Add(Plain(UiStrings.T("viewer.older"), () => Go(older), older is not null, leftMargin: 4));
+        _top.Children.Add(Plain(Loc.T("viewer.newer"), () => Go(newer), newer is not null, leftMargin: 12));
+        _top.Children.Add(Plain(Loc.T("viewer.older"), () => Go(older), older is not null, leftMargin: 4));
 
         if (_shot.IsNote)
         {
@@ -240,13 +239,13 @@ public sealed class ShotPage : UserControl, IRefreshable
         subject.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(new Action(Save));
 
         var fields = new StackPanel();
-        fields.Children.Add(new TextBlock { Text = UiStrings.T("viewer.title"), Style = (Style)FindResource("FieldLabel") });
+        fields.Children.Add(new TextBlock { Text = Loc.T("viewer.title"), Style = (Style)FindResource("FieldLabel") });
         fields.Children.Add(title);
-        fields.Children.Add(new TextBlock { Text = UiStrings.T("viewer.subject"), Style = (Style)FindResource("FieldLabel") });
+        fields.Children.Add(new TextBlock { Text = Loc.T("viewer.subject"), Style = (Style)FindResource("FieldLabel") });
         fields.Children.Add(subject);
         fields.Children.Add(new TextBlock
         {
-            Text = UiStrings.F(_shot.IsNote ? "notes.written" : "viewer.captured", Ui.Date(_shot.CapturedAt, "f")),
+            Text = Loc.F(_shot.IsNote ? "notes.written" : "viewer.captured", Ui.Date(_shot.CapturedAt, "f")),
             Style = (Style)FindResource("Hint"),
             Margin = new Thickness(0, 10, 0, 0)
         });
@@ -257,8 +256,8 @@ public sealed class ShotPage : UserControl, IRefreshable
             fields.Children.Add(new TextBlock
             {
                 Text = _shot.SourceFile.Length > 0 && File.Exists(_shot.SourceFile)
-                    ? UiStrings.F("notes.linked", Path.GetFileName(_shot.SourceFile))
-                    : UiStrings.T("notes.notLinked"),
+                    ? Loc.F("notes.linked", Path.GetFileName(_shot.SourceFile))
+                    : Loc.T("notes.notLinked"),
                 Style = (Style)FindResource("Hint"),
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 4, 0, 0)
@@ -274,7 +273,7 @@ public sealed class ShotPage : UserControl, IRefreshable
         var badge = Ui.Badge(_shot.Difficulty);
         DockPanel.SetDock(badge, Dock.Right);
         header.Children.Add(badge);
-        header.Children.Add(new TextBlock { Text = UiStrings.T("viewer.howHard"), Style = (Style)FindResource("SectionTitle"), Margin = new Thickness(0) });
+        header.Children.Add(new TextBlock { Text = Loc.T("viewer.howHard"), Style = (Style)FindResource("SectionTitle"), Margin = new Thickness(0) });
         grading.Children.Add(header);
 
         grading.Children.Add(Ui.RateButtons(_shot.Difficulty, Rate));
@@ -289,16 +288,16 @@ public sealed class ShotPage : UserControl, IRefreshable
         var tools = new WrapPanel();
         if (_shot.IsNote)
         {
-            tools.Children.Add(Plain(UiStrings.T("notes.copy"), () => Clipboard.SetText(NoteMarks.Plain(_shot.Body)), leftMargin: 0, bottom: 8));
+            tools.Children.Add(Plain(Loc.T("notes.copy"), () => Clipboard.SetText(NoteMarks.Plain(_shot.Body)), leftMargin: 0, bottom: 8));
         }
         else
         {
-            tools.Children.Add(Plain(UiStrings.T("viewer.openFolder"), ShowInFolder, enabled: _shot.HasPicture, leftMargin: 0, bottom: 8));
-            tools.Children.Add(Plain(UiStrings.T("viewer.copy"), Copy, enabled: _shot.HasPicture, bottom: 8));
+            tools.Children.Add(Plain(Loc.T("viewer.openFolder"), ShowInFolder, enabled: _shot.HasPicture, leftMargin: 0, bottom: 8));
+            tools.Children.Add(Plain(Loc.T("viewer.copy"), Copy, enabled: _shot.HasPicture, bottom: 8));
         }
         // Delete is always enabled, even for a shot without a picture, so a broken entry can still
         // be removed.
-        var delete = Plain(UiStrings.T(_shot.IsNote ? "noteShots.delete" : "viewer.delete"), Delete, bottom: 8);
+        var delete = Plain(Loc.T(_shot.IsNote ? "noteShots.delete" : "viewer.delete"), Delete, bottom: 8);
         delete.Foreground = Ui.Brush("RfDanger");
         tools.Children.Add(delete);
         side.Children.Add(tools);
@@ -354,7 +353,7 @@ public sealed class ShotPage : UserControl, IRefreshable
 
     private void Delete()
     {
-        if (RalrorexDialog.Show(UiStrings.T(_shot.IsNote ? "noteShots.confirmDelete" : "viewer.confirmDelete"),
+        if (RalrorexDialog.Show(Loc.T(_shot.IsNote ? "noteShots.confirmDelete" : "viewer.confirmDelete"),
             "Ralrorex Shot", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
         {
             return;
@@ -399,7 +398,7 @@ public sealed class ShotPage : UserControl, IRefreshable
         var (newer, older) = Library.Neighbours(_shot, _list);
 
         // In a right-to-left language the arrows swap, so they follow the reading direction.
-        var rtl = UiStrings.Instance.FlowDirection == FlowDirection.RightToLeft;
+        var rtl = Loc.Instance.FlowDirection == FlowDirection.RightToLeft;
 
         switch (e.Key)
         {

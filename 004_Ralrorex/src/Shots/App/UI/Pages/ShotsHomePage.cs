@@ -4,7 +4,6 @@ using Ralrorex.Shared.Localization;
 using Ralrorex.Shell;
 using Ralrorex.Shots.App.Services;
 using Ralrorex.Shots.Core.Library;
-using UiStrings = Ralrorex.Shots.App.Services.Loc;
 
 namespace Ralrorex.Shots.App.UI.Pages;
 
@@ -62,7 +61,7 @@ public sealed class ShotsHomePage : UserControl, IRefreshable
 
         // The settings panel is set to the current UI direction on each Refresh, so it follows a
         // language change.
-        _settings.FlowDirection = UiStrings.Instance.FlowDirection;
+        _settings.FlowDirection = Loc.Instance.FlowDirection;
         _settings.Refresh();
         _root.Children.Add(_settings);
     }
