@@ -129,7 +129,7 @@ public partial class OverlayWindow : Window
 
     private void OnMouseMove(object sender, MouseEventArgs e)
     {
-        var p = (System.Windows.Point)e.GetPosition(Layer);
+        var p = e.GetPosition(Layer);
         switch (_mode)
         {
             case DragMode.None:

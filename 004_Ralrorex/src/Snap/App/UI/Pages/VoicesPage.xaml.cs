@@ -101,7 +101,7 @@ public partial class VoicesPage : UserControl, IRefreshable
         CloudModelBox.SelectedValue = speech.CloudModel.Length > 0 ? speech.CloudModel : (eleven ? CloudVoices.ElevenLabsModels : CloudVoices.OpenAiModels)[0].Id;
 
         // ElevenLabs: the voices loaded from your account, if any. OpenAI: its fixed list.
-        var voices = eleven ? (IReadOnlyList<CloudVoice>)(_elevenVoices ?? []) : CloudVoices.OpenAiVoices;
+        var voices = eleven ? _elevenVoices ?? [] : CloudVoices.OpenAiVoices;
         var voiceChoices = voices.Select(v => new Choice(v.Id, v.Name + (v.Description.Length > 0 ? " — " + v.Description : string.Empty))).ToList();
 
         // A voice you saved but that the account list no longer has shows as-is rather
