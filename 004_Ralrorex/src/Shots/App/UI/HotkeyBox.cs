@@ -50,8 +50,7 @@ internal sealed class HotkeyBox : TextBox
             or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin) return;        // a lone modifier is not a hotkey
 
         // Esc and Tab are never saved as hotkeys; pressing them leaves the box with the old text.
-        var leaveKey  = key is Key.Escape or Key.Tab;
-        if (leaveKey) { MoveFocus(new TraversalRequest(FocusNavigationDirection.Next)); return; }
+        if (key is Key.Escape or Key.Tab) { MoveFocus(new TraversalRequest(FocusNavigationDirection.Next)); return; }
 
         var modifiers = HotkeyModifiers.None;
         if (Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Control)) modifiers |= HotkeyModifiers.Control;

@@ -114,7 +114,7 @@ internal sealed class InkStroke
     /// </summary>
     public System.Windows.Shapes.Path Shape()
     {
-        var path = new System.Windows.Shapes.Path
+        return new System.Windows.Shapes.Path
         {
             Data = Geometry(),
             Stroke = Brush,
@@ -124,7 +124,6 @@ internal sealed class InkStroke
             StrokeLineJoin = PenLineJoin.Round,
             IsHitTestVisible = false
         };
-        return path;
     }
 
     private static Vector Rotate(Vector v, double degrees)
