@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows;
 using Microsoft.Win32;
 using Ralrorex.Shared.Localization;
+using Ralrorex.Snap.App.Native;
 using Ralrorex.Snap.App.Services;
 using Ralrorex.Snap.Core.Settings;
 using Ralrorex.Shell;
@@ -29,9 +30,9 @@ public partial class SettingsPage : System.Windows.Controls.UserControl, IRefres
         HotkeyInfo.Text = SnapModule.Hotkey.UsingHook
             ? "Windows (or another app) owns Print Screen, so Ralrorex catches the key with a keyboard hook. That works almost everywhere — but not while a game or program that runs as administrator is in front: Windows hides the keys from Ralrorex there. Fix: let Ralrorex own Print Screen (below), or choose a shortcut with Ctrl/Alt — those work everywhere."
             : string.Empty;
-        // The button shows only in hook mode when the shortcut's key is 0x2C; otherwise there is
+        // The button shows only in hook mode when the shortcut's key is Print Screen; otherwise there is
         // nothing for it to take over.
-        TakePrintButton.Visibility = SnapModule.Hotkey.UsingHook && AppHost.Current.Settings.General.Hotkey.Key == 0x2C ? Visibility.Visible : Visibility.Collapsed;
+        TakePrintButton.Visibility = SnapModule.Hotkey.UsingHook && AppHost.Current.Settings.General.Hotkey.Key == NativeMethods.VK_SNAPSHOT ? Visibility.Visible : Visibility.Collapsed;
         SaveFolderText.Text = AppHost.Current.Settings.General.EffectiveSaveFolder;
     }
 
