@@ -1,6 +1,6 @@
 // Stand-in for the "Ralrorex Shot server", the home server of the phone app and the site, which is
 // not in this repository. It speaks just enough of sync protocol 1 (see SyncClient in
-// 013_RalrorexShotsCore) for Ralrorex Shot to connect, push, pull and move pictures; it has no site
+// RalrorexShotsCore) for Ralrorex Shot to connect, push, pull and move pictures; it has no site
 // and no phone app. Usage: dotnet run --project stubs/ShotServer -- [port] [password] [data folder]
 using System.Text.Json;
 using Ralrorex.Shots.Core.Sync;

@@ -162,7 +162,7 @@ internal static class PdfFiles
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
         {
-            var cairo = Path.Combine(dir.FullName, "004_Ralrorex", "Assets", "Fonts", "Cairo.ttf");
+            var cairo = Path.Combine(dir.FullName, "Ralrorex", "Assets", "Fonts", "Cairo.ttf");
             if (File.Exists(cairo)) return File.ReadAllBytes(cairo);
         }
 
