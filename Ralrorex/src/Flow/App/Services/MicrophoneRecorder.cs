@@ -1,4 +1,5 @@
 using NAudio.Wave;
+using Ralrorex.Flow.Core.Speech;
 using Ralrorex.Shared;
 
 namespace Ralrorex.Flow.App.Services;
@@ -11,7 +12,7 @@ internal sealed class MicrophoneRecorder : IDisposable
     /// <summary>
     /// Capacity for 30 seconds at 16 kHz avoids regrowing the list during short dictations.
     /// </summary>
-    private readonly List<float> _samples = new(16000 * 30);
+    private readonly List<float> _samples = new(AudioAnalysis.SampleRate * 30);
     private int _maxSamples;
 
     /// Raised from the audio thread with the level (0..1) of the latest buffer.
@@ -38,13 +39,13 @@ internal sealed class MicrophoneRecorder : IDisposable
             this._samples.Clear();
             // The buffer is capped at no less than 5 seconds; for example, 60 seconds allows
             // 960,000 samples, and later audio is dropped.
-            this._maxSamples = 16000 * Math.Max(5, maxSeconds);
+            this._maxSamples = AudioAnalysis.SampleRate * Math.Max(5, maxSeconds);
         }
 
         WaveInEvent device = new()
         {
             DeviceNumber = deviceNumber < WaveInEvent.DeviceCount ? deviceNumber : -1,
-            WaveFormat = new WaveFormat(16000, 16, 1),
+            WaveFormat = new WaveFormat(AudioAnalysis.SampleRate, 16, 1),
             BufferMilliseconds = 30,
             NumberOfBuffers = 4,
         };
