@@ -140,8 +140,9 @@ public sealed partial class ResearchAgent
 
                 // A step that only asked a question skips the end-of-loop check below. Otherwise
                 // having no other actions would count as "done", and the answer would be lost
-                // before the model could use it. The question still uses up one step.
-                if (actions.Searches.Count == 0 && actions.Opens.Count == 0 && actions.Browser.Count == 0)
+                // before the model could use it. The question still uses up one step. Facts to
+                // remember are not skipped: they are stored below.
+                if (actions.Searches.Count == 0 && actions.Opens.Count == 0 && actions.Browser.Count == 0 && actions.Remember.Count == 0)
                 {
                     continue; // the next step goes on with the answer in hand
                 }

@@ -156,7 +156,7 @@ public class XTests
     }
 
     [Fact]
-    public void Research_agent_reads_its_text_protocol_as_actions()
+    public async Task Research_agent_reads_its_text_protocol_as_actions()
     {
         var findings = new List<ResearchAgent.Finding> { new(3, "Flüge", "https://flights.example/dus", "Flights", true) };
 
@@ -191,6 +191,16 @@ public class XTests
         Assert.Equal(["search", "compare", "answer"], actions.Plan);
         Assert.Equal([1, 2], actions.Done);
         Assert.True(actions.Answer);
+
+        // A step that asks the person and names a fact to keep still keeps the fact.
+        var replies = new Queue<string>(["ASK: which dates?\nREMEMBER: home airport is DUS", "ANSWER", "Fly on the 5th."]);
+        var remembered = new List<string>();
+        var tools = new AgentTools((_, _) => throw new InvalidOperationException("no search"), (_, _) => throw new InvalidOperationException("no page"),
+            Remember: (fact, _) => { remembered.Add(fact); return Task.FromResult(true); }) { AskPerson = (_, _) => Task.FromResult("the 5th") };
+        var agent = new ResearchAgent(new Scripted(_ => replies.Dequeue()), Budget.Online, "en", online: true) { NativeTools = false };
+        var answer = await agent.RunAsync("book a flight", [], new PageSnapshot("", "", [], "", "page", "en", ""), tools, null, null, default);
+        Assert.Equal("Fly on the 5th.", answer.Text);
+        Assert.Equal(["home airport is DUS"], remembered);
     }
 
     [Fact]
