@@ -89,7 +89,7 @@ internal static class ImageUi
             source.Freeze();
             return source;
         }
-        catch (Exception e) when (e is IOException or NotSupportedException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception e) when (e is IOException or FileFormatException or NotSupportedException or UnauthorizedAccessException or InvalidOperationException)
         {
             Log.Warn("Showing " + path + " failed", e);
             return null;
