@@ -385,7 +385,8 @@ public partial class NoteWindow
             return;
         }
         var tabs = new List<SessionTab>();
-        foreach (var doc in _docs)
+        // A copy: tabs may open or close while the editor's text is awaited.
+        foreach (var doc in _docs.ToList())
         {
             var tab = new SessionTab
             {
