@@ -24,6 +24,8 @@ internal sealed class SpeechService : IDisposable
     private readonly CloudSpeaker _cloud = new();
     private WaveOutEvent? _output;
     private WaveFileReader? _reader;
+    // Counts Stop calls, so a text whose synthesis a later request or Stop overtook is not played.
+    private int _stops;
 
     public SpeechService(SpeechSettings settings) => _settings = settings;
 
@@ -139,9 +141,11 @@ internal sealed class SpeechService : IDisposable
     {
         // NAudio reads a seekable stream: copy the synthesized audio into one and hand it over.
         var data = new MemoryStream();
+        var stops = _stops;
         // Fully buffered before playback, so a long text is synthesized completely before any
         // sound starts.
         await SynthesizeAsync(text, voice, data);
+        if (stops != _stops) return;
         data.Position = 0;
 
         _reader = new WaveFileReader(data);
@@ -192,6 +196,7 @@ internal sealed class SpeechService : IDisposable
 
     public void Stop()
     {
+        _stops++;
         _cloud.Stop();
         _natural.Stop();
         // Cloud and natural playback are stopped regardless; only the Windows-voice path owns the
